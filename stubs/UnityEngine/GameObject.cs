@@ -1,0 +1,352 @@
+// Stand-in for Unity's GameObject, Component and Transform: components, activity, hierarchy and
+// world/local poses with real matrices.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public sealed class GameObject : Object
+    {
+        private readonly List<Component> components = new List<Component>();
+        private bool active = true;
+        private bool destroying;
+        // A template held by an asset bundle: never active, so none of its behaviours run.
+        internal bool asset;
+
+        public GameObject() : this("New Game Object")
+        {
+        }
+
+        public GameObject(string name)
+        {
+            this.name = name;
+            Attach(new Transform());
+        }
+
+        public GameObject(string name, params Type[] components) : this(name)
+        {
+            foreach (Type type in components) AddComponent(type);
+        }
+
+        internal List<Component> Components => components;
+        public Transform transform => (Transform)components[0];
+        public int layer { get; set; }
+        public bool activeSelf => active;
+
+        public bool activeInHierarchy
+        {
+            get
+            {
+                for (Transform t = transform; t != null; t = t.parent)
+                    if (!t.gameObject.active || t.gameObject.asset || t.gameObject.destroyed) return false;
+                return true;
+            }
+        }
+
+        public void SetActive(bool value)
+        {
+            if (active == value) return;
+            active = value;
+            Refresh(this);
+        }
+
+        internal void SetActiveSilently(bool value) => active = value;
+
+        internal Component Attach(Component component)
+        {
+            component.go = this;
+            components.Add(component);
+            component.OnAttached();
+            return component;
+        }
+
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+
+        public Component AddComponent(Type type)
+        {
+            Component component = Attach((Component)NewInstance(type));
+            if (component is MonoBehaviour behaviour) MonoBehaviour.Sync(behaviour);
+            return component;
+        }
+
+        public T GetComponent<T>()
+        {
+            foreach (Component c in components) if (c is T found) return found;
+            return default;
+        }
+
+        public Component GetComponent(Type type)
+        {
+            foreach (Component c in components) if (type.IsInstanceOfType(c)) return c;
+            return null;
+        }
+
+        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
+
+        public T GetComponentInChildren<T>(bool includeInactive)
+        {
+            var found = new List<T>();
+            Collect(this, includeInactive, found, true);
+            return found.Count > 0 ? found[0] : default;
+        }
+
+        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
+
+        public T[] GetComponentsInChildren<T>(bool includeInactive)
+        {
+            var found = new List<T>();
+            Collect(this, includeInactive, found, false);
+            return found.ToArray();
+        }
+
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result)
+        {
+            result.Clear();
+            Collect(this, includeInactive, result, false);
+        }
+
+        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
+
+        public T GetComponentInParent<T>(bool includeInactive)
+        {
+            for (Transform t = transform; t != null; t = t.parent)
+            {
+                T found = t.gameObject.GetComponent<T>();
+                if (found != null) return found;
+            }
+            return default;
+        }
+
+        private static bool Collect<T>(GameObject go, bool includeInactive, List<T> found, bool first)
+        {
+            if (!includeInactive && !go.active) return false;
+            foreach (Component c in go.components)
+            {
+                if (!(c is T t)) continue;
+                found.Add(t);
+                if (first) return true;
+            }
+            foreach (Transform child in go.transform.Children)
+                if (Collect(child.gameObject, includeInactive, found, first)) return true;
+            return false;
+        }
+
+        internal void CollectTree(List<GameObject> objects)
+        {
+            objects.Add(this);
+            foreach (Transform child in transform.Children) child.gameObject.CollectTree(objects);
+        }
+
+        // Brings every behaviour under root in line with its activity (Awake, OnEnable, OnDisable).
+        internal static void Refresh(GameObject root)
+        {
+            var objects = new List<GameObject>();
+            root.CollectTree(objects);
+            var behaviours = new List<MonoBehaviour>();
+            foreach (GameObject o in objects)
+                foreach (Component c in o.components)
+                    if (c is MonoBehaviour b) behaviours.Add(b);
+            foreach (MonoBehaviour b in behaviours) MonoBehaviour.Sync(b);
+        }
+
+        internal override void DestroyObject()
+        {
+            if (destroying || destroyed) return;
+            destroying = true;
+            var objects = new List<GameObject>();
+            CollectTree(objects);
+            var behaviours = new List<MonoBehaviour>();
+            foreach (GameObject o in objects)
+                foreach (Component c in o.components)
+                    if (c is MonoBehaviour b) behaviours.Add(b);
+            foreach (MonoBehaviour b in behaviours) b.Disable();
+            foreach (MonoBehaviour b in behaviours) b.SendDestroy();
+            foreach (GameObject o in objects)
+            {
+                foreach (Component c in o.components.ToArray()) c.Kill();
+                o.destroyed = true;
+            }
+            Transform parent = transform.parent;
+            transform.SetParentSilently(null);
+            if (parent) Transform.NotifyChildrenChanged(parent);
+        }
+    }
+
+    public class Component : Object
+    {
+        internal GameObject go;
+
+        public GameObject gameObject => go;
+        public Transform transform => go.transform;
+
+        internal override string GetName() => go != null ? go.name : base.GetName();
+
+        internal override void SetName(string value)
+        {
+            if (go != null) go.name = value;
+            else base.SetName(value);
+        }
+
+        internal virtual void OnAttached()
+        {
+        }
+
+        // Marks the component dead and takes it out of the scene's lists.
+        internal virtual void Kill() => destroyed = true;
+
+        internal override void DestroyObject()
+        {
+            if (this is Transform)
+            {
+                Debug.LogError("Destroying the transform component is not permitted.");
+                return;
+            }
+            if (this is MonoBehaviour b)
+            {
+                b.Disable();
+                b.SendDestroy();
+            }
+            go.Components.Remove(this);
+            Kill();
+        }
+
+        public T GetComponent<T>() => go.GetComponent<T>();
+        public Component GetComponent(Type type) => go.GetComponent(type);
+        public T GetComponentInChildren<T>() => go.GetComponentInChildren<T>(false);
+        public T GetComponentInChildren<T>(bool includeInactive) => go.GetComponentInChildren<T>(includeInactive);
+        public T[] GetComponentsInChildren<T>() => go.GetComponentsInChildren<T>(false);
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => go.GetComponentsInChildren<T>(includeInactive);
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) => go.GetComponentsInChildren(includeInactive, result);
+        public T GetComponentInParent<T>() => go.GetComponentInParent<T>(false);
+        public T GetComponentInParent<T>(bool includeInactive) => go.GetComponentInParent<T>(includeInactive);
+    }
+
+    public class Transform : Component, IEnumerable
+    {
+        private Transform parentTransform;
+        private readonly List<Transform> children = new List<Transform>();
+        private Vector3 local = Vector3.zero;
+        private Quaternion localRot = Quaternion.identity;
+        private Vector3 scale = Vector3.one;
+
+        internal List<Transform> Children => children;
+
+        public Vector3 localPosition { get => local; set => local = value; }
+        public Quaternion localRotation { get => localRot; set => localRot = value.Normalized(); }
+        public Vector3 localScale { get => scale; set => scale = value; }
+
+        public Transform parent
+        {
+            get => parentTransform;
+            set => SetParent(value, true);
+        }
+
+        public Transform root
+        {
+            get
+            {
+                Transform t = this;
+                while (t.parentTransform != null) t = t.parentTransform;
+                return t;
+            }
+        }
+
+        public int childCount => children.Count;
+        public Transform GetChild(int index) => children[index];
+
+        public Vector3 position
+        {
+            get => parentTransform != null ? parentTransform.localToWorldMatrix.MultiplyPoint3x4(local) : local;
+            set => local = parentTransform != null ? parentTransform.worldToLocalMatrix.MultiplyPoint3x4(value) : value;
+        }
+
+        public Quaternion rotation
+        {
+            get => parentTransform != null ? parentTransform.rotation * localRot : localRot;
+            set => localRotation = parentTransform != null ? Quaternion.Inverse(parentTransform.rotation) * value : value;
+        }
+
+        public Vector3 lossyScale => parentTransform != null ? Vector3.Scale(parentTransform.lossyScale, scale) : scale;
+
+        public Matrix4x4 localToWorldMatrix
+        {
+            get
+            {
+                Matrix4x4 m = Matrix4x4.TRS(local, localRot, scale);
+                return parentTransform != null ? parentTransform.localToWorldMatrix * m : m;
+            }
+        }
+
+        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
+
+        public Vector3 forward => rotation * Vector3.forward;
+        public Vector3 up => rotation * Vector3.up;
+        public Vector3 right => rotation * Vector3.right;
+
+        public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
+        public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
+        public Vector3 TransformDirection(Vector3 d) => rotation * d;
+        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
+
+        public void SetPositionAndRotation(Vector3 p, Quaternion r)
+        {
+            position = p;
+            rotation = r;
+        }
+
+        public void SetParent(Transform p) => SetParent(p, true);
+
+        public void SetParent(Transform p, bool worldPositionStays)
+        {
+            if (ReferenceEquals(p, parentTransform)) return;
+            Transform old = parentTransform;
+            Vector3 wp = position, ws = lossyScale;
+            Quaternion wr = rotation;
+            SetParentSilently(p);
+            if (worldPositionStays)
+            {
+                position = wp;
+                rotation = wr;
+                Vector3 ps = p != null ? p.lossyScale : Vector3.one;
+                scale = new Vector3(ws.x / ps.x, ws.y / ps.y, ws.z / ps.z);
+            }
+            GameObject.Refresh(gameObject);
+            if (old) NotifyChildrenChanged(old);
+            if (p) NotifyChildrenChanged(p);
+        }
+
+        internal void SetParentSilently(Transform p)
+        {
+            parentTransform?.children.Remove(this);
+            parentTransform = p;
+            p?.children.Add(this);
+        }
+
+        internal static void NotifyChildrenChanged(Transform t)
+        {
+            foreach (Component c in t.gameObject.Components.ToArray())
+                if (c is MonoBehaviour b && b.Running) b.Send("OnTransformChildrenChanged");
+        }
+
+        public Transform Find(string path)
+        {
+            Transform t = this;
+            foreach (string part in path.Split('/'))
+            {
+                t = t.children.Find(c => c.name == part);
+                if (t == null) return null;
+            }
+            return t;
+        }
+
+        public bool IsChildOf(Transform p)
+        {
+            for (Transform t = this; t != null; t = t.parentTransform)
+                if (ReferenceEquals(t, p)) return true;
+            return false;
+        }
+
+        public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
+    }
+}

@@ -1,0 +1,36 @@
+using UnityEngine;
+
+// Stand-in for the game's FejdStartup (the start menu): its character screen shows a preview model of the
+// selected character.
+public class FejdStartup : MonoBehaviour
+{
+    public static FejdStartup instance;
+    public GameObject m_playerPrefab;
+    public GameObject m_characterSelectScreen;
+    private GameObject m_playerInstance;
+
+    private void Awake()
+    {
+        instance = this;
+        if (!m_playerPrefab) m_playerPrefab = GamePrefabs.CreatePlayerModel();
+        if (!m_characterSelectScreen)
+        {
+            m_characterSelectScreen = new GameObject("CharacterSelection");
+            m_characterSelectScreen.transform.SetParent(transform, false);
+        }
+    }
+
+    private void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    // Replaces the preview with a new model of the player, standing at this object's place.
+    public void SetupCharacterPreview()
+    {
+        if (m_playerInstance) Destroy(m_playerInstance);
+        m_characterSelectScreen.SetActive(true);
+        m_playerInstance = Instantiate(m_playerPrefab, transform.position, transform.rotation);
+        m_playerInstance.name = "PlayerPreview";
+    }
+}

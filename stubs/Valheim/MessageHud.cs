@@ -1,0 +1,31 @@
+using UnityEngine;
+
+// Stand-in for the game's MessageHud: shows a message to the local player; the last one is kept.
+public class MessageHud : MonoBehaviour
+{
+    public enum MessageType
+    {
+        TopLeft = 1,
+        Center = 2
+    }
+
+    public static MessageHud instance;
+    public MessageType m_lastType;
+    public string m_lastMessage = "";
+
+    private void Awake()
+    {
+        instance = this;
+    }
+
+    private void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    public void ShowMessage(MessageType type, string text)
+    {
+        m_lastType = type;
+        m_lastMessage = text;
+    }
+}
