@@ -25,7 +25,6 @@ public class PrefabManager
     /// <summary>Called by the game's ObjectDB at the end of its Awake.</summary>
     internal void NotifyVanillaPrefabsAvailable()
     {
-        ItemManager.Instance.RegisterAll();
         foreach (Action handler in OnVanillaPrefabsAvailable?.GetInvocationList() ?? new Delegate[0])
         {
             try
@@ -34,7 +33,7 @@ public class PrefabManager
             }
             catch (Exception exception)
             {
-                Log.LogWarning("Exception in OnVanillaPrefabsAvailable handler: " + exception);
+                Log.LogError("Exception in OnVanillaPrefabsAvailable handler: " + exception);
             }
         }
     }
@@ -62,60 +61,39 @@ public class PrefabManager
 public class ItemManager
 {
     private static ItemManager _instance;
-    private readonly List<CustomItem> _items = new List<CustomItem>();
-    private readonly List<CustomStatusEffect> _effects = new List<CustomStatusEffect>();
 
     public static ItemManager Instance => _instance ??= new ItemManager();
 
-    /// <summary>Kept items are put into the current ObjectDB now, and again into every later one.</summary>
+    /// <summary>Puts the item and its recipe into the current ObjectDB (and ZNetScene), replacing any of the same name.</summary>
     public bool AddItem(CustomItem customItem)
     {
-        _items.RemoveAll(i => i.ItemPrefab.name == customItem.ItemPrefab.name);
-        _items.Add(customItem);
-        Register(customItem);
+        var db = ObjectDB.instance;
+        if (!db) return false;
+        var name = customItem.ItemPrefab.name;
+        db.m_items.RemoveAll(p => p && p.name == name);
+        db.m_items.Add(customItem.ItemPrefab);
+        if (ZNetScene.instance)
+        {
+            ZNetScene.instance.m_prefabs.RemoveAll(p => p && p.name == name);
+            ZNetScene.instance.m_prefabs.Add(customItem.ItemPrefab);
+        }
+        var recipe = customItem.Recipe;
+        if (!recipe) return true;
+        recipe.m_craftingStation = Station(customItem.ItemConfig.CraftingStation, name);
+        recipe.m_repairStation = Station(customItem.ItemConfig.RepairStation, name);
+        recipe.m_resources = customItem.ItemConfig.Requirements.Select(r => Requirement(r, name)).Where(r => r != null).ToArray();
+        db.m_recipes.RemoveAll(r => r && r.m_item && r.m_item.name == name);
+        db.m_recipes.Add(recipe);
         return true;
     }
 
     public bool AddStatusEffect(CustomStatusEffect customStatusEffect)
     {
-        _effects.RemoveAll(e => e.StatusEffect.name == customStatusEffect.StatusEffect.name);
-        _effects.Add(customStatusEffect);
-        Register(customStatusEffect);
+        if (!ObjectDB.instance) return false;
+        var effect = customStatusEffect.StatusEffect;
+        ObjectDB.instance.m_StatusEffects.RemoveAll(s => s && s.name == effect.name);
+        ObjectDB.instance.m_StatusEffects.Add(effect);
         return true;
-    }
-
-    internal void RegisterAll()
-    {
-        _effects.ForEach(Register);
-        _items.ForEach(Register);
-    }
-
-    private static void Register(CustomStatusEffect effect)
-    {
-        if (!ObjectDB.instance) return;
-        ObjectDB.instance.m_StatusEffects.RemoveAll(s => s && s.name == effect.StatusEffect.name);
-        ObjectDB.instance.m_StatusEffects.Add(effect.StatusEffect);
-    }
-
-    private static void Register(CustomItem item)
-    {
-        var db = ObjectDB.instance;
-        if (!db) return;
-        var name = item.ItemPrefab.name;
-        db.m_items.RemoveAll(p => p && p.name == name);
-        db.m_items.Add(item.ItemPrefab);
-        if (ZNetScene.instance)
-        {
-            ZNetScene.instance.m_prefabs.RemoveAll(p => p && p.name == name);
-            ZNetScene.instance.m_prefabs.Add(item.ItemPrefab);
-        }
-        var recipe = item.Recipe;
-        if (!recipe) return;
-        recipe.m_craftingStation = Station(item.ItemConfig.CraftingStation, name);
-        recipe.m_repairStation = Station(item.ItemConfig.RepairStation, name);
-        recipe.m_resources = item.ItemConfig.Requirements.Select(r => Requirement(r, name)).Where(r => r != null).ToArray();
-        db.m_recipes.RemoveAll(r => r && r.m_item && r.m_item.name == name);
-        db.m_recipes.Add(recipe);
     }
 
     private static CraftingStation Station(string prefabName, string itemName)

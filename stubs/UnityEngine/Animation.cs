@@ -71,7 +71,6 @@ namespace UnityEngine
     public class Avatar : Object
     {
         public bool isHuman { get; internal set; }
-        public bool isValid => true;
         public HumanDescription humanDescription { get; internal set; }
     }
 
@@ -106,13 +105,8 @@ namespace UnityEngine
     {
         private readonly Dictionary<AnimationClip, AnimationClip> overrides = new Dictionary<AnimationClip, AnimationClip>();
 
-        public AnimatorOverrideController()
-        {
-        }
-
         public AnimatorOverrideController(RuntimeAnimatorController controller) => runtimeAnimatorController = controller;
 
-        [field: SerializeField]
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
 
         private AnimationClip[] Originals => runtimeAnimatorController ? runtimeAnimatorController.animationClips : new AnimationClip[0];
@@ -134,14 +128,8 @@ namespace UnityEngine
                 AnimationClip original = Originals.FirstOrDefault(c => c.name == name);
                 return original ? this[original] : null;
             }
-            set
-            {
-                AnimationClip original = Originals.FirstOrDefault(c => c.name == name);
-                if (original) this[original] = value;
-            }
         }
 
-        public int overridesCount => Originals.Length;
         public override AnimationClip[] animationClips => Originals.Select(c => this[c]).ToArray();
         internal override IEnumerable<string> StateNames => runtimeAnimatorController ? runtimeAnimatorController.StateNames : Enumerable.Empty<string>();
 
@@ -278,18 +266,9 @@ namespace UnityEngine
             layer.values[hash] = false;
         }
 
-        public void ResetTrigger(string name) => layer.Set(StringToHash(name), AnimatorControllerParameterType.Trigger, false);
-        public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
-        public void SetBool(int id, bool value) => layer.Set(id, AnimatorControllerParameterType.Bool, value);
-        public bool GetBool(string name) => GetBool(StringToHash(name));
+        public void SetBool(string name, bool value) => layer.Set(StringToHash(name), AnimatorControllerParameterType.Bool, value);
         public bool GetBool(int id) => layer.Get<bool>(id);
-        public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
-        public void SetFloat(int id, float value) => layer.Set(id, AnimatorControllerParameterType.Float, value);
-        public float GetFloat(string name) => GetFloat(StringToHash(name));
         public float GetFloat(int id) => layer.Get<float>(id);
-        public void SetInteger(string name, int value) => SetInteger(StringToHash(name), value);
-        public void SetInteger(int id, int value) => layer.Set(id, AnimatorControllerParameterType.Int, value);
-        public int GetInteger(string name) => GetInteger(StringToHash(name));
         public int GetInteger(int id) => layer.Get<int>(id);
         public float GetLayerWeight(int layerIndex) => layerIndex == 0 ? 1f : 0f;
 

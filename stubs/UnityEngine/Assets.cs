@@ -1,5 +1,5 @@
 // Stand-in for Unity's asset bundles and async operations. A placeholder bundle is a text file with
-// one asset a line, "<Type> <name>" (for example "AnimationClip MKS_Combo_1"); loading gives a new
+// one asset a line, "<Type> <name>" (for example "AnimationClip Wave"); loading gives a new
 // blank asset of that type and name. Requests finish on the next frame (Time.Step).
 using System;
 using System.Collections.Generic;
@@ -14,7 +14,6 @@ namespace UnityEngine
         private int dueFrame;
 
         public bool isDone { get; private set; }
-        public float progress => isDone ? 1f : 0f;
 
         public event Action<AsyncOperation> completed
         {
@@ -121,11 +120,9 @@ namespace UnityEngine
             return bundle.assets.Count > 0 ? bundle : null;
         }
 
-        public AssetBundleRequest LoadAssetAsync<T>(string name) where T : Object => LoadAssetAsync(name, typeof(T));
-
-        public AssetBundleRequest LoadAssetAsync(string name, Type type)
+        public AssetBundleRequest LoadAssetAsync<T>(string name) where T : Object
         {
-            var request = new AssetBundleRequest(this, name, type);
+            var request = new AssetBundleRequest(this, name, typeof(T));
             request.Schedule();
             return request;
         }

@@ -1,6 +1,5 @@
 // Stand-in for Unity's GameObject, Component and Transform: components, activity, hierarchy and
 // world/local poses with real matrices.
-using System;
 using System.Collections;
 using System.Collections.Generic;
 
@@ -14,19 +13,10 @@ namespace UnityEngine
         // A template held by an asset bundle: never active, so none of its behaviours run.
         internal bool asset;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name)
         {
             this.name = name;
             Attach(new Transform());
-        }
-
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (Type type in components) AddComponent(type);
         }
 
         internal List<Component> Components => components;
@@ -63,9 +53,9 @@ namespace UnityEngine
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
-        public Component AddComponent(Type type)
+        public Component AddComponent(System.Type componentType)
         {
-            Component component = Attach((Component)NewInstance(type));
+            Component component = Attach((Component)NewInstance(componentType));
             if (component is MonoBehaviour behaviour) MonoBehaviour.Sync(behaviour);
             return component;
         }
@@ -76,12 +66,6 @@ namespace UnityEngine
             return default;
         }
 
-        public Component GetComponent(Type type)
-        {
-            foreach (Component c in components) if (type.IsInstanceOfType(c)) return c;
-            return null;
-        }
-
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
 
         public T GetComponentInChildren<T>(bool includeInactive)
@@ -90,8 +74,6 @@ namespace UnityEngine
             Collect(this, includeInactive, found, true);
             return found.Count > 0 ? found[0] : default;
         }
-
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
 
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
@@ -106,9 +88,7 @@ namespace UnityEngine
             Collect(this, includeInactive, result, false);
         }
 
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
-
-        public T GetComponentInParent<T>(bool includeInactive)
+        public T GetComponentInParent<T>()
         {
             for (Transform t = transform; t != null; t = t.parent)
             {
@@ -132,7 +112,7 @@ namespace UnityEngine
             return false;
         }
 
-        internal void CollectTree(List<GameObject> objects)
+        private void CollectTree(List<GameObject> objects)
         {
             objects.Add(this);
             foreach (Transform child in transform.Children) child.gameObject.CollectTree(objects);
@@ -141,13 +121,7 @@ namespace UnityEngine
         // Brings every behaviour under root in line with its activity (Awake, OnEnable, OnDisable).
         internal static void Refresh(GameObject root)
         {
-            var objects = new List<GameObject>();
-            root.CollectTree(objects);
-            var behaviours = new List<MonoBehaviour>();
-            foreach (GameObject o in objects)
-                foreach (Component c in o.components)
-                    if (c is MonoBehaviour b) behaviours.Add(b);
-            foreach (MonoBehaviour b in behaviours) MonoBehaviour.Sync(b);
+            foreach (MonoBehaviour b in root.GetComponentsInChildren<MonoBehaviour>(true)) MonoBehaviour.Sync(b);
         }
 
         internal override void DestroyObject()
@@ -156,10 +130,7 @@ namespace UnityEngine
             destroying = true;
             var objects = new List<GameObject>();
             CollectTree(objects);
-            var behaviours = new List<MonoBehaviour>();
-            foreach (GameObject o in objects)
-                foreach (Component c in o.components)
-                    if (c is MonoBehaviour b) behaviours.Add(b);
+            MonoBehaviour[] behaviours = GetComponentsInChildren<MonoBehaviour>(true);
             foreach (MonoBehaviour b in behaviours) b.Disable();
             foreach (MonoBehaviour b in behaviours) b.SendDestroy();
             foreach (GameObject o in objects)
@@ -180,11 +151,11 @@ namespace UnityEngine
         public GameObject gameObject => go;
         public Transform transform => go.transform;
 
-        internal override string GetName() => go != null ? go.name : base.GetName();
+        internal override string GetName() => go is null ? base.GetName() : go.name;
 
         internal override void SetName(string value)
         {
-            if (go != null) go.name = value;
+            if (!(go is null)) go.name = value;
             else base.SetName(value);
         }
 
@@ -212,14 +183,11 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponent(Type type) => go.GetComponent(type);
         public T GetComponentInChildren<T>() => go.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => go.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>() => go.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => go.GetComponentsInChildren<T>(includeInactive);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) => go.GetComponentsInChildren(includeInactive, result);
-        public T GetComponentInParent<T>() => go.GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => go.GetComponentInParent<T>(includeInactive);
+        public T GetComponentInParent<T>() => go.GetComponentInParent<T>();
     }
 
     public class Transform : Component, IEnumerable
@@ -236,24 +204,7 @@ namespace UnityEngine
         public Quaternion localRotation { get => localRot; set => localRot = value.Normalized(); }
         public Vector3 localScale { get => scale; set => scale = value; }
 
-        public Transform parent
-        {
-            get => parentTransform;
-            set => SetParent(value, true);
-        }
-
-        public Transform root
-        {
-            get
-            {
-                Transform t = this;
-                while (t.parentTransform != null) t = t.parentTransform;
-                return t;
-            }
-        }
-
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
+        public Transform parent => parentTransform;
 
         public Vector3 position
         {
@@ -287,15 +238,12 @@ namespace UnityEngine
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r)
         {
             position = p;
             rotation = r;
         }
-
-        public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform p, bool worldPositionStays)
         {

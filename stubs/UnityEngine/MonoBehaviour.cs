@@ -145,7 +145,7 @@ namespace UnityEngine
 
         internal static void RunFrame()
         {
-            List<MonoBehaviour> frame = Live.OrderBy(b => b.Order).ThenBy(b => b.seq).ToList();
+            List<MonoBehaviour> frame = Live.Where(b => b.Running).OrderBy(b => b.Order).ThenBy(b => b.seq).ToList();
             foreach (MonoBehaviour b in frame)
             {
                 if (!b.Running) continue;
@@ -254,8 +254,6 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
 
         // Runs one frame: time advances, pending loads finish, bodies move, then Update,
@@ -264,7 +262,7 @@ namespace UnityEngine
         {
             frameCount++;
             unscaledTime += deltaTime;
-            Time.deltaTime = deltaTime * timeScale;
+            Time.deltaTime = deltaTime;
             time += Time.deltaTime;
             AsyncOperation.CompleteDue();
             Rigidbody.Integrate(Time.deltaTime);

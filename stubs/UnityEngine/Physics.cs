@@ -31,7 +31,6 @@ namespace UnityEngine
     {
         public Collider collider { get; internal set; }
         public Vector3 point { get; internal set; }
-        public float distance { get; internal set; }
     }
 
     public struct LayerMask
@@ -43,14 +42,7 @@ namespace UnityEngine
             "character", "piece", "terrain", "static_solid", "character_net", "item"
         };
 
-        [SerializeField] private int m_Mask;
-
-        public int value { get => m_Mask; set => m_Mask = value; }
-        public static implicit operator int(LayerMask mask) => mask.m_Mask;
-        public static implicit operator LayerMask(int value) => new LayerMask { m_Mask = value };
-
         public static int NameToLayer(string layerName) => Array.IndexOf(Names, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < Names.Length ? Names[layer] ?? string.Empty : string.Empty;
 
         public static int GetMask(params string[] layerNames)
         {
@@ -68,11 +60,8 @@ namespace UnityEngine
     {
         internal static readonly List<Collider> All = new List<Collider>();
         [SerializeField] private bool m_Enabled = true;
-        [SerializeField] private bool m_IsTrigger;
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
-        public bool isTrigger { get => m_IsTrigger; set => m_IsTrigger = value; }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
 
         internal override void OnAttached() => All.Add(this);
 
@@ -114,18 +103,6 @@ namespace UnityEngine
             Vector3 d = p - center;
             return d.sqrMagnitude <= radius * radius ? p : center + d.normalized * radius;
         }
-    }
-
-    public class SphereCollider : Collider
-    {
-        [SerializeField] private Vector3 m_Center;
-        [SerializeField] private float m_Radius = 0.5f;
-
-        public Vector3 center { get => m_Center; set => m_Center = value; }
-        public float radius { get => m_Radius; set => m_Radius = value; }
-        internal override Vector3 LocalCenter => m_Center;
-        internal override Vector3 LocalExtents => Vector3.one * m_Radius;
-        internal override Vector3 LocalClosest(Vector3 p) => ClampToSphere(p, m_Center, m_Radius);
     }
 
     public class CapsuleCollider : Collider
@@ -177,7 +154,6 @@ namespace UnityEngine
         public RigidbodyConstraints constraints { get => m_Constraints; set => m_Constraints = value; }
         public Vector3 linearVelocity { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 
         internal override void OnAttached() => All.Add(this);
 
@@ -225,7 +201,6 @@ namespace UnityEngine
             foreach (Collider c in Collider.All.ToArray())
             {
                 if (!c || !c.enabled || !c.gameObject.activeInHierarchy || (layerMask & (1 << c.gameObject.layer)) == 0) continue;
-                if (c.isTrigger && query == QueryTriggerInteraction.Ignore) continue;
                 yield return c;
             }
         }
@@ -270,7 +245,7 @@ namespace UnityEngine
                     if (d < 1e-4f)
                     {
                         best = t;
-                        hitInfo = new RaycastHit { collider = c, point = p, distance = t };
+                        hitInfo = new RaycastHit { collider = c, point = p };
                         break;
                     }
                     t += d;

@@ -2,7 +2,6 @@
 // playables and outputs as plain state (connections, times, speeds, weights, controller states);
 // no pose is evaluated.
 using System.Collections.Generic;
-using UnityEngine.Animations;
 
 namespace UnityEngine.Playables
 {
@@ -100,7 +99,6 @@ namespace UnityEngine.Playables
     {
         public static bool IsValid<U>(this U playable) where U : struct, IPlayable => playable.Node != null && playable.Node.Valid;
         public static void SetTime<U>(this U playable, double value) where U : struct, IPlayable => playable.Node.time = value;
-        public static double GetTime<U>(this U playable) where U : struct, IPlayable => playable.Node.time;
         public static void SetSpeed<U>(this U playable, double value) where U : struct, IPlayable => playable.Node.speed = value;
 
         public static void SetInputWeight<U>(this U playable, int inputIndex, float weight) where U : struct, IPlayable
@@ -108,8 +106,6 @@ namespace UnityEngine.Playables
             playable.Node.Resize(inputIndex + 1);
             playable.Node.weights[inputIndex] = weight;
         }
-
-        public static float GetInputWeight<U>(this U playable, int inputIndex) where U : struct, IPlayable => playable.Node.weights[inputIndex];
     }
 
     public static class PlayableOutputExtensions

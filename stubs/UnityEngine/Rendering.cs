@@ -30,12 +30,13 @@ namespace UnityEngine
     {
         [SerializeField] private bool m_Enabled = true;
         [SerializeField] private Bounds m_Bounds;
-        private readonly MaterialPropertyBlock block = new MaterialPropertyBlock();
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public Bounds bounds { get => m_Bounds; set => m_Bounds = value; }
-        public void SetPropertyBlock(MaterialPropertyBlock properties) => block.CopyFrom(properties);
-        public void GetPropertyBlock(MaterialPropertyBlock properties) => properties.CopyFrom(block);
+
+        public void SetPropertyBlock(MaterialPropertyBlock properties)
+        {
+        }
     }
 
     public class MeshRenderer : Renderer
@@ -68,13 +69,6 @@ namespace UnityEngine
         private readonly Dictionary<int, Color> colors = new Dictionary<int, Color>();
 
         public void SetColor(int nameID, Color value) => colors[nameID] = value;
-        public Color GetColor(int nameID) => colors.TryGetValue(nameID, out Color c) ? c : default;
-
-        internal void CopyFrom(MaterialPropertyBlock other)
-        {
-            colors.Clear();
-            foreach (KeyValuePair<int, Color> pair in other.colors) colors[pair.Key] = pair.Value;
-        }
     }
 
     public class Shader : Object
@@ -90,8 +84,8 @@ namespace UnityEngine
 
     public class Texture : Object
     {
-        public virtual int width { get; protected set; }
-        public virtual int height { get; protected set; }
+        public int width { get; protected set; }
+        public int height { get; protected set; }
         public TextureWrapMode wrapMode { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
     }
@@ -156,14 +150,10 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
         {
-            // Unity keeps the pivot in pixels.
-            return new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit };
+            return new Sprite { texture = texture };
         }
     }
 }

@@ -12,8 +12,7 @@ public class BaseAI : MonoBehaviour
         m_character = GetComponent<Character>();
     }
 
-    // Players, their creations and tamed creatures stand together against the rest; a training dummy is
-    // everybody's target.
+    // Players and tamed creatures stand together against the rest; a training dummy is everybody's target.
     public static bool IsEnemy(Character a, Character b)
     {
         if (!a || !b || a == b) return false;
@@ -24,8 +23,7 @@ public class BaseAI : MonoBehaviour
 
     private static bool PlayerSide(Character c)
     {
-        Character.Faction faction = c.GetFaction();
-        return faction == Character.Faction.Players || faction == Character.Faction.PlayerSpawned || c.IsTamed();
+        return c.GetFaction() == Character.Faction.Players || c.IsTamed();
     }
 
     protected Character FindEnemy()

@@ -9,15 +9,7 @@ public class Character : MonoBehaviour, IDestructible
     public enum Faction
     {
         Players,
-        AnimalsVeg,
         ForestMonsters,
-        Undead,
-        Demon,
-        MountainMonsters,
-        SeaMonsters,
-        PlainsMonsters,
-        Boss,
-        PlayerSpawned,
         TrainingDummy
     }
 

@@ -3,8 +3,6 @@ using UnityEngine;
 // Stand-in for the game's CraftingStation: the local player uses it to open the inventory with its crafting menu.
 public class CraftingStation : MonoBehaviour, Interactable
 {
-    public string m_name = "";
-
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         if (hold || !(user is Player player) || player != Player.m_localPlayer || !InventoryGui.instance) return false;

@@ -4,25 +4,18 @@ using UnityEngine;
 // selected character.
 public class FejdStartup : MonoBehaviour
 {
-    public static FejdStartup instance;
     public GameObject m_playerPrefab;
     public GameObject m_characterSelectScreen;
     private GameObject m_playerInstance;
 
     private void Awake()
     {
-        instance = this;
         if (!m_playerPrefab) m_playerPrefab = GamePrefabs.CreatePlayerModel();
         if (!m_characterSelectScreen)
         {
             m_characterSelectScreen = new GameObject("CharacterSelection");
             m_characterSelectScreen.transform.SetParent(transform, false);
         }
-    }
-
-    private void OnDestroy()
-    {
-        if (instance == this) instance = null;
     }
 
     // Replaces the preview with a new model of the player, standing at this object's place.

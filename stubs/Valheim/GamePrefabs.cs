@@ -25,6 +25,7 @@ public static class GamePrefabs
         bite.m_itemData.m_shared.m_damages.m_blunt = 0f;
         bite.m_itemData.m_shared.m_damages.m_slash = 10f;
         bite.m_itemData.m_shared.m_skillType = Skills.SkillType.Swords;
+        bite.m_itemData.m_shared.m_attack.m_attackRange = 2f;
         ItemDrop claw = Weapon(root, "FistFenrirClaw", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 30f, "unarmed_attack", 2, hitSound);
         claw.m_itemData.m_shared.m_useDurability = true;
         claw.m_itemData.m_shared.m_maxDurability = 200f;
@@ -67,7 +68,7 @@ public static class GamePrefabs
         if (!InventoryGui.instance) new GameObject("InventoryGui").AddComponent<InventoryGui>();
         GameObject go = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), position, Quaternion.identity);
         Player player = go.GetComponent<Player>();
-        global::Player.m_localPlayer = player;
+        Player.m_localPlayer = player;
         return player;
     }
 
@@ -227,7 +228,7 @@ public static class GamePrefabs
         GameObject go = Prefab(root, name, "piece");
         go.AddComponent<ZNetView>();
         go.AddComponent<BoxCollider>().size = new Vector3(2f, 1f, 1f);
-        go.AddComponent<CraftingStation>().m_name = "$piece_" + name.Replace("piece_", "");
+        go.AddComponent<CraftingStation>();
         return go;
     }
 

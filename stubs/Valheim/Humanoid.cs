@@ -58,7 +58,6 @@ public class Humanoid : Character
     public ItemDrop.ItemData GetCurrentWeapon()
     {
         if (m_rightItem != null && m_rightItem.IsWeapon()) return m_rightItem;
-        if (m_leftItem != null && m_leftItem.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Bow) return m_leftItem;
         return m_unarmedWeapon ? m_unarmedWeapon.m_itemData : null;
     }
 
@@ -74,7 +73,6 @@ public class Humanoid : Character
         switch (item.m_shared.m_itemType)
         {
             case ItemDrop.ItemData.ItemType.OneHandedWeapon:
-            case ItemDrop.ItemData.ItemType.Torch:
                 UnequipItem(m_rightItem, triggerEquipEffects);
                 m_rightItem = item;
                 break;
@@ -84,7 +82,6 @@ public class Humanoid : Character
                 m_rightItem = item;
                 break;
             case ItemDrop.ItemData.ItemType.Shield:
-            case ItemDrop.ItemData.ItemType.Bow:
                 UnequipItem(m_leftItem, triggerEquipEffects);
                 if (m_rightItem != null && m_rightItem.m_shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon) UnequipItem(m_rightItem, triggerEquipEffects);
                 m_leftItem = item;
@@ -261,7 +258,7 @@ public class Humanoid : Character
 
     private ItemDrop.ItemData GetCurrentBlocker()
     {
-        return m_leftItem != null && m_leftItem.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield ? m_leftItem : GetCurrentWeapon();
+        return m_leftItem ?? GetCurrentWeapon();
     }
 
     // Blocks a hit from the front with the block power of the shield or weapon; within the parry window at the

@@ -27,13 +27,11 @@ public class ItemDrop : MonoBehaviour
             None = 0,
             Material = 1,
             OneHandedWeapon = 3,
-            Bow = 4,
             Shield = 5,
             Helmet = 6,
             Chest = 7,
             Legs = 11,
-            TwoHandedWeapon = 14,
-            Torch = 15
+            TwoHandedWeapon = 14
         }
 
         public enum HelmetHairType
@@ -102,8 +100,7 @@ public class ItemDrop : MonoBehaviour
 
         public bool IsWeapon()
         {
-            ItemType type = m_shared.m_itemType;
-            return type == ItemType.OneHandedWeapon || type == ItemType.TwoHandedWeapon || type == ItemType.Bow || type == ItemType.Torch;
+            return m_shared.m_itemType == ItemType.OneHandedWeapon || m_shared.m_itemType == ItemType.TwoHandedWeapon;
         }
 
         public float GetMaxDurability(int quality)

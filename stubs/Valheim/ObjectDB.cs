@@ -6,9 +6,9 @@ using UnityEngine;
 public class ObjectDB : MonoBehaviour
 {
     public static ObjectDB instance;
-    public readonly List<GameObject> m_items = new List<GameObject>();
-    public readonly List<Recipe> m_recipes = new List<Recipe>();
-    public readonly List<StatusEffect> m_StatusEffects = new List<StatusEffect>();
+    public List<GameObject> m_items = new List<GameObject>();
+    public List<Recipe> m_recipes = new List<Recipe>();
+    public List<StatusEffect> m_StatusEffects = new List<StatusEffect>();
 
     private void Awake()
     {
@@ -52,18 +52,12 @@ public class ObjectDB : MonoBehaviour
     {
         return m_items.Find(p => p && p.name.GetStableHashCode() == hash);
     }
-
-    public StatusEffect GetStatusEffect(int nameHash)
-    {
-        return m_StatusEffects.Find(s => s && s.name.GetStableHashCode() == nameHash);
-    }
 }
 
 public class Recipe : ScriptableObject
 {
     public ItemDrop m_item;
     public int m_amount = 1;
-    public bool m_enabled = true;
     public CraftingStation m_craftingStation;
     public CraftingStation m_repairStation;
     public int m_minStationLevel = 1;

@@ -8,18 +8,8 @@ public class Skills : MonoBehaviour
     {
         None = 0,
         Swords = 1,
-        Knives = 2,
-        Clubs = 3,
-        Polearms = 4,
-        Spears = 5,
         Blocking = 6,
-        Axes = 7,
-        Bows = 8,
-        Unarmed = 11,
-        Pickaxes = 12,
-        WoodCutting = 13,
-        Jump = 100,
-        Run = 102
+        Unarmed = 11
     }
 
     public class Skill

@@ -9,7 +9,7 @@ public class ZNet : MonoBehaviour
     public static ZNet instance;
     private static long s_uid;
     private static int s_sessions;
-    public readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
+    public List<ZNetPeer> m_peers = new List<ZNetPeer>();
 
     private void Awake()
     {

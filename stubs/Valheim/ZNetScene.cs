@@ -6,7 +6,7 @@ using UnityEngine;
 public class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
-    public readonly List<GameObject> m_prefabs = new List<GameObject>();
+    public List<GameObject> m_prefabs = new List<GameObject>();
 
     private void Awake()
     {

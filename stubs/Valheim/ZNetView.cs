@@ -1,11 +1,9 @@
 // Stand-in for the game's ZNetView: a live networked object gets a ZDO (owner: this peer, prefab hash
 // from its name without "(Clone)") on Awake and gives it up when destroyed.
-using System;
 using UnityEngine;
 
 public class ZNetView : MonoBehaviour
 {
-    [NonSerialized]
     private ZDO m_zdo;
 
     private void Awake()

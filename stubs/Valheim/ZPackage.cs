@@ -44,16 +44,10 @@ public class ZPackage
     public void Write(long data) { Writer().Write(data); }
     public void Write(float data) { Writer().Write(data); }
     public void Write(bool data) { Writer().Write(data); }
-    public void Write(string data) { Writer().Write(data); }
 
     public void Write(Vector3 v)
     {
         Write(v.x); Write(v.y); Write(v.z);
-    }
-
-    public void Write(Quaternion q)
-    {
-        Write(q.x); Write(q.y); Write(q.z); Write(q.w);
     }
 
     public void Write(ZDOID id)
@@ -65,18 +59,11 @@ public class ZPackage
     public long ReadLong() { return Read(r => r.ReadInt64()); }
     public float ReadSingle() { return Read(r => r.ReadSingle()); }
     public bool ReadBool() { return Read(r => r.ReadBoolean()); }
-    public string ReadString() { return Read(r => r.ReadString()); }
 
     public Vector3 ReadVector3()
     {
         float x = ReadSingle(), y = ReadSingle(), z = ReadSingle();
         return new Vector3(x, y, z);
-    }
-
-    public Quaternion ReadQuaternion()
-    {
-        float x = ReadSingle(), y = ReadSingle(), z = ReadSingle(), w = ReadSingle();
-        return new Quaternion(x, y, z, w);
     }
 
     public ZDOID ReadZDOID()
