@@ -133,9 +133,21 @@ namespace UnityEngine
             Object asset;
             if (type == typeof(GameObject))
             {
-                // A blank model: a template kept out of the scene, with one renderer.
+                // A blank model: a template kept out of the scene, with one renderer skinned to the
+                // small humanoid skeleton it carries under its root (Hips > Spine > Chest), as
+                // exported character art carries its bones.
                 var go = new GameObject(assetName) { asset = true };
-                go.AddComponent<SkinnedMeshRenderer>();
+                var skeleton = new List<Transform>();
+                Transform parent = go.transform;
+                foreach (string boneName in new[] { "Hips", "Spine", "Chest" })
+                {
+                    Transform bone = new GameObject(boneName).transform;
+                    bone.SetParent(parent, false);
+                    skeleton.Add(parent = bone);
+                }
+                SkinnedMeshRenderer skin = go.AddComponent<SkinnedMeshRenderer>();
+                skin.bones = skeleton.ToArray();
+                skin.rootBone = skeleton[0];
                 asset = go;
             }
             else
