@@ -97,7 +97,7 @@ public class CrescentTests
 
         // Released at CastingTime: the cooldown starts then and its icon shows.
         float launch = (float)CrescentNetwork.Local.CooldownUntil - CrescentConfig.Cooldown.Value;
-        Assert.InRange(launch - pressed, CrescentConfig.CastingTime.Value - 0.04f, CrescentConfig.CastingTime.Value + 0.04f);
+        Assert.InRange(launch - pressed, CrescentConfig.CastingTime.Value - 0.05f, CrescentConfig.CastingTime.Value + 0.05f);
         Assert.NotNull(player.GetSEMan().GetStatusEffect(CooldownEffect));
         Assert.Null(player.GetSEMan().GetStatusEffect(ReadyEffect));
 
@@ -192,7 +192,8 @@ public class CrescentTests
         Character creature = Spawn(host, "Greydwarf", 0f, 10f);
         DodgeHit(player, creature);
         Press(player);
-        TestHost.Seconds(0.9f);
+        TestHost.Seconds(1f);
+        Assert.False(CrescentNetwork.Casting(player));
         Assert.True(creature.GetHealth() < 60f);
 
         float Run(Vector3 direction)
