@@ -16,9 +16,7 @@ public class CartInteractionTests
 
     private static ItemDrop.ItemData Equip(Player player, string prefabName)
     {
-        GameObject prefab = ObjectDB.instance.GetItemPrefab(prefabName);
-        ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
-        item.m_dropPrefab = prefab;
+        ItemDrop.ItemData item = TestHost.Item(prefabName);
         Assert.True(player.EquipItem(item));
         return item;
     }

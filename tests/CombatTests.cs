@@ -17,9 +17,7 @@ public class CombatTests
 
     private static ItemDrop.ItemData Equip(Player player, string prefab)
     {
-        GameObject go = ObjectDB.instance.GetItemPrefab(prefab);
-        ItemDrop.ItemData item = go.GetComponent<ItemDrop>().m_itemData.Clone();
-        item.m_dropPrefab = go;
+        ItemDrop.ItemData item = TestHost.Item(prefab);
         Assert.True(player.EquipItem(item));
         return item;
     }

@@ -16,18 +16,10 @@ public class CounterHeavyTests
     {
         var host = new TestHost().Load().StartGame();
         player = host.SpawnPlayer();
-        boots = Boots();
+        boots = TestHost.Item("MKS_MeadowsBoots");
         player.EquipItem(boots);
         TestHost.Frames(30);
         return host;
-    }
-
-    static ItemDrop.ItemData Boots()
-    {
-        GameObject prefab = ObjectDB.instance.GetItemPrefab("MKS_MeadowsBoots");
-        ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
-        item.m_dropPrefab = prefab;
-        return item;
     }
 
     static Humanoid Creature(TestHost host, Vector3 at)
@@ -219,7 +211,7 @@ public class CounterHeavyTests
         using var host = Start(out Player player, out _);
         Character dummy = host.Spawn("TrainingDummy", new Vector3(0f, 0f, 1.6f)).GetComponent<Character>();
         Player remote = host.Spawn("Player", new Vector3(1f, 0f, 0f)).GetComponent<Player>();
-        remote.EquipItem(Boots());
+        remote.EquipItem(TestHost.Item("MKS_MeadowsBoots"));
         ZNetPeer peer = ZNet.instance.AddPeer(remote.GetZDOID());
         remote.GetComponent<ZNetView>().GetZDO().SetOwner(peer.m_uid);
         TestHost.Frames(2);

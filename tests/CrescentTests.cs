@@ -18,7 +18,7 @@ public class CrescentTests
     {
         host.Load().StartGame();
         Player player = host.SpawnPlayer();
-        player.EquipItem(ObjectDB.instance.GetItemPrefab("MKS_MeadowsBoots").GetComponent<ItemDrop>().m_itemData.Clone());
+        player.EquipItem(TestHost.Item("MKS_MeadowsBoots"));
         TestHost.Frames(10);
         Assert.True(CrescentAssets.Ready);
         return player;

@@ -57,6 +57,15 @@ public sealed class TestHost : IDisposable
         return instance;
     }
 
+    /// <summary>A fresh item of the named prefab, as an inventory holds one.</summary>
+    public static ItemDrop.ItemData Item(string prefab)
+    {
+        GameObject go = ObjectDB.instance.GetItemPrefab(prefab);
+        ItemDrop.ItemData item = go.GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_dropPrefab = go;
+        return item;
+    }
+
     public static void Frames(int count, float deltaTime = 1f / 60f)
     {
         for (int i = 0; i < count; i++) Time.Step(deltaTime);

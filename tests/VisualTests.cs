@@ -18,14 +18,6 @@ public class VisualTests
         public void LogEvent(object sender, LogEventArgs eventArgs) => Lines.Add(eventArgs.Data?.ToString() ?? "");
     }
 
-    private static ItemDrop.ItemData Item(string name)
-    {
-        GameObject prefab = ObjectDB.instance.GetItemPrefab(name);
-        ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
-        item.m_dropPrefab = prefab;
-        return item;
-    }
-
     private static T Get<T>(object target, string field) => Traverse.Create(target).Field(field).GetValue<T>();
 
     private static void Near(Vector3 expected, Vector3 actual) => Assert.True(Vector3.Distance(expected, actual) < 1e-4f, $"expected {expected}, got {actual}");
@@ -58,7 +50,7 @@ public class VisualTests
             Player player = host.SpawnPlayer();
             Animator rig = player.GetComponentInChildren<Animator>();
             var driver = player.GetComponent<KickBootVisualDriver>();
-            ItemDrop.ItemData boots = Item("MKS_MeadowsBoots");
+            ItemDrop.ItemData boots = TestHost.Item("MKS_MeadowsBoots");
             player.EquipItem(boots);
             TestHost.Frames(15);
 
@@ -101,7 +93,7 @@ public class VisualTests
     {
         using var host = new TestHost().Load().StartGame();
         var stand = host.Spawn("ArmorStand", new Vector3(3f, 0f, 2f)).GetComponent<ArmorStand>();
-        ItemDrop.ItemData boots = Item("MKS_MeadowsBoots");
+        ItemDrop.ItemData boots = TestHost.Item("MKS_MeadowsBoots");
         Assert.True(stand.CanAttach(stand.m_slots[3], boots));
         Assert.False(stand.CanAttach(stand.m_slots[0], boots));
 
@@ -126,7 +118,7 @@ public class VisualTests
         var preview = Get<GameObject>(startup, "m_playerInstance");
         host.Objects.Add(preview);
         // The selected character's profile puts its boots on the preview model.
-        preview.GetComponent<Player>().EquipItem(Item("MKS_MeadowsBoots"));
+        preview.GetComponent<Player>().EquipItem(TestHost.Item("MKS_MeadowsBoots"));
         TestHost.Frames(15);
 
         Assert.True(KickAssetLoader.IsBiomeReady("Meadows"));
@@ -142,7 +134,7 @@ public class VisualTests
         {
             using var host = new TestHost().Load().StartGame();
             Player player = host.SpawnPlayer();
-            player.EquipItem(Item("MKS_MeadowsBoots"));
+            player.EquipItem(TestHost.Item("MKS_MeadowsBoots"));
             TestHost.Frames(5);
             Assert.True(KickAssetLoader.Failed);
             Assert.False(KickAssetLoader.IsBiomeReady("Meadows"));
@@ -169,7 +161,7 @@ public class VisualTests
         using var host = new TestHost().Load().StartGame();
         Player player = host.SpawnPlayer();
         Animator rig = player.GetComponentInChildren<Animator>();
-        ItemDrop.ItemData vest = Item("MKS_FenrirOathVest");
+        ItemDrop.ItemData vest = TestHost.Item("MKS_FenrirOathVest");
         player.EquipItem(vest);
         TestHost.Seconds(1f);
 

@@ -1,8 +1,8 @@
+// Stand-in for the game's ArmorStand: a stand with item slots whose items are shown on a VisEquipment rig.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-// Stand-in for the game's ArmorStand: a stand with item slots whose items are shown on a VisEquipment rig.
 public class ArmorStand : MonoBehaviour
 {
     [Serializable]

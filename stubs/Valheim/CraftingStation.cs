@@ -1,6 +1,6 @@
+// Stand-in for the game's CraftingStation: the local player uses it to open the inventory with its crafting menu.
 using UnityEngine;
 
-// Stand-in for the game's CraftingStation: the local player uses it to open the inventory with its crafting menu.
 public class CraftingStation : MonoBehaviour, Interactable
 {
     public bool Interact(Humanoid user, bool hold, bool alt)

@@ -1,7 +1,7 @@
+// Stand-in for the game's EffectList: effect prefabs (sounds, particles) spawned together at a point.
 using System;
 using UnityEngine;
 
-// Stand-in for the game's EffectList: effect prefabs (sounds, particles) spawned together at a point.
 [Serializable]
 public class EffectList
 {

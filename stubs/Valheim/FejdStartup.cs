@@ -1,7 +1,7 @@
-using UnityEngine;
-
 // Stand-in for the game's FejdStartup (the start menu): its character screen shows a preview model of the
 // selected character.
+using UnityEngine;
+
 public class FejdStartup : MonoBehaviour
 {
     public GameObject m_playerPrefab;

@@ -1,7 +1,7 @@
-using UnityEngine;
-
 // Stand-in for the game's GameCamera: each frame it places itself behind the local player's eye, looking
 // where the player looks.
+using UnityEngine;
+
 public class GameCamera : MonoBehaviour
 {
     public static GameCamera instance;

@@ -1,9 +1,9 @@
-using System.Collections.Generic;
-using UnityEngine;
-
 // Stand-in for the game's prefabs, made in code as templates under one inactive root: the player (a humanoid
 // rig with a skinned body), a hostile creature, a training dummy, a cart, an armour stand, items, crafting
 // stations and the unarmed hit sound. Also spawns the local player with the client's camera and HUD.
+using System.Collections.Generic;
+using UnityEngine;
+
 public static class GamePrefabs
 {
     private static readonly string[] Materials =

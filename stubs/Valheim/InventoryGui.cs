@@ -1,7 +1,7 @@
-using UnityEngine;
-
 // Stand-in for the game's InventoryGui: the local player's inventory window; opened at a crafting station it
 // makes that the player's current station.
+using UnityEngine;
+
 public class InventoryGui : MonoBehaviour
 {
     public static InventoryGui instance;

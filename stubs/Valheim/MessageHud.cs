@@ -1,6 +1,6 @@
+// Stand-in for the game's MessageHud: shows a message to the local player; the last one is kept.
 using UnityEngine;
 
-// Stand-in for the game's MessageHud: shows a message to the local player; the last one is kept.
 public class MessageHud : MonoBehaviour
 {
     public enum MessageType

@@ -1,7 +1,7 @@
-using UnityEngine;
-
 // Stand-in for the game's Vagon (cart): used by a character it attaches to them and follows at its hitch
 // distance; used again it detaches.
+using UnityEngine;
+
 public class Vagon : MonoBehaviour, Interactable
 {
     public float m_hitchDistance = 2f;

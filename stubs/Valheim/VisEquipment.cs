@@ -1,7 +1,7 @@
-using UnityEngine;
-
 // Stand-in for the game's VisEquipment: the visible equipment of a character or an armour stand, kept as the
 // stable name hashes of the items shown in each slot (0 when empty).
+using UnityEngine;
+
 public class VisEquipment : MonoBehaviour
 {
     public enum VisSlot
