@@ -15,10 +15,9 @@ public abstract class BaseUnityPlugin : MonoBehaviour
     protected BaseUnityPlugin()
     {
         var metadata = GetType().GetCustomAttribute<BepInPlugin>();
-        Info = new PluginInfo(metadata, Chainloader.PendingLocation ?? GetType().Assembly.Location);
-        var root = Chainloader.PendingRoot ?? Directory.GetCurrentDirectory();
-        Config = new ConfigFile(Path.Combine(root, "BepInEx", "config", metadata.GUID + ".cfg"), false);
-        Logger = BepInEx.Logging.Logger.CreateLogSource(metadata.Name);
+        Info = new PluginInfo(Chainloader.PendingLocation);
+        Config = new ConfigFile(Path.Combine(Chainloader.PendingRoot, "BepInEx", "config", metadata.GUID + ".cfg"));
+        Logger = new ManualLogSource(metadata.Name);
     }
 
     public PluginInfo Info { get; }
@@ -30,13 +29,10 @@ public abstract class BaseUnityPlugin : MonoBehaviour
 
 public sealed class PluginInfo
 {
-    internal PluginInfo(BepInPlugin metadata, string location)
+    internal PluginInfo(string location)
     {
-        Metadata = metadata;
         Location = location;
     }
-
-    public BepInPlugin Metadata { get; }
 
     public string Location { get; }
 }
@@ -48,33 +44,26 @@ public sealed class BepInPlugin : Attribute
     {
         GUID = guid;
         Name = name;
-        Version = new Version(version);
+        Version = version;
     }
 
     public string GUID { get; }
 
     public string Name { get; }
 
-    public Version Version { get; }
+    public string Version { get; }
 }
 
 [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
 public sealed class BepInDependency : Attribute
 {
-    public BepInDependency(string dependencyGuid, DependencyFlags flags = DependencyFlags.HardDependency)
+    public BepInDependency(string dependencyGuid, DependencyFlags flags)
     {
-        DependencyGUID = dependencyGuid;
-        Flags = flags;
     }
-
-    public string DependencyGUID { get; }
-
-    public DependencyFlags Flags { get; }
 }
 
-[Flags]
 public enum DependencyFlags
 {
-    HardDependency = 1,
-    SoftDependency = 2
+    HardDependency,
+    SoftDependency
 }

@@ -1,6 +1,5 @@
 // Stand-in for BepInEx's chainloader: loads one plug-in assembly and starts each [BepInPlugin] class
 // on its own GameObject, logging as the loader does.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -11,38 +10,23 @@ namespace BepInEx.Bootstrap;
 
 public static class Chainloader
 {
-    private static readonly ManualLogSource Log = Logger.CreateLogSource("BepInEx");
+    private static readonly ManualLogSource Log = new ManualLogSource("BepInEx");
 
+    // Handed to the plug-in's constructor, which runs inside AddComponent before Awake.
     internal static string PendingLocation;
     internal static string PendingRoot;
 
     /// <summary>Loads the plug-ins in the assembly at pluginPath; configs go to rootPath/BepInEx/config.</summary>
     public static List<BaseUnityPlugin> Start(string pluginPath, string rootPath)
     {
-        var name = AssemblyName.GetAssemblyName(pluginPath).Name;
-        var assembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name)
-            ?? Assembly.LoadFrom(pluginPath);
         var plugins = new List<BaseUnityPlugin>();
-        foreach (var type in assembly.GetTypes().Where(t => t.IsSubclassOf(typeof(BaseUnityPlugin)) && !t.IsAbstract))
+        PendingLocation = pluginPath;
+        PendingRoot = rootPath;
+        foreach (var type in Assembly.LoadFrom(pluginPath).GetTypes().Where(t => t.IsSubclassOf(typeof(BaseUnityPlugin))))
         {
             var metadata = type.GetCustomAttribute<BepInPlugin>();
-            if (metadata == null) continue;
             Log.LogInfo($"Loading [{metadata.Name} {metadata.Version}]");
-            PendingLocation = pluginPath;
-            PendingRoot = rootPath;
-            try
-            {
-                plugins.Add((BaseUnityPlugin)new GameObject(metadata.GUID).AddComponent(type));
-            }
-            catch (Exception exception)
-            {
-                Log.LogError($"Error loading [{metadata.Name} {metadata.Version}]: {exception}");
-            }
-            finally
-            {
-                PendingLocation = null;
-                PendingRoot = null;
-            }
+            plugins.Add((BaseUnityPlugin)new GameObject(metadata.GUID).AddComponent(type));
         }
         Log.LogMessage("Chainloader startup complete");
         return plugins;

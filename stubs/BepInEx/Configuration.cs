@@ -1,5 +1,5 @@
 // Stand-in for BepInEx's configuration: a settings file of sections and keys bound to typed entries
-// that clamp, report changes and save themselves.
+// that clamp and report changes.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -11,30 +11,27 @@ namespace BepInEx.Configuration;
 
 public class ConfigFile
 {
-    private readonly Dictionary<ConfigDefinition, ConfigEntryBase> _entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
-    // Values read from the file whose keys are not bound (yet); kept so a save does not lose them.
-    private readonly Dictionary<ConfigDefinition, string> _unbound = new Dictionary<ConfigDefinition, string>();
+    private readonly string _path;
+    private readonly List<ConfigEntryBase> _entries = new List<ConfigEntryBase>();
+    // Values read from the file, taken over by the keys as they are bound.
+    private readonly Dictionary<(string Section, string Key), string> _read = new Dictionary<(string Section, string Key), string>();
 
-    public ConfigFile(string configPath, bool saveOnInit)
+    public ConfigFile(string configPath)
     {
-        ConfigFilePath = configPath;
+        _path = configPath;
         if (File.Exists(configPath)) Read();
-        if (saveOnInit) Save();
     }
-
-    public string ConfigFilePath { get; }
 
     public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
         Bind(section, key, defaultValue, new ConfigDescription(description));
 
-    public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
+    public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
     {
-        var definition = new ConfigDefinition(section, key);
-        if (_entries.TryGetValue(definition, out var existing)) return (ConfigEntry<T>)existing;
-        var value = defaultValue;
-        if (_unbound.Remove(definition, out var text)) value = (T)Parse(text, typeof(T), defaultValue);
-        var entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription ?? new ConfigDescription(""), value);
-        _entries.Add(definition, entry);
+        var value = _read.TryGetValue((section, key), out var text)
+            ? (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture)
+            : defaultValue;
+        var entry = new ConfigEntry<T>(this, section, key, configDescription, defaultValue, value);
+        _entries.Add(entry);
         Save();
         return entry;
     }
@@ -42,86 +39,60 @@ public class ConfigFile
     public void Save()
     {
         var text = new StringBuilder();
-        var sections = _entries.Keys.Concat(_unbound.Keys).Select(d => d.Section).Distinct().OrderBy(s => s, StringComparer.Ordinal);
-        foreach (var section in sections)
+        foreach (var section in _entries.GroupBy(e => e.Section))
         {
-            text.AppendLine("[" + section + "]").AppendLine();
-            foreach (var entry in _entries.Values.Where(e => e.Definition.Section == section).OrderBy(e => e.Definition.Key, StringComparer.Ordinal))
+            text.AppendLine("[" + section.Key + "]").AppendLine();
+            foreach (var entry in section)
             {
-                if (entry.Description.Description.Length > 0) text.AppendLine("## " + entry.Description.Description.Replace("\n", "\n## "));
-                text.AppendLine("# Setting type: " + entry.SettingType.Name);
-                text.AppendLine("# Default value: " + Format(entry.DefaultValue));
+                text.AppendLine("# " + entry.Description.Description);
                 if (entry.Description.AcceptableValues != null) text.AppendLine(entry.Description.AcceptableValues.ToDescriptionString());
-                text.AppendLine(entry.Definition.Key + " = " + Format(entry.BoxedValue)).AppendLine();
-            }
-            foreach (var pair in _unbound.Where(p => p.Key.Section == section))
-            {
-                text.AppendLine(pair.Key.Key + " = " + pair.Value).AppendLine();
+                text.AppendLine("# Default value: " + Write(entry.DefaultValue));
+                text.AppendLine(entry.Key + " = " + Write(entry.BoxedValue)).AppendLine();
             }
         }
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(ConfigFilePath)));
-        File.WriteAllText(ConfigFilePath, text.ToString());
+        Directory.CreateDirectory(Path.GetDirectoryName(_path));
+        File.WriteAllText(_path, text.ToString());
     }
+
+    private static string Write(object value) =>
+        value is bool flag ? (flag ? "true" : "false") : Convert.ToString(value, CultureInfo.InvariantCulture);
 
     private void Read()
     {
         var section = "";
-        foreach (var raw in File.ReadAllLines(ConfigFilePath))
+        foreach (var raw in File.ReadAllLines(_path))
         {
             var line = raw.Trim();
             if (line.Length == 0 || line.StartsWith('#')) continue;
-            if (line.StartsWith('[') && line.EndsWith(']'))
+            if (line.StartsWith('['))
             {
-                section = line.Substring(1, line.Length - 2).Trim();
+                section = line.Substring(1, line.Length - 2);
                 continue;
             }
             var split = line.IndexOf('=');
-            if (split > 0) _unbound[new ConfigDefinition(section, line.Substring(0, split).Trim())] = line.Substring(split + 1).Trim();
-        }
-    }
-
-    internal static string Format(object value) =>
-        value is bool flag ? (flag ? "true" : "false") : Convert.ToString(value, CultureInfo.InvariantCulture);
-
-    private static object Parse(string text, Type type, object fallback)
-    {
-        try
-        {
-            return type.IsEnum ? Enum.Parse(type, text, true) : Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
-        }
-        catch (Exception exception) when (exception is FormatException || exception is OverflowException || exception is ArgumentException || exception is InvalidCastException)
-        {
-            return fallback;
+            _read[(section, line.Substring(0, split).Trim())] = line.Substring(split + 1).Trim();
         }
     }
 }
-
-public sealed record ConfigDefinition(string Section, string Key);
 
 public class ConfigDescription
 {
     public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
     {
-        Description = description ?? "";
+        Description = description;
         AcceptableValues = acceptableValues;
-        Tags = tags ?? new object[0];
     }
 
     public string Description { get; }
 
     public AcceptableValueBase AcceptableValues { get; }
-
-    public object[] Tags { get; }
 }
 
 public abstract class AcceptableValueBase
 {
     protected AcceptableValueBase(Type valueType)
     {
-        ValueType = valueType;
     }
-
-    public Type ValueType { get; }
 
     public abstract object Clamp(object value);
 
@@ -132,34 +103,34 @@ public abstract class AcceptableValueBase
 
 public abstract class ConfigEntryBase
 {
-    protected ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription description)
+    protected ConfigEntryBase(ConfigFile file, string section, string key, ConfigDescription description, object defaultValue)
     {
-        ConfigFile = configFile;
-        Definition = definition;
-        SettingType = settingType;
-        DefaultValue = defaultValue;
+        File = file;
+        Section = section;
+        Key = key;
         Description = description;
+        DefaultValue = defaultValue;
     }
 
-    public ConfigFile ConfigFile { get; }
+    internal ConfigFile File { get; }
 
-    public ConfigDefinition Definition { get; }
+    internal string Section { get; }
 
-    public Type SettingType { get; }
+    internal string Key { get; }
 
-    public object DefaultValue { get; }
+    internal ConfigDescription Description { get; }
 
-    public ConfigDescription Description { get; }
+    internal object DefaultValue { get; }
 
-    public abstract object BoxedValue { get; set; }
+    internal abstract object BoxedValue { get; }
 }
 
 public sealed class ConfigEntry<T> : ConfigEntryBase
 {
     private T _value;
 
-    internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription description, T value)
-        : base(configFile, definition, typeof(T), defaultValue, description)
+    internal ConfigEntry(ConfigFile file, string section, string key, ConfigDescription description, T defaultValue, T value)
+        : base(file, section, key, description, defaultValue)
     {
         _value = Clamp(value);
     }
@@ -175,15 +146,11 @@ public sealed class ConfigEntry<T> : ConfigEntryBase
             if (EqualityComparer<T>.Default.Equals(_value, value)) return;
             _value = value;
             SettingChanged?.Invoke(this, EventArgs.Empty);
-            ConfigFile.Save();
+            File.Save();
         }
     }
 
-    public override object BoxedValue
-    {
-        get => Value;
-        set => Value = (T)value;
-    }
+    internal override object BoxedValue => _value;
 
     private T Clamp(T value) =>
         Description.AcceptableValues == null ? value : (T)Description.AcceptableValues.Clamp(value);

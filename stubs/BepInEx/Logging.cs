@@ -2,21 +2,16 @@
 // and the console.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace BepInEx.Logging;
 
-[Flags]
-public enum LogLevel
+internal enum LogLevel
 {
-    None = 0,
-    Fatal = 1,
-    Error = 2,
-    Warning = 4,
-    Message = 8,
-    Info = 16,
-    Debug = 32,
-    All = 63
+    Error,
+    Warning,
+    Message,
+    Info,
+    Debug
 }
 
 public interface ILogListener
@@ -26,16 +21,16 @@ public interface ILogListener
 
 public sealed class LogEventArgs : EventArgs
 {
-    public LogEventArgs(object data, LogLevel level, ManualLogSource source)
+    internal LogEventArgs(object data, LogLevel level, ManualLogSource source)
     {
         Data = data;
         Level = level;
         Source = source;
     }
 
-    public object Data { get; }
+    private LogLevel Level { get; }
 
-    public LogLevel Level { get; }
+    public object Data { get; }
 
     public ManualLogSource Source { get; }
 
@@ -44,14 +39,14 @@ public sealed class LogEventArgs : EventArgs
 
 public class ManualLogSource
 {
-    public ManualLogSource(string sourceName)
+    internal ManualLogSource(string sourceName)
     {
         SourceName = sourceName;
     }
 
     public string SourceName { get; }
 
-    public void Log(LogLevel level, object data) => Logger.Dispatch(new LogEventArgs(data, level, this));
+    private void Log(LogLevel level, object data) => Logger.Dispatch(new LogEventArgs(data, level, this));
 
     public void LogError(object data) => Log(LogLevel.Error, data);
 
@@ -68,17 +63,10 @@ public static class Logger
 {
     public static ICollection<ILogListener> Listeners { get; } = new List<ILogListener>();
 
-    public static ManualLogSource CreateLogSource(string sourceName) => new ManualLogSource(sourceName);
-
     internal static void Dispatch(LogEventArgs eventArgs)
     {
         Console.WriteLine(eventArgs);
-        ILogListener[] listeners;
-        lock (Listeners)
-        {
-            listeners = Listeners.ToArray();
-        }
-        foreach (var listener in listeners)
+        foreach (var listener in Listeners)
         {
             listener.LogEvent(eventArgs.Source, eventArgs);
         }

@@ -1,6 +1,6 @@
 // Stand-in for the item/skill library's config classes: the plain settings a mod fills in to
 // describe an item, its recipe requirements and a skill.
-using System.Linq;
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace Jotunn.Configs;
@@ -15,35 +15,30 @@ public class ItemConfig
 
     public string RepairStation { get; set; }
 
-    public int MinStationLevel { get; set; } = 1;
+    public int MinStationLevel { get; set; }
 
-    public float? Weight { get; set; }
+    public float Weight { get; set; }
 
-    public int Amount { get; set; } = 1;
+    public List<RequirementConfig> Requirements { get; } = new List<RequirementConfig>();
 
-    public RequirementConfig[] Requirements { get; set; } = new RequirementConfig[0];
-
-    public void AddRequirement(string item, int amount, int amountPerLevel = 0) =>
-        Requirements = Requirements.Append(new RequirementConfig(item, amount, amountPerLevel)).ToArray();
+    public void AddRequirement(string item, int amount, int amountPerLevel) =>
+        Requirements.Add(new RequirementConfig(item, amount, amountPerLevel));
 }
 
 public class RequirementConfig
 {
-    public RequirementConfig(string item, int amount, int amountPerLevel = 0, bool recover = true)
+    public RequirementConfig(string item, int amount, int amountPerLevel)
     {
         Item = item;
         Amount = amount;
         AmountPerLevel = amountPerLevel;
-        Recover = recover;
     }
 
-    public string Item { get; set; }
+    public string Item { get; }
 
-    public int Amount { get; set; }
+    public int Amount { get; }
 
-    public int AmountPerLevel { get; set; }
-
-    public bool Recover { get; set; }
+    public int AmountPerLevel { get; }
 }
 
 public class SkillConfig
@@ -54,7 +49,7 @@ public class SkillConfig
 
     public string Description { get; set; }
 
-    public float IncreaseStep { get; set; } = 1f;
+    public float IncreaseStep { get; set; }
 
     public Sprite Icon { get; set; }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the item/skill library's custom entities: an item cloned from a game prefab under a
 // new name with its recipe, and a status effect to register.
-using System;
+using System.Linq;
 using Jotunn.Configs;
 using Jotunn.Managers;
 using UnityEngine;
@@ -11,31 +11,30 @@ public class CustomItem
 {
     public CustomItem(string name, string basePrefabName, ItemConfig itemConfig)
     {
-        var basePrefab = PrefabManager.Instance.GetPrefab(basePrefabName);
-        if (!basePrefab) throw new ArgumentException("Base prefab not found: " + basePrefabName, nameof(basePrefabName));
-        ItemPrefab = PrefabManager.Instance.CreateClonedPrefab(name, basePrefab);
+        ItemPrefab = PrefabManager.Instance.CreateClonedPrefab(name, ObjectDB.instance.GetItemPrefab(basePrefabName));
         ItemDrop = ItemPrefab.GetComponent<ItemDrop>();
-        ItemConfig = itemConfig;
         ItemDrop.m_itemData.m_dropPrefab = ItemPrefab;
         var shared = ItemDrop.m_itemData.m_shared;
-        if (itemConfig.Name != null) shared.m_name = itemConfig.Name;
-        if (itemConfig.Description != null) shared.m_description = itemConfig.Description;
-        if (itemConfig.Weight.HasValue) shared.m_weight = itemConfig.Weight.Value;
-        if (itemConfig.Requirements.Length == 0) return;
+        shared.m_name = itemConfig.Name;
+        shared.m_description = itemConfig.Description;
+        shared.m_weight = itemConfig.Weight;
         Recipe = ScriptableObject.CreateInstance<Recipe>();
-        Recipe.name = "Recipe_" + name;
         Recipe.m_item = ItemDrop;
-        Recipe.m_amount = itemConfig.Amount;
+        Recipe.m_craftingStation = ZNetScene.instance.GetPrefab(itemConfig.CraftingStation).GetComponent<CraftingStation>();
+        Recipe.m_repairStation = ZNetScene.instance.GetPrefab(itemConfig.RepairStation).GetComponent<CraftingStation>();
         Recipe.m_minStationLevel = itemConfig.MinStationLevel;
+        Recipe.m_resources = itemConfig.Requirements.Select(r => new Piece.Requirement
+        {
+            m_resItem = ObjectDB.instance.GetItemPrefab(r.Item).GetComponent<ItemDrop>(),
+            m_amount = r.Amount,
+            m_amountPerLevel = r.AmountPerLevel
+        }).ToArray();
     }
 
     public GameObject ItemPrefab { get; }
 
     public ItemDrop ItemDrop { get; }
 
-    public ItemConfig ItemConfig { get; }
-
-    /// <summary>Stations and requirement items are resolved by name when the item is added.</summary>
     public Recipe Recipe { get; }
 }
 
@@ -44,10 +43,7 @@ public class CustomStatusEffect
     public CustomStatusEffect(StatusEffect statusEffect, bool fixReference)
     {
         StatusEffect = statusEffect;
-        FixReference = fixReference;
     }
 
     public StatusEffect StatusEffect { get; }
-
-    public bool FixReference { get; }
 }

@@ -9,36 +9,31 @@ namespace UnityEngine
     public enum HumanBodyBones
     {
         Hips, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, Spine, Chest, Neck, Head,
-        LeftShoulder, RightShoulder, LeftUpperArm, RightUpperArm, LeftLowerArm, RightLowerArm, LeftHand, RightHand,
         LeftToes, RightToes
     }
 
     public enum AnimatorControllerParameterType
     {
-        Float = 1,
-        Int = 3,
-        Bool = 4,
-        Trigger = 9
+        Float,
+        Int,
+        Bool
     }
 
     public class AnimatorControllerParameter
     {
-        public string name { get; set; }
-        public AnimatorControllerParameterType type { get; set; }
-        public int nameHash => Animator.StringToHash(name);
+        public AnimatorControllerParameterType type { get; internal set; }
+        public int nameHash { get; internal set; }
     }
 
     public struct AnimatorClipInfo
     {
         public AnimationClip clip { get; internal set; }
-        public float weight { get; internal set; }
     }
 
     public struct AnimatorStateInfo
     {
         public int fullPathHash { get; internal set; }
         public float normalizedTime { get; internal set; }
-        public float length { get; internal set; }
     }
 
     public class AnimationClip : Object
@@ -85,18 +80,14 @@ namespace UnityEngine
     public class RuntimeAnimatorController : Object
     {
         // Stand-in for the controller asset's states: a trigger (or Play) of a state's name plays its
-        // clip on layer 0. A trigger named like one of the clips plays that clip as well.
+        // clip on layer 0.
         public readonly Dictionary<string, AnimationClip> states = new Dictionary<string, AnimationClip>();
 
-        public virtual AnimationClip[] animationClips => states.Values.Where(c => c != null).Distinct().ToArray();
+        public virtual AnimationClip[] animationClips => states.Values.Distinct().ToArray();
 
-        internal virtual IEnumerable<string> StateNames => states.Keys.Concat(states.Values.Where(c => c != null).Select(c => c.name));
+        internal virtual IEnumerable<string> StateNames => states.Keys;
 
-        internal virtual AnimationClip ClipOf(string state)
-        {
-            if (states.TryGetValue(state, out AnimationClip clip)) return clip;
-            return states.Values.FirstOrDefault(c => c != null && c.name == state);
-        }
+        internal virtual AnimationClip ClipOf(string state) => states.TryGetValue(state, out AnimationClip clip) ? clip : null;
 
         internal string StateOf(int hash) => StateNames.FirstOrDefault(n => Animator.StringToHash(n) == hash);
     }
@@ -107,9 +98,9 @@ namespace UnityEngine
 
         public AnimatorOverrideController(RuntimeAnimatorController controller) => runtimeAnimatorController = controller;
 
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
+        public RuntimeAnimatorController runtimeAnimatorController { get; }
 
-        private AnimationClip[] Originals => runtimeAnimatorController ? runtimeAnimatorController.animationClips : new AnimationClip[0];
+        private AnimationClip[] Originals => runtimeAnimatorController.animationClips;
 
         public AnimationClip this[AnimationClip original]
         {
@@ -131,11 +122,11 @@ namespace UnityEngine
         }
 
         public override AnimationClip[] animationClips => Originals.Select(c => this[c]).ToArray();
-        internal override IEnumerable<string> StateNames => runtimeAnimatorController ? runtimeAnimatorController.StateNames : Enumerable.Empty<string>();
+        internal override IEnumerable<string> StateNames => runtimeAnimatorController.StateNames;
 
         internal override AnimationClip ClipOf(string state)
         {
-            AnimationClip original = runtimeAnimatorController ? runtimeAnimatorController.ClipOf(state) : null;
+            AnimationClip original = runtimeAnimatorController.ClipOf(state);
             return original ? this[original] : null;
         }
 
@@ -148,57 +139,46 @@ namespace UnityEngine
 
         public void ApplyOverrides(IList<KeyValuePair<AnimationClip, AnimationClip>> overrides)
         {
-            foreach (KeyValuePair<AnimationClip, AnimationClip> pair in overrides)
-                if (pair.Key) this[pair.Key] = pair.Value;
+            foreach (KeyValuePair<AnimationClip, AnimationClip> pair in overrides) this[pair.Key] = pair.Value;
         }
     }
 
-    // One layer's parameters and played state, shared by Animator and AnimatorControllerPlayable.
+    // One layer's played state, shared by Animator and AnimatorControllerPlayable.
     internal sealed class AnimatorState
     {
-        internal readonly Dictionary<int, object> values = new Dictionary<int, object>();
-        internal readonly Dictionary<int, AnimatorControllerParameterType> kinds = new Dictionary<int, AnimatorControllerParameterType>();
         internal string state;
         internal float normalizedTime;
 
-        internal void Set(int hash, AnimatorControllerParameterType kind, object value)
-        {
-            kinds[hash] = kind;
-            values[hash] = value;
-        }
-
-        internal T Get<T>(int hash) => values.TryGetValue(hash, out object v) && v is T t ? t : default;
-
         internal void Play(RuntimeAnimatorController controller, string name, float time)
         {
-            if (name == null || !controller || !controller.ClipOf(name)) return;
+            if (name == null || !controller.ClipOf(name)) return;
             state = name;
             normalizedTime = time;
         }
 
         internal void Advance(RuntimeAnimatorController controller, float deltaTime)
         {
-            AnimationClip clip = state != null && controller ? controller.ClipOf(state) : null;
+            AnimationClip clip = state != null ? controller.ClipOf(state) : null;
             if (!clip || normalizedTime >= 1f) state = null;
             else normalizedTime += deltaTime / Mathf.Max(clip.length, 0.001f);
         }
 
-        internal AnimatorStateInfo Info(RuntimeAnimatorController controller)
+        internal AnimatorStateInfo Info()
         {
-            AnimationClip clip = state != null && controller ? controller.ClipOf(state) : null;
-            if (!clip) return default;
-            return new AnimatorStateInfo { fullPathHash = Animator.StringToHash(state), normalizedTime = normalizedTime, length = clip.length };
+            if (state == null) return default;
+            return new AnimatorStateInfo { fullPathHash = Animator.StringToHash(state), normalizedTime = normalizedTime };
         }
     }
 
     public class Animator : Behaviour
     {
         private static readonly List<Animator> All = new List<Animator>();
-        private static readonly Dictionary<int, string> Names = new Dictionary<int, string>();
         [SerializeField] private RuntimeAnimatorController m_Controller;
         [SerializeField] private Avatar m_Avatar;
         [SerializeField] private bool m_ApplyRootMotion;
         private readonly AnimatorState layer = new AnimatorState();
+        private readonly Dictionary<int, object> values = new Dictionary<int, object>();
+        private readonly Dictionary<int, AnimatorControllerParameterType> kinds = new Dictionary<int, AnimatorControllerParameterType>();
 
         public RuntimeAnimatorController runtimeAnimatorController
         {
@@ -219,7 +199,7 @@ namespace UnityEngine
         public int layerCount => m_Controller ? 1 : 0;
 
         public AnimatorControllerParameter[] parameters =>
-            layer.kinds.Select(k => new AnimatorControllerParameter { name = Names.TryGetValue(k.Key, out string n) ? n : string.Empty, type = k.Value }).ToArray();
+            kinds.Select(k => new AnimatorControllerParameter { nameHash = k.Key, type = k.Value }).ToArray();
 
         internal override void OnAttached() => All.Add(this);
 
@@ -233,13 +213,12 @@ namespace UnityEngine
         {
             uint hash = 2166136261;
             foreach (char c in name) hash = (hash ^ c) * 16777619;
-            Names[(int)hash] = name;
             return (int)hash;
         }
 
         public Transform GetBoneTransform(HumanBodyBones humanBoneId)
         {
-            if (!isHuman || m_Avatar.humanDescription.human == null) return null;
+            if (!isHuman) return null;
             string human = humanBoneId.ToString();
             foreach (HumanBone bone in m_Avatar.humanDescription.human)
                 if (bone.humanName == human) return Find(transform, bone.boneName);
@@ -257,38 +236,43 @@ namespace UnityEngine
             return null;
         }
 
-        public void SetTrigger(string name)
+        private void Set(string name, AnimatorControllerParameterType kind, object value)
         {
-            int hash = StringToHash(name);
-            layer.Set(hash, AnimatorControllerParameterType.Trigger, true);
-            if (!m_Controller || !m_Controller.ClipOf(name)) return;
-            layer.Play(m_Controller, name, 0f);
-            layer.values[hash] = false;
+            kinds[StringToHash(name)] = kind;
+            values[StringToHash(name)] = value;
         }
 
-        public void SetBool(string name, bool value) => layer.Set(StringToHash(name), AnimatorControllerParameterType.Bool, value);
-        public bool GetBool(int id) => layer.Get<bool>(id);
-        public float GetFloat(int id) => layer.Get<float>(id);
-        public int GetInteger(int id) => layer.Get<int>(id);
-        public float GetLayerWeight(int layerIndex) => layerIndex == 0 ? 1f : 0f;
+        private T Get<T>(int id) => values.TryGetValue(id, out object v) && v is T t ? t : default;
+
+        // A trigger naming one of the controller's states plays it; it is used up at once.
+        public void SetTrigger(string name)
+        {
+            if (m_Controller) layer.Play(m_Controller, name, 0f);
+        }
+
+        public void SetBool(string name, bool value) => Set(name, AnimatorControllerParameterType.Bool, value);
+        public bool GetBool(int id) => Get<bool>(id);
+        public float GetFloat(int id) => Get<float>(id);
+        public int GetInteger(int id) => Get<int>(id);
+        // The one layer is the base layer, which always has full weight.
+        public float GetLayerWeight(int layerIndex) => 1f;
 
         public void Play(int stateNameHash, int layer, float normalizedTime)
         {
-            if (layer <= 0 && m_Controller) this.layer.Play(m_Controller, m_Controller.StateOf(stateNameHash), normalizedTime);
+            this.layer.Play(m_Controller, m_Controller.StateOf(stateNameHash), normalizedTime);
         }
 
-        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => layerIndex == 0 ? layer.Info(m_Controller) : default;
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => layer.Info();
 
         public void GetCurrentAnimatorClipInfo(int layerIndex, List<AnimatorClipInfo> clips)
         {
             clips.Clear();
-            AnimationClip clip = layerIndex == 0 && layer.state != null && m_Controller ? m_Controller.ClipOf(layer.state) : null;
-            if (clip) clips.Add(new AnimatorClipInfo { clip = clip, weight = 1f });
+            if (layer.state != null) clips.Add(new AnimatorClipInfo { clip = m_Controller.ClipOf(layer.state) });
         }
 
         internal static void Advance(float deltaTime)
         {
-            foreach (Animator a in All.ToArray())
+            foreach (Animator a in All)
                 if (a.isActiveAndEnabled) a.layer.Advance(a.m_Controller, deltaTime * a.speed);
         }
     }

@@ -7,43 +7,28 @@ using System.IO;
 
 namespace UnityEngine
 {
-    public class AsyncOperation
+    // Started now, done at the start of the next frame.
+    public abstract class AsyncOperation
     {
         private static readonly List<AsyncOperation> Pending = new List<AsyncOperation>();
-        private Action<AsyncOperation> callbacks;
-        private int dueFrame;
+
+        internal AsyncOperation() => Pending.Add(this);
 
         public bool isDone { get; private set; }
 
-        public event Action<AsyncOperation> completed
-        {
-            add
-            {
-                if (isDone) value(this);
-                else callbacks += value;
-            }
-            remove => callbacks -= value;
-        }
+        public event Action<AsyncOperation> completed;
 
-        internal void Schedule()
-        {
-            dueFrame = Time.frameCount + 1;
-            Pending.Add(this);
-        }
-
-        internal virtual void Finish()
-        {
-        }
+        internal abstract void Finish();
 
         internal static void CompleteDue()
         {
-            foreach (AsyncOperation op in Pending.ToArray())
+            AsyncOperation[] due = Pending.ToArray();
+            Pending.Clear();
+            foreach (AsyncOperation op in due)
             {
-                if (op.dueFrame > Time.frameCount) continue;
-                Pending.Remove(op);
                 op.Finish();
                 op.isDone = true;
-                op.callbacks?.Invoke(op);
+                op.completed?.Invoke(op);
             }
         }
     }
@@ -55,7 +40,7 @@ namespace UnityEngine
 
         internal AssetBundleCreateRequest(string path) => this.path = path;
 
-        public AssetBundle assetBundle => isDone ? bundle : null;
+        public AssetBundle assetBundle => bundle;
 
         internal override void Finish() => bundle = AssetBundle.Read(path);
     }
@@ -74,58 +59,30 @@ namespace UnityEngine
             this.type = type;
         }
 
-        public Object asset => isDone ? loaded : null;
+        public Object asset => loaded;
 
         internal override void Finish() => loaded = bundle ? bundle.Load(assetName, type) : null;
     }
 
     public class AssetBundle : Object
     {
-        private readonly Dictionary<string, Type> assets = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, Type> assets = new Dictionary<string, Type>();
         private readonly List<Object> loaded = new List<Object>();
 
-        public static AssetBundleCreateRequest LoadFromFileAsync(string path)
-        {
-            var request = new AssetBundleCreateRequest(path);
-            request.Schedule();
-            return request;
-        }
+        public static AssetBundleCreateRequest LoadFromFileAsync(string path) => new AssetBundleCreateRequest(path);
 
-        // Null when the file is missing or is not a placeholder bundle.
         internal static AssetBundle Read(string path)
         {
-            string[] lines;
-            try
-            {
-                lines = File.ReadAllLines(path);
-            }
-            catch (Exception)
-            {
-                Debug.LogError("Unable to open archive file: " + path);
-                return null;
-            }
             var bundle = new AssetBundle { name = Path.GetFileName(path) };
-            foreach (string line in lines)
+            foreach (string line in File.ReadAllLines(path))
             {
-                if (line.Trim().Length == 0) continue;
-                string[] parts = line.Trim().Split(' ', 2);
-                Type type = typeof(Object).Assembly.GetType("UnityEngine." + parts[0]);
-                if (parts.Length < 2 || type == null || !typeof(Object).IsAssignableFrom(type))
-                {
-                    Debug.LogError("Failed to read data for the AssetBundle '" + bundle.name + "'.");
-                    return null;
-                }
-                bundle.assets[parts[1].Trim()] = type;
+                string[] parts = line.Split(' ', 2);
+                bundle.assets[parts[1]] = typeof(Object).Assembly.GetType("UnityEngine." + parts[0]);
             }
-            return bundle.assets.Count > 0 ? bundle : null;
+            return bundle;
         }
 
-        public AssetBundleRequest LoadAssetAsync<T>(string name) where T : Object
-        {
-            var request = new AssetBundleRequest(this, name, typeof(T));
-            request.Schedule();
-            return request;
-        }
+        public AssetBundleRequest LoadAssetAsync<T>(string name) where T : Object => new AssetBundleRequest(this, name, typeof(T));
 
         internal Object Load(string assetName, Type requested)
         {

@@ -9,7 +9,6 @@ namespace UnityEngine
     {
         private readonly List<Component> components = new List<Component>();
         private bool active = true;
-        private bool destroying;
         // A template held by an asset bundle: never active, so none of its behaviours run.
         internal bool asset;
 
@@ -126,8 +125,6 @@ namespace UnityEngine
 
         internal override void DestroyObject()
         {
-            if (destroying || destroyed) return;
-            destroying = true;
             var objects = new List<GameObject>();
             CollectTree(objects);
             MonoBehaviour[] behaviours = GetComponentsInChildren<MonoBehaviour>(true);
@@ -168,11 +165,6 @@ namespace UnityEngine
 
         internal override void DestroyObject()
         {
-            if (this is Transform)
-            {
-                Debug.LogError("Destroying the transform component is not permitted.");
-                return;
-            }
             if (this is MonoBehaviour b)
             {
                 b.Disable();
@@ -233,7 +225,6 @@ namespace UnityEngine
 
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
 
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);

@@ -30,19 +30,13 @@ namespace UnityEngine
     {
         private static readonly Dictionary<(Type, string), MethodInfo> Messages = new Dictionary<(Type, string), MethodInfo>();
         private static readonly Dictionary<Type, int> Orders = new Dictionary<Type, int>();
-        private static long nextSeq;
         internal static readonly List<MonoBehaviour> Live = new List<MonoBehaviour>();
         internal static readonly List<Coroutine> Routines = new List<Coroutine>();
-        private bool awoken, onEnabled, started;
-        private long seq;
+        private bool awoken, onEnabled;
 
         internal bool Running => onEnabled && !destroyed;
 
-        internal override void OnAttached()
-        {
-            seq = ++nextSeq;
-            Live.Add(this);
-        }
+        internal override void OnAttached() => Live.Add(this);
 
         internal override void Kill()
         {
@@ -98,15 +92,7 @@ namespace UnityEngine
                     method = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
                 Messages[(type, message)] = method;
             }
-            if (method == null) return;
-            try
-            {
-                method.Invoke(this, null);
-            }
-            catch (TargetInvocationException e)
-            {
-                Debug.LogException(e.InnerException);
-            }
+            method?.Invoke(this, null);
         }
 
         private int Order
@@ -122,21 +108,13 @@ namespace UnityEngine
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
-            if (!gameObject.activeInHierarchy)
-            {
-                Debug.LogError("Coroutine couldn't be started because the game object '" + name + "' is inactive!");
-                return null;
-            }
             var coroutine = new Coroutine(this, routine);
             Routines.Add(coroutine);
             coroutine.Advance();
             return coroutine;
         }
 
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null && routine.owner == this) routine.done = true;
-        }
+        public void StopCoroutine(Coroutine routine) => routine.done = true;
 
         public void StopAllCoroutines()
         {
@@ -145,23 +123,16 @@ namespace UnityEngine
 
         internal static void RunFrame()
         {
-            List<MonoBehaviour> frame = Live.Where(b => b.Running).OrderBy(b => b.Order).ThenBy(b => b.seq).ToList();
+            // Live is in the order the behaviours were added; the sort keeps that order within one execution order.
+            List<MonoBehaviour> frame = Live.Where(b => b.Running).OrderBy(b => b.Order).ToList();
             foreach (MonoBehaviour b in frame)
-            {
-                if (!b.Running) continue;
-                if (!b.started)
-                {
-                    b.started = true;
-                    b.Send("Start");
-                }
                 if (b.Running) b.Send("Update");
-            }
             foreach (Coroutine c in Routines.ToArray())
                 if (!c.done && c.Ready()) c.Advance();
             Routines.RemoveAll(c => c.done);
             Animator.Advance(Time.deltaTime);
             foreach (MonoBehaviour b in frame)
-                if (b.Running && b.started) b.Send("LateUpdate");
+                if (b.Running) b.Send("LateUpdate");
         }
     }
 
@@ -172,80 +143,25 @@ namespace UnityEngine
         public int order { get; }
     }
 
-    public sealed class WaitForSeconds
-    {
-        internal readonly float seconds;
-        public WaitForSeconds(float seconds) => this.seconds = seconds;
-    }
-
+    // Runs its routine up to each yield. The plug-in's routines yield loads (AsyncOperation) only,
+    // and go on once the load is done.
     public sealed class Coroutine
     {
         internal readonly MonoBehaviour owner;
-        private readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
-        private object waiting;
-        private int yieldFrame;
-        private float resumeAt;
+        private readonly IEnumerator routine;
         internal bool done;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             this.owner = owner;
-            stack.Push(routine);
+            this.routine = routine;
         }
 
-        internal bool Ready()
-        {
-            if (!owner || !owner.gameObject.activeInHierarchy)
-            {
-                done = true;
-                return false;
-            }
-            if (yieldFrame >= Time.frameCount) return false;
-            switch (waiting)
-            {
-                case WaitForSeconds _: return Time.time >= resumeAt;
-                case Coroutine c: return c.done;
-                case AsyncOperation op: return op.isDone;
-                default: return true;
-            }
-        }
+        internal bool Ready() => ((AsyncOperation)routine.Current).isDone;
 
         internal void Advance()
         {
-            while (!done)
-            {
-                if (stack.Count == 0)
-                {
-                    done = true;
-                    return;
-                }
-                IEnumerator top = stack.Peek();
-                bool moved;
-                try
-                {
-                    moved = top.MoveNext();
-                }
-                catch (Exception e)
-                {
-                    Debug.LogException(e);
-                    done = true;
-                    return;
-                }
-                if (!moved)
-                {
-                    stack.Pop();
-                    continue;
-                }
-                if (top.Current is IEnumerator nested)
-                {
-                    stack.Push(nested);
-                    continue;
-                }
-                waiting = top.Current;
-                yieldFrame = Time.frameCount;
-                if (waiting is WaitForSeconds wait) resumeAt = Time.time + wait.seconds;
-                return;
-            }
+            if (!routine.MoveNext()) done = true;
         }
     }
 
@@ -254,13 +170,11 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
-        public static int frameCount { get; private set; }
 
         // Runs one frame: time advances, pending loads finish, bodies move, then Update,
         // coroutines, animators and LateUpdate run on live behaviours.
         public static void Step(float deltaTime)
         {
-            frameCount++;
             unscaledTime += deltaTime;
             Time.deltaTime = deltaTime;
             time += Time.deltaTime;

@@ -39,7 +39,6 @@ namespace UnityEngine
         public static implicit operator bool(Object o) => o != null;
         public override bool Equals(object other) => other is Object o ? this == o : other == null && destroyed;
         public override int GetHashCode() => id;
-        public override string ToString() => name + " (" + GetType().FullName + ")";
 
         // Destruction is immediate: callbacks run now and the object compares equal to null after.
         public static void Destroy(Object obj)
@@ -66,10 +65,8 @@ namespace UnityEngine
 
         private static Object Clone(Object original, Transform parent, bool worldStays, Vector3? position, Quaternion? rotation)
         {
-            if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
             var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
-            GameObject source = original as GameObject ?? (original as Component)?.gameObject;
-            if (source == null)
+            if (!(original is GameObject source))
             {
                 Object copy = (Object)NewInstance(original.GetType());
                 map[original] = copy;
@@ -83,12 +80,11 @@ namespace UnityEngine
             t.SetParentSilently(parent);
             if (position.HasValue) t.SetPositionAndRotation(position.Value, rotation.Value);
             else if (worldStays) t.SetPositionAndRotation(from.position, from.rotation);
-            var pairs = new List<KeyValuePair<object, object>>(map);
-            foreach (KeyValuePair<object, object> pair in pairs)
+            foreach (KeyValuePair<object, object> pair in map)
                 if (pair.Key is Component c && !(c is Transform)) CopyFields(c, pair.Value, map);
             GameObject.Refresh(root);
             if (parent != null) Transform.NotifyChildrenChanged(parent);
-            return (Object)map[original];
+            return root;
         }
 
         private static GameObject CopyTree(GameObject source, Dictionary<object, object> map)
@@ -114,8 +110,6 @@ namespace UnityEngine
             return ctor != null ? ctor.Invoke(null) : RuntimeHelpers.GetUninitializedObject(type);
         }
 
-        private static readonly object Skip = new object();
-
         // Copies public and [SerializeField] fields the way Unity's serializer would.
         private static void CopyFields(object from, object to, Dictionary<object, object> map)
         {
@@ -124,45 +118,32 @@ namespace UnityEngine
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if (f.IsDefined(typeof(NonSerializedAttribute), false) || !(f.IsPublic || f.IsDefined(typeof(SerializeField), false))) continue;
-                    object value = CloneValue(f.GetValue(from), map);
-                    if (value != Skip) f.SetValue(to, value);
+                    f.SetValue(to, CloneValue(f.GetValue(from), map));
                 }
             }
         }
 
+        // References to objects of the copied hierarchy point at their copies; arrays, lists and
+        // plain classes are copied.
         private static object CloneValue(object value, Dictionary<object, object> map)
         {
             if (value == null) return null;
             if (value is Object o) return map.TryGetValue(o, out object mapped) ? mapped : o;
             Type type = value.GetType();
             if (type.IsValueType || value is string) return value;
-            if (value is Delegate) return Skip;
-            if (map.TryGetValue(value, out object done)) return done;
             if (value is Array array)
             {
                 Array copy = Array.CreateInstance(type.GetElementType(), array.Length);
-                map[value] = copy;
-                for (int i = 0; i < array.Length; i++)
-                {
-                    object item = CloneValue(array.GetValue(i), map);
-                    copy.SetValue(item == Skip ? null : item, i);
-                }
+                for (int i = 0; i < array.Length; i++) copy.SetValue(CloneValue(array.GetValue(i), map), i);
                 return copy;
             }
-            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
+            if (value is IList list)
             {
                 IList copy = (IList)Activator.CreateInstance(type);
-                map[value] = copy;
-                foreach (object item in (IList)value)
-                {
-                    object c = CloneValue(item, map);
-                    copy.Add(c == Skip ? null : c);
-                }
+                foreach (object item in list) copy.Add(CloneValue(item, map));
                 return copy;
             }
-            if (type.Namespace != null && type.Namespace.StartsWith("System", StringComparison.Ordinal)) return Skip;
             object plain = NewInstance(type);
-            map[value] = plain;
             CopyFields(value, plain, map);
             return plain;
         }
@@ -170,8 +151,7 @@ namespace UnityEngine
 
     public class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-        public static ScriptableObject CreateInstance(Type type) => (ScriptableObject)NewInstance(type);
+        public static T CreateInstance<T>() where T : ScriptableObject => (T)NewInstance(typeof(T));
     }
 
     [AttributeUsage(AttributeTargets.Field)]
@@ -187,8 +167,5 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
-        public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
-        public static void LogException(Exception exception) => Console.Error.WriteLine("Exception: " + exception);
     }
 }

@@ -7,51 +7,35 @@ namespace UnityEngine
 {
     public enum QueryTriggerInteraction
     {
-        UseGlobal,
-        Ignore,
-        Collide
+        Ignore
     }
 
+    // Bodies do not turn here, so freezing all is freezing the three position axes.
     [Flags]
     public enum RigidbodyConstraints
     {
-        None = 0,
-        FreezePositionX = 2,
-        FreezePositionY = 4,
-        FreezePositionZ = 8,
-        FreezeRotationX = 16,
-        FreezeRotationY = 32,
-        FreezeRotationZ = 64,
-        FreezePosition = 14,
-        FreezeRotation = 112,
-        FreezeAll = 126
+        FreezePositionX = 1,
+        FreezePositionY = 2,
+        FreezePositionZ = 4,
+        FreezeAll = FreezePositionX | FreezePositionY | FreezePositionZ
     }
 
     public struct RaycastHit
     {
         public Collider collider { get; internal set; }
-        public Vector3 point { get; internal set; }
     }
 
     public struct LayerMask
     {
-        // The named layers of the game's scene (indices 0-5 are Unity's own).
-        private static readonly string[] Names =
-        {
-            "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI", null, null,
-            "character", "piece", "terrain", "static_solid", "character_net", "item"
-        };
+        // The named layers the game's objects are put on.
+        private static readonly string[] Names = { "Default", "character", "piece", "terrain", "static_solid", "item" };
 
         public static int NameToLayer(string layerName) => Array.IndexOf(Names, layerName);
 
         public static int GetMask(params string[] layerNames)
         {
             int mask = 0;
-            foreach (string n in layerNames)
-            {
-                int layer = NameToLayer(n);
-                if (layer >= 0) mask |= 1 << layer;
-            }
+            foreach (string n in layerNames) mask |= 1 << NameToLayer(n);
             return mask;
         }
     }
@@ -59,9 +43,6 @@ namespace UnityEngine
     public abstract class Collider : Component
     {
         internal static readonly List<Collider> All = new List<Collider>();
-        [SerializeField] private bool m_Enabled = true;
-
-        public bool enabled { get => m_Enabled; set => m_Enabled = value; }
 
         internal override void OnAttached() => All.Add(this);
 
@@ -110,39 +91,36 @@ namespace UnityEngine
         [SerializeField] private Vector3 m_Center;
         [SerializeField] private float m_Radius = 0.5f;
         [SerializeField] private float m_Height = 2f;
-        [SerializeField] private int m_Direction = 1;
 
         public Vector3 center { get => m_Center; set => m_Center = value; }
         public float radius { get => m_Radius; set => m_Radius = value; }
         public float height { get => m_Height; set => m_Height = value; }
-        public int direction { get => m_Direction; set => m_Direction = value; }
 
-        private Vector3 Axis => m_Direction == 0 ? Vector3.right : m_Direction == 2 ? Vector3.forward : Vector3.up;
+        // Upright: the axis is the transform's up.
         internal override Vector3 LocalCenter => m_Center;
-        internal override Vector3 LocalExtents => Vector3.one * m_Radius + Axis * Math.Max(0f, m_Height * 0.5f - m_Radius);
+        internal override Vector3 LocalExtents => Vector3.one * m_Radius + Vector3.up * Math.Max(0f, m_Height * 0.5f - m_Radius);
 
         internal override Vector3 LocalClosest(Vector3 p)
         {
             float half = Math.Max(0f, m_Height * 0.5f - m_Radius);
-            Vector3 onAxis = m_Center + Axis * Mathf.Clamp(Vector3.Dot(p - m_Center, Axis), -half, half);
+            Vector3 onAxis = m_Center + Vector3.up * Mathf.Clamp(p.y - m_Center.y, -half, half);
             return ClampToSphere(p, onAxis, m_Radius);
         }
     }
 
     public class BoxCollider : Collider
     {
-        [SerializeField] private Vector3 m_Center;
         [SerializeField] private Vector3 m_Size = Vector3.one;
 
-        public Vector3 center { get => m_Center; set => m_Center = value; }
+        // Centred on the transform.
         public Vector3 size { get => m_Size; set => m_Size = value; }
-        internal override Vector3 LocalCenter => m_Center;
+        internal override Vector3 LocalCenter => Vector3.zero;
         internal override Vector3 LocalExtents => m_Size * 0.5f;
 
         internal override Vector3 LocalClosest(Vector3 p)
         {
-            Vector3 e = m_Size * 0.5f, d = p - m_Center;
-            return m_Center + new Vector3(Mathf.Clamp(d.x, -e.x, e.x), Mathf.Clamp(d.y, -e.y, e.y), Mathf.Clamp(d.z, -e.z, e.z));
+            Vector3 e = m_Size * 0.5f;
+            return new Vector3(Mathf.Clamp(p.x, -e.x, e.x), Mathf.Clamp(p.y, -e.y, e.y), Mathf.Clamp(p.z, -e.z, e.z));
         }
     }
 
@@ -165,9 +143,9 @@ namespace UnityEngine
 
         internal static void Integrate(float deltaTime)
         {
-            foreach (Rigidbody body in All.ToArray())
+            foreach (Rigidbody body in All)
             {
-                if (!body || !body.gameObject.activeInHierarchy) continue;
+                if (!body.gameObject.activeInHierarchy) continue;
                 Vector3 v = body.linearVelocity;
                 RigidbodyConstraints c = body.m_Constraints;
                 if ((c & RigidbodyConstraints.FreezePositionX) != 0) v.x = 0f;
@@ -196,19 +174,16 @@ namespace UnityEngine
 
         public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => Ignored.Contains(Pair(collider1, collider2));
 
-        private static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction query)
+        private static IEnumerable<Collider> Candidates(int layerMask)
         {
-            foreach (Collider c in Collider.All.ToArray())
-            {
-                if (!c || !c.enabled || !c.gameObject.activeInHierarchy || (layerMask & (1 << c.gameObject.layer)) == 0) continue;
-                yield return c;
-            }
+            foreach (Collider c in Collider.All)
+                if (c.gameObject.activeInHierarchy && (layerMask & (1 << c.gameObject.layer)) != 0) yield return c;
         }
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             var found = new List<Collider>();
-            foreach (Collider c in Candidates(layerMask, queryTriggerInteraction))
+            foreach (Collider c in Candidates(layerMask))
                 if ((c.ClosestPoint(position) - position).sqrMagnitude <= radius * radius) found.Add(c);
             return found.ToArray();
         }
@@ -234,7 +209,7 @@ namespace UnityEngine
             float length = dir.magnitude, best = float.MaxValue;
             if (length < 1e-6f) return false;
             dir /= length;
-            foreach (Collider c in Candidates(layerMask, queryTriggerInteraction))
+            foreach (Collider c in Candidates(layerMask))
             {
                 if ((c.ClosestPoint(start) - start).sqrMagnitude < 1e-8f) continue;
                 float t = 0f;
@@ -245,7 +220,7 @@ namespace UnityEngine
                     if (d < 1e-4f)
                     {
                         best = t;
-                        hitInfo = new RaycastHit { collider = c, point = p };
+                        hitInfo = new RaycastHit { collider = c };
                         break;
                     }
                     t += d;

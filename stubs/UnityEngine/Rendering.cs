@@ -8,22 +8,18 @@ namespace UnityEngine
 {
     public enum TextureFormat
     {
-        RGB24 = 3,
-        RGBA32 = 4,
-        ARGB32 = 5
+        RGBA32,
+        ARGB32
     }
 
     public enum TextureWrapMode
     {
-        Repeat,
         Clamp
     }
 
     public enum FilterMode
     {
-        Point,
-        Bilinear,
-        Trilinear
+        Bilinear
     }
 
     public class Renderer : Component
@@ -49,7 +45,7 @@ namespace UnityEngine
         [SerializeField] private Transform m_RootBone;
         [SerializeField] private Mesh m_Mesh;
 
-        public Transform[] bones { get => m_Bones; set => m_Bones = value ?? new Transform[0]; }
+        public Transform[] bones { get => m_Bones; set => m_Bones = value; }
         public Transform rootBone { get => m_RootBone; set => m_RootBone = value; }
         public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
     }
@@ -66,9 +62,9 @@ namespace UnityEngine
 
     public sealed class MaterialPropertyBlock
     {
-        private readonly Dictionary<int, Color> colors = new Dictionary<int, Color>();
-
-        public void SetColor(int nameID, Color value) => colors[nameID] = value;
+        public void SetColor(int nameID, Color value)
+        {
+        }
     }
 
     public class Shader : Object
@@ -87,7 +83,7 @@ namespace UnityEngine
         public int width { get; protected set; }
         public int height { get; protected set; }
         public TextureWrapMode wrapMode { get; set; }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public FilterMode filterMode { get; set; }
     }
 
     public class Texture2D : Texture
@@ -106,11 +102,7 @@ namespace UnityEngine
         // Row 0 is the bottom row, as in Unity.
         public Color[] GetPixels() => (Color[])pixels.Clone();
 
-        public void SetPixels(Color[] colors)
-        {
-            if (colors.Length != pixels.Length) throw new ArgumentException("Array size must match the texture size.");
-            colors.CopyTo(pixels, 0);
-        }
+        public void SetPixels(Color[] colors) => colors.CopyTo(pixels, 0);
 
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {

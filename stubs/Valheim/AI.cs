@@ -15,7 +15,6 @@ public class BaseAI : MonoBehaviour
     // Players and tamed creatures stand together against the rest; a training dummy is everybody's target.
     public static bool IsEnemy(Character a, Character b)
     {
-        if (!a || !b || a == b) return false;
         Character.Faction fa = a.GetFaction(), fb = b.GetFaction();
         if (fa == Character.Faction.TrainingDummy || fb == Character.Faction.TrainingDummy) return fa != fb;
         return PlayerSide(a) != PlayerSide(b);
@@ -50,7 +49,7 @@ public class MonsterAI : BaseAI
 
     private void Update()
     {
-        if (m_character && !m_character.IsDead()) UpdateAI(Time.deltaTime);
+        if (!m_character.IsDead()) UpdateAI(Time.deltaTime);
     }
 
     public bool UpdateAI(float dt)
@@ -59,9 +58,9 @@ public class MonsterAI : BaseAI
         Character target = FindEnemy();
         if (!target) return false;
         m_character.SetLookDir(target.transform.position - transform.position);
-        Humanoid humanoid = m_character as Humanoid;
-        ItemDrop.ItemData weapon = humanoid ? humanoid.GetCurrentWeapon() : null;
-        if (weapon == null || m_timeSinceAttack < m_minAttackInterval
+        var humanoid = (Humanoid)m_character;
+        ItemDrop.ItemData weapon = humanoid.GetCurrentWeapon();
+        if (m_timeSinceAttack < m_minAttackInterval
             || Vector3.Distance(target.GetCenterPoint(), m_character.GetCenterPoint()) > weapon.m_shared.m_attack.m_attackRange) return true;
         if (humanoid.StartAttack(target, false)) m_timeSinceAttack = 0f;
         return true;

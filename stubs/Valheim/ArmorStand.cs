@@ -19,7 +19,6 @@ public class ArmorStand : MonoBehaviour
 
     private void Awake()
     {
-        if (!m_visEquipment) m_visEquipment = GetComponentInChildren<VisEquipment>(true);
         for (int i = 0; i < m_slots.Count; i++)
             if (!string.IsNullOrEmpty(m_slots[i].m_visualName)) SetVisualItem(i, m_slots[i].m_visualName, m_slots[i].m_visualVariant);
     }

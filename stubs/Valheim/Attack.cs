@@ -68,7 +68,7 @@ public class Attack
         }
         character.UseStamina(stamina);
         string trigger = m_attackChainLevels > 1 ? m_attackAnimation + m_currentAttackCainLevel : m_attackAnimation;
-        if (character.m_zanim) character.m_zanim.SetTrigger(trigger);
+        character.m_zanim.SetTrigger(trigger);
         m_time = 0f;
         m_hitDone = false;
         return true;
@@ -86,8 +86,7 @@ public class Attack
         m_time += dt;
         if (m_hitDone || m_time < m_hitTime) return;
         m_hitDone = true;
-        if (m_character.m_animEvent) m_character.m_animEvent.Hit();
-        else OnAttackTrigger();
+        m_character.m_animEvent.Hit();
     }
 
     public bool IsDone()
@@ -101,20 +100,18 @@ public class Attack
         else DoMeleeAttack();
     }
 
-    public void ModifyDamage(HitData hitData, float damageFactor = 1f)
+    public void ModifyDamage(HitData hitData, float damageFactor)
     {
-        if (m_damageMultiplier != 1f) hitData.m_damage.Modify(m_damageMultiplier);
-        if (damageFactor != 1f) hitData.m_damage.Modify(damageFactor);
+        hitData.m_damage.Modify(m_damageMultiplier * damageFactor);
     }
 
-    private HitData CreateHit(Character target, Vector3 delta)
+    private HitData CreateHit(Character target)
     {
         ItemDrop.ItemData.SharedData shared = m_weapon.m_shared;
         var hit = new HitData
         {
             m_damage = m_weapon.GetDamage(),
             m_pushForce = shared.m_attackForce * m_forceMultiplier,
-            m_backstabBonus = shared.m_backstabBonus,
             m_staggerMultiplier = m_staggerMultiplier,
             m_toolTier = (short)shared.m_toolTier,
             m_itemLevel = (short)m_weapon.m_quality,
@@ -124,7 +121,7 @@ public class Attack
             m_blockable = true,
             m_dodgeable = true,
             m_point = target.GetCenterPoint(),
-            m_dir = delta.normalized,
+            m_dir = (target.GetCenterPoint() - m_character.GetCenterPoint()).normalized,
             m_hitCollider = target.GetComponentInChildren<Collider>()
         };
         hit.SetAttacker(m_character);
@@ -153,7 +150,7 @@ public class Attack
         List<Character> targets = FindTargets(m_character.transform.forward, m_attackAngle * 0.5f);
         foreach (Character target in targets)
         {
-            HitData hit = CreateHit(target, target.GetCenterPoint() - m_character.GetCenterPoint());
+            HitData hit = CreateHit(target);
             if (m_attackChainLevels > 1 && m_currentAttackCainLevel == m_attackChainLevels - 1)
             {
                 hit.m_damage.Modify(2f);
@@ -176,7 +173,7 @@ public class Attack
     {
         foreach (Character target in FindTargets(m_character.GetLookDir(), 10f))
         {
-            HitData hit = CreateHit(target, target.GetCenterPoint() - m_character.GetCenterPoint());
+            HitData hit = CreateHit(target);
             hit.m_ranged = true;
             m_character.GetSEMan().ModifyAttack(hit.m_skill, ref hit);
             target.Damage(hit);

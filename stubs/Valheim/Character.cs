@@ -15,7 +15,6 @@ public class Character : MonoBehaviour, IDestructible
 
     private static readonly List<Character> s_characters = new List<Character>();
 
-    public string m_name = "";
     public Faction m_faction = Faction.ForestMonsters;
     public bool m_boss;
     public float m_health = 100f;
@@ -29,7 +28,6 @@ public class Character : MonoBehaviour, IDestructible
     public float m_staggerDamageFactor = 0.5f;
     public float m_staggerTime = 0.8f;
     public Transform m_eye;
-    public HitData.DamageModifiers m_damageModifiers;
 
     protected ZNetView m_nview;
     protected Rigidbody m_body;
@@ -38,7 +36,6 @@ public class Character : MonoBehaviour, IDestructible
     protected internal CharacterAnimEvent m_animEvent;
     protected Vector3 m_moveDir;
     protected bool m_running;
-    protected bool m_walk;
     protected bool m_crouchToggled;
     private SEMan m_seman;
     private Vector3 m_rootMotion;
@@ -74,7 +71,13 @@ public class Character : MonoBehaviour, IDestructible
     // Only the owner of a networked character simulates it.
     protected bool IsSimulated()
     {
-        return !m_dead && (!m_nview || !m_nview.IsValid() || m_nview.IsOwner());
+        return !m_dead && (!m_nview.IsValid() || m_nview.IsOwner());
+    }
+
+    // Dead, attacking, rolling or staggered: no new action starts.
+    protected bool IsBusy()
+    {
+        return IsDead() || InAttack() || InDodge() || IsStaggering();
     }
 
     protected virtual void Update()
@@ -107,20 +110,20 @@ public class Character : MonoBehaviour, IDestructible
         transform.position = position;
     }
 
-    // Speed by state, each speed field read once: crouching, walking, running, else normal.
+    // Speed by state, each speed field read once: crouching, walking (a slight push of the move input),
+    // running, else normal.
     private void UpdateWalking(float dt)
     {
+        Vector3 direction = m_moveDir;
+        direction.y = 0f;
         float speed;
-        if (IsCrouching()) speed = m_crouchSpeed;
-        else if (m_walk) speed = m_walkSpeed;
+        if (m_crouchToggled) speed = m_crouchSpeed;
+        else if (direction.magnitude < 0.5f) speed = m_walkSpeed;
         else if (m_running) speed = m_runSpeed;
         else speed = m_speed;
         GetSEMan().ModifySpeed(ref speed);
         speed *= GetMoveFactor();
-        Vector3 direction = m_moveDir;
-        direction.y = 0f;
-        if (direction.sqrMagnitude > 1f) direction.Normalize();
-        transform.position += direction * (speed * dt);
+        transform.position += direction.normalized * (speed * dt);
     }
 
     protected virtual float GetMoveFactor()
@@ -152,17 +155,7 @@ public class Character : MonoBehaviour, IDestructible
 
     public Vector3 GetLookDir()
     {
-        return m_eye ? m_eye.forward : transform.forward;
-    }
-
-    public void SetWalk(bool walk)
-    {
-        m_walk = walk;
-    }
-
-    public bool IsCrouching()
-    {
-        return m_crouchToggled;
+        return m_eye.forward;
     }
 
     public bool IsOnGround()
@@ -172,27 +165,22 @@ public class Character : MonoBehaviour, IDestructible
 
     public void Jump()
     {
-        if (!IsOnGround() || IsDead() || InAttack() || InDodge() || IsStaggering() || !HaveStamina(m_jumpStaminaUsage)) return;
+        if (!IsOnGround() || IsBusy() || !HaveStamina(m_jumpStaminaUsage)) return;
         UseStamina(m_jumpStaminaUsage);
         m_inAir = true;
         m_groundHeight = transform.position.y;
         m_verticalSpeed = m_jumpForce;
-        if (m_zanim) m_zanim.SetTrigger("jump");
+        m_zanim.SetTrigger("jump");
     }
 
     public Vector3 GetCenterPoint()
     {
-        return m_collider ? m_collider.bounds.center : transform.position + Vector3.up;
+        return m_collider.bounds.center;
     }
 
     public ZDOID GetZDOID()
     {
-        return m_nview && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
-    }
-
-    private ZDO GetOwnZDO()
-    {
-        return m_nview && m_nview.IsValid() ? m_nview.GetZDO() : null;
+        return m_nview.GetZDO()?.m_uid ?? ZDOID.None;
     }
 
     public SEMan GetSEMan()
@@ -217,13 +205,8 @@ public class Character : MonoBehaviour, IDestructible
 
     public bool IsTamed()
     {
-        ZDO zdo = GetOwnZDO();
+        ZDO zdo = m_nview.GetZDO();
         return zdo != null && zdo.GetBool(ZDOVars.s_tamed, false);
-    }
-
-    public void SetTamed(bool tamed)
-    {
-        GetOwnZDO()?.Set(ZDOVars.s_tamed, tamed);
     }
 
     public float GetMaxHealth()
@@ -233,26 +216,21 @@ public class Character : MonoBehaviour, IDestructible
 
     public float GetHealth()
     {
-        ZDO zdo = GetOwnZDO();
-        return zdo != null ? zdo.GetFloat(ZDOVars.s_health, m_currentHealth) : m_currentHealth;
+        return m_currentHealth;
     }
 
     public void SetHealth(float health)
     {
         m_currentHealth = Mathf.Max(0f, health);
-        GetOwnZDO()?.Set(ZDOVars.s_health, m_currentHealth);
-        if (m_currentHealth <= 0f && !m_dead) OnDeath();
+        m_nview.GetZDO()?.Set(ZDOVars.s_health, m_currentHealth);
+        if (m_currentHealth > 0f || m_dead) return;
+        m_dead = true;
+        m_zanim.SetTrigger("death");
     }
 
     public bool IsDead()
     {
         return m_dead;
-    }
-
-    private void OnDeath()
-    {
-        m_dead = true;
-        if (m_zanim) m_zanim.SetTrigger("death");
     }
 
     public virtual bool InAttack()
@@ -275,12 +253,7 @@ public class Character : MonoBehaviour, IDestructible
         return false;
     }
 
-    public virtual float GetStamina()
-    {
-        return float.MaxValue;
-    }
-
-    public virtual bool HaveStamina(float amount = 0f)
+    public virtual bool HaveStamina(float amount)
     {
         return true;
     }
@@ -289,7 +262,7 @@ public class Character : MonoBehaviour, IDestructible
     {
     }
 
-    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    public virtual void Message(MessageHud.MessageType type, string msg)
     {
     }
 
@@ -314,7 +287,7 @@ public class Character : MonoBehaviour, IDestructible
         return 1f;
     }
 
-    public virtual void RaiseSkill(Skills.SkillType skill, float value = 1f)
+    public virtual void RaiseSkill(Skills.SkillType skill, float value)
     {
     }
 
@@ -324,7 +297,7 @@ public class Character : MonoBehaviour, IDestructible
         m_staggerDamage = 0f;
         m_staggerUntil = Time.time + m_staggerTime;
         OnStagger();
-        if (m_zanim) m_zanim.SetTrigger("stagger");
+        m_zanim.SetTrigger("stagger");
     }
 
     protected virtual void OnStagger()
@@ -363,7 +336,8 @@ public class Character : MonoBehaviour, IDestructible
         }
         Character attacker = hit.GetAttacker();
         bool blocked = hit.m_blockable && IsBlocking() && BlockAttack(hit, attacker);
-        HitData.DamageModifiers modifiers = m_damageModifiers;
+        // The character's own resistances are all normal; status effects change them.
+        var modifiers = new HitData.DamageModifiers();
         GetSEMan().ModifyDamageMods(ref modifiers);
         modifiers.Apply(ref hit.m_damage);
         float damage = hit.GetTotalDamage();

@@ -23,9 +23,9 @@ public class CharacterAnimEvent : MonoBehaviour
     public void FreezeFrame(float duration)
     {
         if (duration <= 0f) return;
-        if (!IsFrozen() && m_animator) m_speedBeforeFreeze = m_animator.speed;
+        if (!IsFrozen()) m_speedBeforeFreeze = m_animator.speed;
         m_freezeUntil = Time.time + duration;
-        if (m_animator) m_animator.speed = 0f;
+        m_animator.speed = 0f;
     }
 
     public bool IsFrozen()
@@ -37,6 +37,6 @@ public class CharacterAnimEvent : MonoBehaviour
     {
         if (m_freezeUntil <= 0f || IsFrozen()) return;
         m_freezeUntil = 0f;
-        if (m_animator) m_animator.speed = m_speedBeforeFreeze;
+        m_animator.speed = m_speedBeforeFreeze;
     }
 }

@@ -5,7 +5,7 @@ public class CraftingStation : MonoBehaviour, Interactable
 {
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
-        if (hold || !(user is Player player) || player != Player.m_localPlayer || !InventoryGui.instance) return false;
+        if (hold || user != Player.m_localPlayer) return false;
         InventoryGui.instance.Show(this);
         return true;
     }

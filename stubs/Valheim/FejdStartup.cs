@@ -10,12 +10,9 @@ public class FejdStartup : MonoBehaviour
 
     private void Awake()
     {
-        if (!m_playerPrefab) m_playerPrefab = GamePrefabs.CreatePlayerModel();
-        if (!m_characterSelectScreen)
-        {
-            m_characterSelectScreen = new GameObject("CharacterSelection");
-            m_characterSelectScreen.transform.SetParent(transform, false);
-        }
+        m_playerPrefab = GamePrefabs.CreatePlayerModel();
+        m_characterSelectScreen = new GameObject("CharacterSelection");
+        m_characterSelectScreen.transform.SetParent(transform, false);
     }
 
     // Replaces the preview with a new model of the player, standing at this object's place.

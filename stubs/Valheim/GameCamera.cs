@@ -27,13 +27,12 @@ public class GameCamera : MonoBehaviour
     private void GetCameraPosition(out Vector3 position, out Quaternion rotation)
     {
         Player player = Player.m_localPlayer;
-        Vector3 look = player.GetLookDir();
-        rotation = Quaternion.LookRotation(look.sqrMagnitude > 0.0001f ? look : player.transform.forward);
+        rotation = Quaternion.LookRotation(player.GetLookDir());
         position = player.transform.position + GetCameraBaseOffset(player) - rotation * Vector3.forward * m_distance;
     }
 
     private Vector3 GetCameraBaseOffset(Player player)
     {
-        return player.m_eye ? player.m_eye.position - player.transform.position : Vector3.up * 1.6f;
+        return player.m_eye.position - player.transform.position;
     }
 }

@@ -149,14 +149,7 @@ public static class GamePrefabs
         animator.runtimeAnimatorController = PlayerController();
         animator.gameObject.AddComponent<CharacterAnimEvent>();
         Player player = go.AddComponent<Player>();
-        player.m_name = "Human";
         player.m_faction = Character.Faction.Players;
-        player.m_health = 100f;
-        player.m_speed = 4f;
-        player.m_walkSpeed = 1.6f;
-        player.m_runSpeed = 7f;
-        player.m_crouchSpeed = 2f;
-        player.m_maxStamina = 100f;
         player.m_eye = Child(go.transform, "EyePos", new Vector3(0f, 1.7f, 0.1f));
         player.m_unarmedWeapon = unarmed;
         return go;
@@ -169,8 +162,6 @@ public static class GamePrefabs
         visual.gameObject.AddComponent<Animator>();
         visual.gameObject.AddComponent<CharacterAnimEvent>();
         Humanoid creature = go.AddComponent<Humanoid>();
-        creature.m_name = "$enemy_greydwarf";
-        creature.m_faction = Character.Faction.ForestMonsters;
         creature.m_health = 60f;
         creature.m_eye = Child(go.transform, "EyePos", new Vector3(0f, 1.4f, 0.1f));
         creature.m_defaultItems = new[] { weapon };
@@ -182,7 +173,6 @@ public static class GamePrefabs
     {
         GameObject go = Body(root, "TrainingDummy", 1.8f);
         Character dummy = go.AddComponent<Character>();
-        dummy.m_name = "$piece_trainingdummy";
         dummy.m_faction = Character.Faction.TrainingDummy;
         dummy.m_health = 100000f;
         dummy.m_staggerDamageFactor = 0f;

@@ -10,22 +10,12 @@ public class HitData
         Blunt,
         Slash,
         Pierce,
-        Fire,
-        Frost,
-        Lightning,
-        Poison,
-        Spirit
+        Fire
     }
 
     public enum DamageModifier
     {
         Normal,
-        Resistant,
-        Weak,
-        Immune,
-        Ignore,
-        VeryResistant,
-        VeryWeak,
         SlightlyResistant,
         SlightlyWeak
     }
@@ -40,49 +30,40 @@ public class HitData
     [Serializable]
     public struct DamageTypes
     {
-        public float m_damage;
         public float m_blunt;
         public float m_slash;
         public float m_pierce;
         public float m_fire;
         public float m_frost;
-        public float m_lightning;
-        public float m_poison;
         public float m_spirit;
 
         public void Modify(float multiplier)
         {
-            m_damage *= multiplier;
             m_blunt *= multiplier;
             m_slash *= multiplier;
             m_pierce *= multiplier;
             m_fire *= multiplier;
             m_frost *= multiplier;
-            m_lightning *= multiplier;
-            m_poison *= multiplier;
             m_spirit *= multiplier;
         }
 
         public float GetTotalDamage()
         {
-            return m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
+            return m_blunt + m_slash + m_pierce + m_fire + m_frost + m_spirit;
         }
 
         public void Add(DamageTypes other, float scale)
         {
-            m_damage += other.m_damage * scale;
             m_blunt += other.m_blunt * scale;
             m_slash += other.m_slash * scale;
             m_pierce += other.m_pierce * scale;
             m_fire += other.m_fire * scale;
             m_frost += other.m_frost * scale;
-            m_lightning += other.m_lightning * scale;
-            m_poison += other.m_poison * scale;
             m_spirit += other.m_spirit * scale;
         }
     }
 
-    // A character's resistance per damage type.
+    // A character's resistance per damage type (frost and spirit have none).
     [Serializable]
     public struct DamageModifiers
     {
@@ -90,10 +71,6 @@ public class HitData
         public DamageModifier m_slash;
         public DamageModifier m_pierce;
         public DamageModifier m_fire;
-        public DamageModifier m_frost;
-        public DamageModifier m_lightning;
-        public DamageModifier m_poison;
-        public DamageModifier m_spirit;
 
         public void Set(DamageType type, DamageModifier modifier)
         {
@@ -102,11 +79,7 @@ public class HitData
                 case DamageType.Blunt: m_blunt = modifier; break;
                 case DamageType.Slash: m_slash = modifier; break;
                 case DamageType.Pierce: m_pierce = modifier; break;
-                case DamageType.Fire: m_fire = modifier; break;
-                case DamageType.Frost: m_frost = modifier; break;
-                case DamageType.Lightning: m_lightning = modifier; break;
-                case DamageType.Poison: m_poison = modifier; break;
-                default: m_spirit = modifier; break;
+                default: m_fire = modifier; break;
             }
         }
 
@@ -116,21 +89,12 @@ public class HitData
             damage.m_slash *= Factor(m_slash);
             damage.m_pierce *= Factor(m_pierce);
             damage.m_fire *= Factor(m_fire);
-            damage.m_frost *= Factor(m_frost);
-            damage.m_lightning *= Factor(m_lightning);
-            damage.m_poison *= Factor(m_poison);
-            damage.m_spirit *= Factor(m_spirit);
         }
 
-        public static float Factor(DamageModifier modifier)
+        private static float Factor(DamageModifier modifier)
         {
             switch (modifier)
             {
-                case DamageModifier.Resistant: return 0.5f;
-                case DamageModifier.Weak: return 1.5f;
-                case DamageModifier.Immune: return 0f;
-                case DamageModifier.VeryResistant: return 0.25f;
-                case DamageModifier.VeryWeak: return 2f;
                 case DamageModifier.SlightlyResistant: return 0.75f;
                 case DamageModifier.SlightlyWeak: return 1.25f;
                 default: return 1f;
@@ -140,7 +104,6 @@ public class HitData
 
     public DamageTypes m_damage;
     public float m_pushForce;
-    public float m_backstabBonus = 1f;
     public float m_staggerMultiplier = 1f;
     public Vector3 m_point;
     public Vector3 m_dir;
@@ -174,17 +137,13 @@ public class HitData
 
     public void Serialize(ref ZPackage pkg)
     {
-        pkg.Write(m_damage.m_damage);
         pkg.Write(m_damage.m_blunt);
         pkg.Write(m_damage.m_slash);
         pkg.Write(m_damage.m_pierce);
         pkg.Write(m_damage.m_fire);
         pkg.Write(m_damage.m_frost);
-        pkg.Write(m_damage.m_lightning);
-        pkg.Write(m_damage.m_poison);
         pkg.Write(m_damage.m_spirit);
         pkg.Write(m_pushForce);
-        pkg.Write(m_backstabBonus);
         pkg.Write(m_staggerMultiplier);
         pkg.Write(m_point);
         pkg.Write(m_dir);
@@ -201,17 +160,13 @@ public class HitData
 
     public void Deserialize(ref ZPackage pkg)
     {
-        m_damage.m_damage = pkg.ReadSingle();
         m_damage.m_blunt = pkg.ReadSingle();
         m_damage.m_slash = pkg.ReadSingle();
         m_damage.m_pierce = pkg.ReadSingle();
         m_damage.m_fire = pkg.ReadSingle();
         m_damage.m_frost = pkg.ReadSingle();
-        m_damage.m_lightning = pkg.ReadSingle();
-        m_damage.m_poison = pkg.ReadSingle();
         m_damage.m_spirit = pkg.ReadSingle();
         m_pushForce = pkg.ReadSingle();
-        m_backstabBonus = pkg.ReadSingle();
         m_staggerMultiplier = pkg.ReadSingle();
         m_point = pkg.ReadVector3();
         m_dir = pkg.ReadVector3();

@@ -73,30 +73,24 @@ public class Humanoid : Character
         switch (item.m_shared.m_itemType)
         {
             case ItemDrop.ItemData.ItemType.OneHandedWeapon:
-                UnequipItem(m_rightItem, triggerEquipEffects);
-                m_rightItem = item;
+                PutIn(ref m_rightItem, item, triggerEquipEffects);
                 break;
             case ItemDrop.ItemData.ItemType.TwoHandedWeapon:
-                UnequipItem(m_rightItem, triggerEquipEffects);
                 UnequipItem(m_leftItem, triggerEquipEffects);
-                m_rightItem = item;
+                PutIn(ref m_rightItem, item, triggerEquipEffects);
                 break;
             case ItemDrop.ItemData.ItemType.Shield:
-                UnequipItem(m_leftItem, triggerEquipEffects);
                 if (m_rightItem != null && m_rightItem.m_shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon) UnequipItem(m_rightItem, triggerEquipEffects);
-                m_leftItem = item;
+                PutIn(ref m_leftItem, item, triggerEquipEffects);
                 break;
             case ItemDrop.ItemData.ItemType.Helmet:
-                UnequipItem(m_helmetItem, triggerEquipEffects);
-                m_helmetItem = item;
+                PutIn(ref m_helmetItem, item, triggerEquipEffects);
                 break;
             case ItemDrop.ItemData.ItemType.Chest:
-                UnequipItem(m_chestItem, triggerEquipEffects);
-                m_chestItem = item;
+                PutIn(ref m_chestItem, item, triggerEquipEffects);
                 break;
             case ItemDrop.ItemData.ItemType.Legs:
-                UnequipItem(m_legItem, triggerEquipEffects);
-                m_legItem = item;
+                PutIn(ref m_legItem, item, triggerEquipEffects);
                 break;
             default:
                 return false;
@@ -104,6 +98,13 @@ public class Humanoid : Character
         item.m_equipped = true;
         SetupEquipment();
         return true;
+    }
+
+    // The slot's item comes off, then the new one goes in.
+    private void PutIn(ref ItemDrop.ItemData slot, ItemDrop.ItemData item, bool triggerEquipEffects)
+    {
+        UnequipItem(slot, triggerEquipEffects);
+        slot = item;
     }
 
     public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
@@ -131,7 +132,7 @@ public class Humanoid : Character
         if (right != null) m_hiddenRightItem = right;
         if (left != null) m_hiddenLeftItem = left;
         SetupEquipment();
-        if (animation && m_zanim) m_zanim.SetTrigger("equip_hip");
+        if (animation) m_zanim.SetTrigger("equip_hip");
         return true;
     }
 
@@ -144,7 +145,7 @@ public class Humanoid : Character
         if (!onlyRightHand) m_hiddenLeftItem = null;
         if (right != null) EquipItem(right, false);
         if (left != null) EquipItem(left, false);
-        if (animation && m_zanim) m_zanim.SetTrigger("equip_hip");
+        if (animation) m_zanim.SetTrigger("equip_hip");
     }
 
     private static string PrefabName(ItemDrop.ItemData item)
@@ -156,15 +157,15 @@ public class Humanoid : Character
     {
         if (m_visEquipment)
         {
-            m_visEquipment.SetRightItem(PrefabName(m_rightItem));
-            m_visEquipment.SetLeftItem(PrefabName(m_leftItem));
-            m_visEquipment.SetRightBackItem(PrefabName(m_hiddenRightItem));
-            m_visEquipment.SetLeftBackItem(PrefabName(m_hiddenLeftItem));
-            m_visEquipment.SetHelmetItem(PrefabName(m_helmetItem));
-            m_visEquipment.SetChestItem(PrefabName(m_chestItem));
-            m_visEquipment.SetLegItem(PrefabName(m_legItem));
+            m_visEquipment.SetItem(VisEquipment.VisSlot.HandRight, PrefabName(m_rightItem));
+            m_visEquipment.SetItem(VisEquipment.VisSlot.HandLeft, PrefabName(m_leftItem));
+            m_visEquipment.SetItem(VisEquipment.VisSlot.BackRight, PrefabName(m_hiddenRightItem));
+            m_visEquipment.SetItem(VisEquipment.VisSlot.BackLeft, PrefabName(m_hiddenLeftItem));
+            m_visEquipment.SetItem(VisEquipment.VisSlot.Helmet, PrefabName(m_helmetItem));
+            m_visEquipment.SetItem(VisEquipment.VisSlot.Chest, PrefabName(m_chestItem));
+            m_visEquipment.SetItem(VisEquipment.VisSlot.Legs, PrefabName(m_legItem));
         }
-        if (m_nview && m_nview.IsValid() && m_nview.IsOwner())
+        if (m_nview.IsOwner())
         {
             string right = PrefabName(m_rightItem);
             m_nview.GetZDO().Set(ZDOVars.s_rightItem, right.Length > 0 ? right.GetStableHashCode() : 0);
@@ -196,7 +197,7 @@ public class Humanoid : Character
 
     public bool StartAttack(Character target, bool secondaryAttack)
     {
-        if (InAttack() || IsDead() || IsStaggering() || InDodge() || m_blocking) return false;
+        if (IsBusy() || m_blocking) return false;
         ItemDrop.ItemData weapon = GetCurrentWeapon();
         if (weapon == null) return false;
         Attack template = secondaryAttack ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack;
@@ -210,14 +211,16 @@ public class Humanoid : Character
 
     private void UpdateAttack(float dt)
     {
-        if (m_currentAttack == null || (m_animEvent && m_animEvent.IsFrozen())) return;
+        if (m_currentAttack == null || m_animEvent.IsFrozen()) return;
         m_currentAttack.Update(dt);
-        if (m_currentAttack != null && m_currentAttack.IsDone())
-        {
-            m_previousAttack = m_currentAttack;
-            m_currentAttack = null;
-            m_lastAttackEnd = Time.time;
-        }
+        if (m_currentAttack != null && m_currentAttack.IsDone()) EndAttack();
+    }
+
+    private void EndAttack()
+    {
+        m_previousAttack = m_currentAttack;
+        m_currentAttack = null;
+        m_lastAttackEnd = Time.time;
     }
 
     // The attack's hit frame, raised by the animation event.
@@ -233,10 +236,7 @@ public class Humanoid : Character
 
     protected override void OnStagger()
     {
-        if (m_currentAttack == null) return;
-        m_previousAttack = m_currentAttack;
-        m_currentAttack = null;
-        m_lastAttackEnd = Time.time;
+        if (m_currentAttack != null) EndAttack();
     }
 
     protected override float GetMoveFactor()
@@ -253,7 +253,7 @@ public class Humanoid : Character
 
     public override bool IsBlocking()
     {
-        return m_blocking && !InAttack() && !InDodge() && !IsStaggering() && GetCurrentBlocker() != null;
+        return m_blocking && !IsBusy() && GetCurrentBlocker() != null;
     }
 
     private ItemDrop.ItemData GetCurrentBlocker()
@@ -274,7 +274,7 @@ public class Humanoid : Character
         if (total > 0f) hit.m_damage.Modify(Mathf.Max(0f, total - power) / total);
         UseStamina(blocker.m_shared.m_blockStamina);
         RaiseSkill(Skills.SkillType.Blocking, parry ? 2f : 1f);
-        if (m_zanim) m_zanim.SetTrigger(parry ? "parried" : "blocked");
+        m_zanim.SetTrigger(parry ? "parried" : "blocked");
         if (parry && attacker) attacker.Stagger(-hit.m_dir);
         return true;
     }

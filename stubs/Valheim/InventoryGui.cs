@@ -19,17 +19,15 @@ public class InventoryGui : MonoBehaviour
 
     public void Show(CraftingStation station)
     {
-        Player player = Player.m_localPlayer;
-        if (!player) return;
         m_visible = true;
-        player.SetCraftingStation(station);
+        Player.m_localPlayer.SetCraftingStation(station);
     }
 
     public void Hide()
     {
         if (!m_visible) return;
         m_visible = false;
-        if (Player.m_localPlayer) Player.m_localPlayer.SetCraftingStation(null);
+        Player.m_localPlayer.SetCraftingStation(null);
     }
 
     public bool IsVisible()

@@ -24,7 +24,6 @@ public class ItemDrop : MonoBehaviour
     {
         public enum ItemType
         {
-            None = 0,
             Material = 1,
             OneHandedWeapon = 3,
             Shield = 5,
@@ -36,14 +35,12 @@ public class ItemDrop : MonoBehaviour
 
         public enum HelmetHairType
         {
-            Default,
-            Hidden
+            Default
         }
 
         [Serializable]
         public class HelmetHairSettings
         {
-            public HelmetHairType m_setting;
         }
 
         [Serializable]
@@ -118,30 +115,30 @@ public class ItemDrop : MonoBehaviour
             return GetDamage(m_quality, 0f);
         }
 
-        // Base damage plus the per-level damage for each quality above 1; each world level adds a tenth.
+        // Base damage plus the per-level damage for each quality above 1 (no world levels here).
         public HitData.DamageTypes GetDamage(int quality, float worldLevel)
         {
             HitData.DamageTypes damage = m_shared.m_damages;
             damage.Add(m_shared.m_damagesPerLevel, Mathf.Max(0, quality - 1));
-            if (worldLevel > 0f) damage.Modify(1f + worldLevel * 0.1f);
             return damage;
         }
 
-        public string GetTooltip(int stackOverride = -1)
+        public string GetTooltip()
         {
-            return GetTooltip(this, m_quality, false, 0f, stackOverride, true);
+            return GetTooltip(this, m_quality, false, 0f, -1, true);
         }
 
-        public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride = -1, bool showSet = true)
+        // The stand-in's tooltip is the one of an item held in the inventory (not crafting, whole stack, set shown).
+        public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride, bool showSet)
         {
             SharedData shared = item.m_shared;
             var text = new StringBuilder(Localization.instance.Localize(shared.m_description));
-            text.Append("\n\nWeight: ").Append(Number(shared.m_weight * (stackOverride > 0 ? stackOverride : item.m_stack)));
+            text.Append("\n\nWeight: ").Append(Number(shared.m_weight * item.m_stack));
             if (shared.m_maxQuality > 1) text.Append("\nQuality: ").Append(qualityLevel);
             if (shared.m_useDurability)
             {
                 float max = item.GetMaxDurability(qualityLevel);
-                text.Append("\nDurability: ").Append(Number(crafting ? max : item.m_durability)).Append('/').Append(Number(max));
+                text.Append("\nDurability: ").Append(Number(item.m_durability)).Append('/').Append(Number(max));
             }
             if (item.IsWeapon())
             {
@@ -151,8 +148,6 @@ public class ItemDrop : MonoBehaviour
                 AppendDamage(text, "Pierce", damage.m_pierce);
                 AppendDamage(text, "Fire", damage.m_fire);
                 AppendDamage(text, "Frost", damage.m_frost);
-                AppendDamage(text, "Lightning", damage.m_lightning);
-                AppendDamage(text, "Poison", damage.m_poison);
                 AppendDamage(text, "Spirit", damage.m_spirit);
                 text.Append("\nSkill type: ").Append(SkillName(shared.m_skillType));
                 text.Append("\nBlock power: ").Append(Number(shared.m_blockPower));
@@ -162,7 +157,7 @@ public class ItemDrop : MonoBehaviour
                 text.Append("\nSecondary attack stamina: ").Append(Number(shared.m_secondaryAttack.m_attackStamina));
             }
             if (shared.m_armor > 0f) text.Append("\nArmor: ").Append(Number(item.GetArmor(qualityLevel)));
-            if (showSet && shared.m_setStatusEffect && !string.IsNullOrEmpty(shared.m_setName))
+            if (shared.m_setStatusEffect && !string.IsNullOrEmpty(shared.m_setName))
             {
                 text.Append("\n\nSet: ").Append(shared.m_setName).Append(" (").Append(shared.m_setSize).Append(" items)\n")
                     .Append(shared.m_setStatusEffect.m_tooltip);

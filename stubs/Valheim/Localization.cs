@@ -12,8 +12,6 @@ public class Localization
 
     public static Localization instance => s_instance ??= new Localization();
 
-    public string GetSelectedLanguage() => m_language;
-
     public void SetLanguage(string language) => m_language = language;
 
     public string Localize(string text) => text == null ? null : Token.Replace(text, match =>

@@ -5,12 +5,10 @@ public class MessageHud : MonoBehaviour
 {
     public enum MessageType
     {
-        TopLeft = 1,
         Center = 2
     }
 
     public static MessageHud instance;
-    public MessageType m_lastType;
     public string m_lastMessage = "";
 
     private void Awake()
@@ -23,9 +21,8 @@ public class MessageHud : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    public void ShowMessage(MessageType type, string text)
+    public void ShowMessage(string text)
     {
-        m_lastType = type;
         m_lastMessage = text;
     }
 }

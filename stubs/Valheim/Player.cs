@@ -5,19 +5,12 @@ using UnityEngine;
 
 public class Player : Humanoid
 {
+    // A queued unequip: the item comes off after its equip duration.
     public class MinorActionData
     {
-        public enum ActionType
-        {
-            Equip,
-            Unequip
-        }
-
-        public ActionType m_type;
         public ItemDrop.ItemData m_item;
         public float m_duration;
         public float m_time;
-        public string m_animation = "equipping";
     }
 
     public static Player m_localPlayer;
@@ -107,7 +100,7 @@ public class Player : Humanoid
             if (m_dodgeTimer >= m_dodgeTime) m_inDodge = false;
             return;
         }
-        if (m_queuedDodgeTimer <= 0f || InAttack() || IsStaggering() || !IsOnGround() || !HaveStamina(m_dodgeStaminaUsage)) return;
+        if (m_queuedDodgeTimer <= 0f || IsBusy() || !IsOnGround() || !HaveStamina(m_dodgeStaminaUsage)) return;
         m_queuedDodgeTimer = 0f;
         Vector3 direction = m_queuedDodgeDir;
         direction.y = 0f;
@@ -116,7 +109,7 @@ public class Player : Humanoid
         m_dodgeTimer = 0f;
         m_beenHitWhileDodging = false;
         UseStamina(m_dodgeStaminaUsage);
-        if (m_zanim) m_zanim.SetTrigger("dodge");
+        m_zanim.SetTrigger("dodge");
     }
 
     public override bool InDodge()
@@ -144,18 +137,17 @@ public class Player : Humanoid
         return m_inDodge ? 0f : base.GetMoveFactor();
     }
 
-    public void StartEmote(string emote, bool oneshot = true)
+    public void StartEmote(string emote)
     {
-        if (InAttack() || InDodge() || IsStaggering() || IsDead()) return;
-        if (m_zanim) m_zanim.SetTrigger("emote_" + emote);
+        if (!IsBusy()) m_zanim.SetTrigger("emote_" + emote);
     }
 
-    public override float GetStamina()
+    public float GetStamina()
     {
         return m_stamina;
     }
 
-    public override bool HaveStamina(float amount = 0f)
+    public override bool HaveStamina(float amount)
     {
         return m_stamina >= amount;
     }
@@ -173,9 +165,9 @@ public class Player : Humanoid
         if (m_staminaRegenTimer <= 0f) m_stamina = Mathf.Min(m_maxStamina, m_stamina + m_staminaRegen * dt);
     }
 
-    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    public override void Message(MessageHud.MessageType type, string msg)
     {
-        if (this == m_localPlayer && MessageHud.instance) MessageHud.instance.ShowMessage(type, msg);
+        if (this == m_localPlayer && MessageHud.instance) MessageHud.instance.ShowMessage(msg);
     }
 
     public override Skills GetSkills()
@@ -185,7 +177,7 @@ public class Player : Humanoid
 
     public override float GetSkillFactor(Skills.SkillType skill)
     {
-        return m_skills ? m_skills.GetSkillFactor(skill) : 0f;
+        return m_skills.GetSkillFactor(skill);
     }
 
     // The stand-in's factor is plain: it follows the skill level with no randomness.
@@ -194,9 +186,8 @@ public class Player : Humanoid
         return Mathf.Lerp(0.4f, 1f, GetSkillFactor(skill));
     }
 
-    public override void RaiseSkill(Skills.SkillType skill, float value = 1f)
+    public override void RaiseSkill(Skills.SkillType skill, float value)
     {
-        if (!m_skills) return;
         float modifier = 1f;
         GetSEMan().ModifyRaiseSkill(skill, ref modifier);
         m_skills.RaiseSkill(skill, value * modifier);
@@ -243,21 +234,10 @@ public class Player : Humanoid
         return m_currentStation;
     }
 
-    public void QueueEquipAction(ItemDrop.ItemData item)
-    {
-        QueueAction(item, MinorActionData.ActionType.Equip);
-    }
-
     public void QueueUnequipAction(ItemDrop.ItemData item)
     {
-        QueueAction(item, MinorActionData.ActionType.Unequip);
-    }
-
-    private void QueueAction(ItemDrop.ItemData item, MinorActionData.ActionType type)
-    {
-        if (item == null) return;
         RemoveEquipAction(item);
-        m_actionQueue.Add(new MinorActionData { m_type = type, m_item = item, m_duration = item.m_shared.m_equipDuration });
+        m_actionQueue.Add(new MinorActionData { m_item = item, m_duration = item.m_shared.m_equipDuration });
     }
 
     public void RemoveEquipAction(ItemDrop.ItemData item)
@@ -265,25 +245,21 @@ public class Player : Humanoid
         m_actionQueue.RemoveAll(a => a.m_item == item);
     }
 
-    // The first queued action plays its animation for its duration, then equips or unequips its item.
+    // The first queued action plays the "equipping" animation for its duration, then unequips its item.
     private void UpdateActionQueue(float dt)
     {
         if (m_actionQueue.Count == 0) return;
         MinorActionData action = m_actionQueue[0];
-        if (m_actionAnimation == null && !string.IsNullOrEmpty(action.m_animation))
+        if (m_actionAnimation == null)
         {
-            m_actionAnimation = action.m_animation;
-            if (m_zanim) m_zanim.SetBool(m_actionAnimation, true);
+            m_actionAnimation = "equipping";
+            m_zanim.SetBool(m_actionAnimation, true);
         }
         action.m_time += dt;
         if (action.m_time < action.m_duration) return;
         m_actionQueue.RemoveAt(0);
-        if (m_actionAnimation != null)
-        {
-            if (m_zanim) m_zanim.SetBool(m_actionAnimation, false);
-            m_actionAnimation = null;
-        }
-        if (action.m_type == MinorActionData.ActionType.Equip) EquipItem(action.m_item);
-        else UnequipItem(action.m_item);
+        m_zanim.SetBool(m_actionAnimation, false);
+        m_actionAnimation = null;
+        UnequipItem(action.m_item);
     }
 }

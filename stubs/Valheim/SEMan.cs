@@ -13,16 +13,12 @@ public class SEMan
         m_character = character;
     }
 
-    // An effect already present is kept (its time restarted when asked); otherwise a copy is added.
+    // An effect already present is kept; otherwise a copy is added.
     public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f, int variant = -1)
     {
         if (!statusEffect) return null;
         StatusEffect existing = GetStatusEffect(statusEffect.NameHash());
-        if (existing)
-        {
-            if (resetTime) existing.m_time = 0f;
-            return existing;
-        }
+        if (existing) return existing;
         StatusEffect clone = statusEffect.Clone();
         clone.Setup(m_character);
         m_statusEffects.Add(clone);
@@ -34,8 +30,6 @@ public class SEMan
         StatusEffect effect = GetStatusEffect(nameHash);
         if (!effect) return false;
         m_statusEffects.Remove(effect);
-        effect.Stop();
-        if (!quiet) m_character.Message(MessageHud.MessageType.TopLeft, effect.m_name + " ended");
         Object.Destroy(effect);
         return true;
     }

@@ -6,7 +6,6 @@ public class Skills : MonoBehaviour
 {
     public enum SkillType
     {
-        None = 0,
         Swords = 1,
         Blocking = 6,
         Unarmed = 11
@@ -14,7 +13,6 @@ public class Skills : MonoBehaviour
 
     public class Skill
     {
-        public SkillType m_type;
         public float m_level;
         public float m_accumulator;
 
@@ -43,9 +41,9 @@ public class Skills : MonoBehaviour
         m_player = GetComponent<Player>();
     }
 
-    public void RaiseSkill(SkillType skillType, float factor = 1f)
+    public void RaiseSkill(SkillType skillType, float factor)
     {
-        if (skillType != SkillType.None) GetSkill(skillType).Raise(factor);
+        GetSkill(skillType).Raise(factor);
     }
 
     public float GetSkillLevel(SkillType skillType)
@@ -64,7 +62,7 @@ public class Skills : MonoBehaviour
     {
         if (!m_skillData.TryGetValue(skillType, out Skill skill))
         {
-            skill = new Skill { m_type = skillType };
+            skill = new Skill();
             m_skillData[skillType] = skill;
         }
         return skill;

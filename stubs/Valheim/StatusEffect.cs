@@ -24,18 +24,18 @@ public class StatusEffect : ScriptableObject
         return clone;
     }
 
-    public virtual void Setup(Character character)
+    public void Setup(Character character)
     {
         m_character = character;
         m_time = 0f;
     }
 
-    public virtual void UpdateStatusEffect(float dt)
+    public void UpdateStatusEffect(float dt)
     {
         m_time += dt;
     }
 
-    public virtual bool IsDone()
+    public bool IsDone()
     {
         return m_ttl > 0f && m_time >= m_ttl;
     }
@@ -45,18 +45,9 @@ public class StatusEffect : ScriptableObject
         return m_time;
     }
 
-    public float GetRemaningTime()
-    {
-        return m_ttl - m_time;
-    }
-
     public virtual string GetIconText()
     {
-        return m_ttl > 0f ? Mathf.Max(0f, GetRemaningTime()).ToString("0") + "s" : "";
-    }
-
-    public virtual void Stop()
-    {
+        return m_ttl > 0f ? Mathf.Max(0f, m_ttl - m_time).ToString("0") + "s" : "";
     }
 
     public virtual void ModifySkillLevel(Skills.SkillType skill, ref float level)

@@ -9,7 +9,7 @@ public class Vagon : MonoBehaviour, Interactable
 
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
-        if (hold || !character) return false;
+        if (hold) return false;
         if (IsAttached(character)) Detach();
         else AttachTo(character.gameObject);
         return true;
@@ -17,7 +17,7 @@ public class Vagon : MonoBehaviour, Interactable
 
     public bool IsAttached(Character character)
     {
-        return character && m_attachedObject == character.gameObject;
+        return m_attachedObject == character.gameObject;
     }
 
     public void AttachTo(GameObject go)

@@ -23,14 +23,6 @@ public class VisEquipment : MonoBehaviour
     private int m_currentLegItemHash;
     private int m_currentHelmetItemHash;
 
-    public void SetLeftItem(string name) { SetItem(VisSlot.HandLeft, name); }
-    public void SetRightItem(string name) { SetItem(VisSlot.HandRight, name); }
-    public void SetLeftBackItem(string name) { SetItem(VisSlot.BackLeft, name); }
-    public void SetRightBackItem(string name) { SetItem(VisSlot.BackRight, name); }
-    public void SetChestItem(string name) { SetItem(VisSlot.Chest, name); }
-    public void SetLegItem(string name) { SetItem(VisSlot.Legs, name); }
-    public void SetHelmetItem(string name) { SetItem(VisSlot.Helmet, name); }
-
     public void SetItem(VisSlot slot, string name)
     {
         int hash = string.IsNullOrEmpty(name) ? 0 : name.GetStableHashCode();

@@ -63,7 +63,6 @@ public class ZDO
 
     public void Set(int hash, int value) { m_values[hash] = value; }
     public void Set(int hash, float value) { m_values[hash] = value; }
-    public void Set(int hash, bool value) { m_values[hash] = value; }
 }
 
 public class ZDOMan

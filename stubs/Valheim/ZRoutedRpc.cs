@@ -24,20 +24,11 @@ public class ZRoutedRpc
         }
         if (targetPeerID == self || targetPeerID == Everybody)
         {
-            Handle(self, methodName, parameters);
+            DeliverFrom(self, methodName, parameters);
         }
     }
 
     public void DeliverFrom(long sender, string methodName, params object[] parameters)
-    {
-        if (ZNet.instance.GetPeer(sender) == null)
-        {
-            throw new InvalidOperationException("No peer " + sender + " in ZNet");
-        }
-        Handle(sender, methodName, parameters);
-    }
-
-    private void Handle(long sender, string methodName, object[] parameters)
     {
         if (m_functions.TryGetValue(methodName, out Action<long, object[]> f))
         {
