@@ -44,7 +44,7 @@ public class LoadTests
         Assert.Contains(Harmony.GetAllPatchedMethods(), method => method.DeclaringType == typeof(Character) && method.Name == "UpdateWalking");
 
         UnityEngine.Object.DestroyImmediate(host.Plugin.gameObject);
-        Assert.Empty(Harmony.GetAllPatchedMethods().Where(method => Harmony.GetPatchInfo(method).Owners.Contains(Plugin.PluginGuid)));
+        Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), method => Harmony.GetPatchInfo(method).Owners.Contains(Plugin.PluginGuid));
     }
 
     [Fact]
