@@ -32,6 +32,17 @@ public class CounterHeavyTests
     static void Press(Player p, bool secondary = false, bool block = false, bool jump = false, bool attack = false, Vector3 move = default)
         => p.SetControls(move, attack, false, secondary, false, block, false, jump, false, false, false, false);
 
+    /// <summary>A creature in reach whose parried hit has earned the player a charge.</summary>
+    static Humanoid Charged(TestHost host, Player player)
+    {
+        Humanoid creature = Creature(host, new Vector3(0f, 0f, 1.6f));
+        TestHost.Frames(2);
+        Parry(player, creature);
+        TestHost.Frames(10);
+        Assert.NotNull(Ready(player));
+        return creature;
+    }
+
     /// <summary>The creature's blockable hit lands while the player has just raised the block.</summary>
     static void Parry(Player p, Character creature)
     {
@@ -119,11 +130,7 @@ public class CounterHeavyTests
     public void WithNoTargetInReachTheCounterWhiffsAndMissRecoveryBlocksAttacks()
     {
         using var host = Start(out Player player, out _);
-        Humanoid creature = Creature(host, new Vector3(0f, 0f, 1.6f));
-        TestHost.Frames(2);
-        Parry(player, creature);
-        TestHost.Frames(10);
-        Assert.NotNull(Ready(player));
+        Humanoid creature = Charged(host, player);
         creature.transform.position = new Vector3(0f, 0f, -8f);
         TestHost.Seconds(1f);
 
@@ -145,11 +152,7 @@ public class CounterHeavyTests
     public void ChargeExpiresAfterDurationSecondsUnlessInfinite()
     {
         using var host = Start(out Player player, out _);
-        Humanoid creature = Creature(host, new Vector3(0f, 0f, 1.6f));
-        TestHost.Frames(2);
-        Parry(player, creature);
-        TestHost.Frames(10);
-        Assert.NotNull(Ready(player));
+        Humanoid creature = Charged(host, player);
         TestHost.Seconds(CounterHeavyConfig.Duration.Value - 0.5f);
         Assert.NotNull(Ready(player));
         TestHost.Seconds(0.5f);
