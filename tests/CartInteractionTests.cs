@@ -37,7 +37,7 @@ public class CartInteractionTests
     }
 
     [Fact]
-    public void PullingACartWithBootsWalksFaster()
+    public void CartBonusFollowsSettingWeaponAndDetach()
     {
         using var host = Start();
         Player player = host.Player;
@@ -49,20 +49,8 @@ public class CartInteractionTests
         Assert.True(player.Interact(cart.gameObject, false, false));
         Assert.True(cart.IsAttached(player));
         Assert.Equal(1.25f, WalkOneSecond(player) / alone, 3);
-
         Assert.Contains("Hauler's Stride", boots.GetTooltip());
         Assert.Contains("+25%", boots.GetTooltip());
-    }
-
-    [Fact]
-    public void CartBonusFollowsSettingWeaponAndDetach()
-    {
-        using var host = Start();
-        Player player = host.Player;
-        Equip(player, "MKS_MeadowsBoots");
-        float alone = WalkOneSecond(player);
-        var cart = host.Spawn("Cart", player.transform.position - Vector3.forward * 2f).GetComponent<Vagon>();
-        Assert.True(player.Interact(cart.gameObject, false, false));
 
         CartPullPassive.Speed.Value = 2f;
         Assert.Equal(2f, WalkOneSecond(player) / alone, 3);

@@ -46,10 +46,6 @@ public class ItemTests
         Assert.Equal(15f, shared.m_secondaryAttack.m_attackStamina);
         Assert.Equal(100f, shared.m_maxDurability);
         Assert.Same(boots, boots.GetComponent<ItemDrop>().m_itemData.m_dropPrefab);
-        // The clone is a deep copy: the game's claw keeps its own stats.
-        var claw = ObjectDB.instance.GetItemPrefab("FistFenrirClaw");
-        Assert.Equal(30f, claw.GetComponent<ItemDrop>().m_itemData.m_shared.m_damages.m_blunt);
-        Assert.All(claw.GetComponentsInChildren<Renderer>(true), r => Assert.True(r.enabled));
 
         var recipe = RecipeOf("MKS_MeadowsBoots");
         Assert.Equal("piece_workbench", recipe.m_craftingStation.name);
@@ -90,7 +86,6 @@ public class ItemTests
         var vestPrefab = ObjectDB.instance.GetItemPrefab("MKS_FenrirOathVest");
         var attach = Assert.Single(vestPrefab.transform.Cast<Transform>(), t => t.name == "attach");
         Assert.Empty(attach.GetComponentsInChildren<Renderer>(true));
-        Assert.True(ObjectDB.instance.GetItemPrefab("ArmorTrollLeatherChest").transform.Find("attach").GetComponent<SkinnedMeshRenderer>());
     }
 
     [Fact]

@@ -20,6 +20,7 @@ public static class Chainloader
     public static List<BaseUnityPlugin> Start(string pluginPath, string rootPath)
     {
         var plugins = new List<BaseUnityPlugin>();
+        Jotunn.Managers.ItemManager.Reset();
         PendingLocation = pluginPath;
         PendingRoot = rootPath;
         foreach (var type in Assembly.LoadFrom(pluginPath).GetTypes().Where(t => t.IsSubclassOf(typeof(BaseUnityPlugin))))

@@ -1,16 +1,18 @@
 // Stand-in for BepInEx's configuration: a settings file of sections and keys bound to typed entries
-// that clamp and report changes.
+// that clamp and report changes. A value that cannot be read is logged and the entry keeps its default.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using BepInEx.Logging;
 
 namespace BepInEx.Configuration;
 
 public class ConfigFile
 {
+    private static readonly ManualLogSource Log = new ManualLogSource("Config");
     private readonly string _path;
     private readonly List<ConfigEntryBase> _entries = new List<ConfigEntryBase>();
     // Values read from the file, taken over by the keys as they are bound.
@@ -27,9 +29,18 @@ public class ConfigFile
 
     public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
     {
-        var value = _read.TryGetValue((section, key), out var text)
-            ? (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture)
-            : defaultValue;
+        var value = defaultValue;
+        if (_read.TryGetValue((section, key), out var text))
+        {
+            try
+            {
+                value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
+            }
+            catch (FormatException)
+            {
+                Log.LogWarning($"Value \"{text}\" of [{section}] {key} could not be read; the default is kept.");
+            }
+        }
         var entry = new ConfigEntry<T>(this, section, key, configDescription, defaultValue, value);
         _entries.Add(entry);
         Save();

@@ -1,6 +1,6 @@
 // Stand-in for the item/skill library's managers: clones items and registers them, their recipes
-// and status effects with the game's ObjectDB and ZNetScene, adds skills and translations, and
-// announces when the game's prefabs exist.
+// and status effects with every ObjectDB and ZNetScene the game creates, adds skills and
+// translations, and announces when the game's prefabs exist.
 using System;
 using System.Collections.Generic;
 using Jotunn.Configs;
@@ -39,19 +39,50 @@ public class PrefabManager
 public class ItemManager
 {
     private static ItemManager _instance;
+    // Kept for the whole game, and put into each ObjectDB and ZNetScene that awakes later.
+    private readonly List<CustomItem> _items = new List<CustomItem>();
+    private readonly List<CustomStatusEffect> _statusEffects = new List<CustomStatusEffect>();
 
     public static ItemManager Instance => _instance ??= new ItemManager();
 
-    /// <summary>Puts the item into the current ObjectDB and ZNetScene, and its recipe into the ObjectDB.</summary>
+    /// <summary>Called by the loader at each start: a new game keeps nothing from an earlier one.</summary>
+    internal static void Reset() => _instance = null;
+
+    /// <summary>Puts the item into the current ObjectDB and ZNetScene, and its recipe into the ObjectDB.
+    /// A name that was already added is refused.</summary>
     public void AddItem(CustomItem customItem)
     {
-        ObjectDB.instance.m_items.Add(customItem.ItemPrefab);
-        ZNetScene.instance.m_prefabs.Add(customItem.ItemPrefab);
-        ObjectDB.instance.m_recipes.Add(customItem.Recipe);
+        if (_items.Exists(i => i.ItemPrefab.name == customItem.ItemPrefab.name)) return;
+        _items.Add(customItem);
+        Register(customItem, ObjectDB.instance, ZNetScene.instance);
     }
 
-    public void AddStatusEffect(CustomStatusEffect customStatusEffect) =>
-        ObjectDB.instance.m_StatusEffects.Add(customStatusEffect.StatusEffect);
+    public void AddStatusEffect(CustomStatusEffect customStatusEffect)
+    {
+        if (_statusEffects.Exists(e => e.StatusEffect.name == customStatusEffect.StatusEffect.name)) return;
+        _statusEffects.Add(customStatusEffect);
+        if (ObjectDB.instance) AddOnce(ObjectDB.instance.m_StatusEffects, customStatusEffect.StatusEffect);
+    }
+
+    /// <summary>Called by the game's ZNetScene and ObjectDB in their Awake, before the prefabs-available event.</summary>
+    internal void Register(ObjectDB objectDB, ZNetScene zNetScene)
+    {
+        if (objectDB) foreach (var effect in _statusEffects) AddOnce(objectDB.m_StatusEffects, effect.StatusEffect);
+        foreach (var item in _items) Register(item, objectDB, zNetScene);
+    }
+
+    private static void Register(CustomItem item, ObjectDB objectDB, ZNetScene zNetScene)
+    {
+        if (zNetScene) AddOnce(zNetScene.m_prefabs, item.ItemPrefab);
+        if (!objectDB) return;
+        AddOnce(objectDB.m_items, item.ItemPrefab);
+        AddOnce(objectDB.m_recipes, item.Recipe);
+    }
+
+    private static void AddOnce<T>(List<T> list, T value)
+    {
+        if (!list.Contains(value)) list.Add(value);
+    }
 }
 
 public class SkillManager

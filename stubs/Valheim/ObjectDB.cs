@@ -24,6 +24,7 @@ public class ObjectDB : MonoBehaviour
             AddEffect(item.m_itemData.m_shared.m_equipStatusEffect);
             AddEffect(item.m_itemData.m_shared.m_setStatusEffect);
         }
+        Jotunn.Managers.ItemManager.Instance.Register(this, ZNetScene.instance);
         Jotunn.Managers.PrefabManager.Instance.NotifyVanillaPrefabsAvailable();
     }
 

@@ -12,6 +12,7 @@ public class ZNetScene : MonoBehaviour
     {
         instance = this;
         m_prefabs.AddRange(GamePrefabs.Create());
+        Jotunn.Managers.ItemManager.Instance.Register(null, this);
     }
 
     private void OnDestroy()
