@@ -447,7 +447,7 @@ namespace MixKickingFightingStyle
                     bool practice = kind == 7;
                     CounterChargeState clients = Charge(aid);
                     if (!CounterHeavyConfig.Enabled.Value || p.IsDead() || For(p) != null || CrescentNetwork.ServerBusy(aid) || clients.Recovering(Time.time) || float.IsNaN(stamina) || float.IsInfinity(stamina) ||
-                        !KickBootVisuals.TryGetEquippedTier(p, out _) || (practice && (target == null || !target.IsDummy) || (vid != ZDOID.None && (target == null || target.IsBoss || !InReach(p, target)))))
+                        !KickBootVisuals.TryGetEquippedTier(p, out _) || (practice && (target == null || !target.IsDummy) || (vid != ZDOID.None && (target == null || target.IsBoss || VictimPinned(vid) || !InReach(p, target)))))
                     { SendSimple(sender, 6, aid, generation); return; }
                     ItemDrop.ItemData clientWeapon = KickBootVisuals.GetRightItem(p);
                     // The cost is recomputed from the server's own copy of the weapon. The
@@ -624,6 +624,8 @@ namespace MixKickingFightingStyle
 
         static ZDO NetObject(ZDOID id) { return id != ZDOID.None && ZDOMan.instance != null ? ZDOMan.instance.GetZDO(id) : null; }
         static bool Exists(ZDOID id) { return NetObject(id) != null; }
+        // A target already pinned by another session cannot be countered a second time.
+        static bool VictimPinned(ZDOID id) { foreach (KeyValuePair<ZDOID, CounterHeavySession> kv in Sessions) if (!kv.Value.Broken && kv.Value.HasTarget && kv.Value.VictimId == id) return true; return false; }
         static bool RemoteAlive(ZDOID id) { ZDO z = NetObject(id); return z != null && z.GetFloat(ZDOVars.s_health, 1f) > 0f; }
         static bool NetworkBoots(ZDOID id) { ZDO z = NetObject(id); return z != null && KickBootVisuals.IsBootHash(z.GetInt(ZDOVars.s_rightItem, 0)); }
         static GameObject NetPrefab(ZDO z) { return z != null && ZNetScene.instance ? ZNetScene.instance.GetPrefab(z.GetPrefab()) : null; }
@@ -661,7 +663,7 @@ namespace MixKickingFightingStyle
             ZDO v = null;
             // Remote range is 3.25 m, wider than the 2.5 m client check, to allow for position
             // lag.
-            if ((practice && vid == ZDOID.None) || (vid != ZDOID.None && (!RemoteTarget(vid, practice, out v) || (a.GetPosition() - v.GetPosition()).sqrMagnitude > 3.25f * 3.25f)))
+            if ((practice && vid == ZDOID.None) || (vid != ZDOID.None && (VictimPinned(vid) || !RemoteTarget(vid, practice, out v) || (a.GetPosition() - v.GetPosition()).sqrMagnitude > 3.25f * 3.25f)))
             { Trace("Remote counter rejected: invalid target or range."); SendSimple(sender, 6, aid, generation); return; }
             Vector3 dir = v != null ? v.GetPosition() - a.GetPosition() : a.GetRotation() * Vector3.forward; dir.y = 0f;
             if (dir.sqrMagnitude < .01f) { SendSimple(sender, 6, aid, generation); return; }

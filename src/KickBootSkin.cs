@@ -101,7 +101,7 @@ public sealed class KickBootSkin : MonoBehaviour
             calibration.Scale.x,
             calibration.Scale.y,
             calibration.Scale.z);
-        Bounds bounds = new(foot.position, Vector3.one * radius);
+        Bounds bounds = new(foot.position, Vector3.one * radius * 2f);
         foreach (SkinnedMeshRenderer renderer in _renderers)
         {
             renderer.bounds = bounds;

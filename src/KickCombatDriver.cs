@@ -24,7 +24,7 @@ internal sealed class KickCombatDriver : MonoBehaviour
     private static readonly FieldInfo BodyField = AccessTools.Field(typeof(Character), "m_body");
     private readonly List<AnimatorClipInfo> _clipInfo = new(4);
 
-    internal bool Recovery => _window.Recovery(Time.time);
+    internal bool Recovery => _window.Recovery(Time.time) && Alive;
     internal bool WindupLocked => _window.PrimaryCancelLocked(Time.time) && Alive;
     internal void SwingTriggered() { _window.SwingTriggered(Time.time); }
     internal bool MovementLocked => _window.HeavyActive && Alive;

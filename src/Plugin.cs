@@ -175,6 +175,8 @@ public sealed class Plugin : BaseUnityPlugin
         int registered = 0;
         foreach (var tier in Tiers)
         {
+            // A tier that an earlier attempt registered is counted, not cloned again.
+            if (ObjectDB.instance.GetItemPrefab(tier.PrefabName)) { registered++; continue; }
             try
             {
                 var config = new ItemConfig

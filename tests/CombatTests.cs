@@ -146,6 +146,18 @@ public class CombatTests
         Press(player, jump: true);
         Assert.False(player.IsOnGround());
         Assert.True(player.EquipItem(claw));
+
+        // A stagger during recovery lifts its lock at once: the boots come off in that same frame.
+        TestHost.Seconds(1f);
+        ItemDrop.ItemData boots = EquipLoadedBoots(player);
+        Press(player, secondary: true);
+        while (player.InAttack()) TestHost.Frames(1);
+        TestHost.Frames(2);
+        player.QueueUnequipAction(boots);
+        Assert.Same(boots, player.GetRightItem());
+        player.Stagger(-Vector3.forward);
+        player.QueueUnequipAction(boots);
+        Assert.Null(player.GetRightItem());
     }
 
     [Fact]

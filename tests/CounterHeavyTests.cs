@@ -209,7 +209,7 @@ public class CounterHeavyTests
     }
 
     [Fact]
-    public void StartRequestFromAPeerWhoseCharacterIsNotTheRequestedOneIsRefused()
+    public void StartRequestFromAPeerWhoseCharacterIsNotTheRequestedOneOrWhoseTargetIsPinnedIsRefused()
     {
         using var host = Start(out Player player, out _);
         Character dummy = host.Spawn("TrainingDummy", new Vector3(0f, 0f, 1.6f)).GetComponent<Character>();
@@ -236,5 +236,15 @@ public class CounterHeavyTests
         ZRoutedRpc.instance.DeliverFrom(peer.m_uid, RequestRpc, Request(remote.GetZDOID()));
         Assert.True(Session(remote)?.RemoteServerSession);
         Assert.Contains(ZRoutedRpc.instance.m_sent, m => m.Target == ZRoutedRpc.Everybody);
+
+        // A second peer's start on the dummy that the first one has pinned is refused.
+        Player other = host.Spawn("Player", new Vector3(-1f, 0f, 0f)).GetComponent<Player>();
+        other.EquipItem(TestHost.Item("MKS_MeadowsBoots"));
+        ZNetPeer otherPeer = ZNet.instance.AddPeer(other.GetZDOID());
+        other.GetComponent<ZNetView>().GetZDO().SetOwner(otherPeer.m_uid);
+        TestHost.Frames(1);
+        ZRoutedRpc.instance.DeliverFrom(otherPeer.m_uid, RequestRpc, Request(other.GetZDOID()));
+        Assert.Null(Session(other));
+        Assert.Contains(ZRoutedRpc.instance.m_sent, m => m.Target == otherPeer.m_uid);
     }
 }

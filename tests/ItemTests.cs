@@ -117,29 +117,39 @@ public class ItemTests
     }
 
     [Fact]
-    public void RegistrationBeforeTheClawExistsIsRetriedOnTheNextEvent()
+    public void ATierThatFailsIsRetriedOnTheNextEventAndTheOthersAreNotMadeAgain()
     {
-        using var host = new TestHost().Load();
-        UnityEngine.SceneManagement.SceneManager.LoadScene("main");
-        host.Objects.Add(new GameObject("ZNet").AddComponent<ZNet>().gameObject);
-        host.Objects.Add(new GameObject("_NetScene").AddComponent<ZNetScene>().gameObject);
-        Assert.Equal(1, ZNetScene.instance.m_prefabs.RemoveAll(p => p.name == "FistFenrirClaw"));
-        host.Objects.Add(new GameObject("ObjectDB").AddComponent<ObjectDB>().gameObject);
-        foreach (string biome in Biomes)
+        var log = new VisualTests.LogLines();
+        BepInEx.Logging.Logger.Listeners.Add(log);
+        try
         {
-            Assert.False(ObjectDB.instance.GetItemPrefab("MKS_" + biome + "Boots"));
-            Assert.Null(RecipeOf("MKS_" + biome + "Boots"));
-        }
+            using var host = new TestHost().Load();
+            UnityEngine.SceneManagement.SceneManager.LoadScene("main");
+            host.Objects.Add(new GameObject("ZNet").AddComponent<ZNet>().gameObject);
+            host.Objects.Add(new GameObject("_NetScene").AddComponent<ZNetScene>().gameObject);
+            Assert.Equal(1, ZNetScene.instance.m_prefabs.RemoveAll(p => p.name == "FrostCore"));
+            host.Objects.Add(new GameObject("ObjectDB").AddComponent<ObjectDB>().gameObject);
+            GameObject meadows = ObjectDB.instance.GetItemPrefab("MKS_MeadowsBoots");
+            Assert.True(meadows);
+            Assert.False(ObjectDB.instance.GetItemPrefab("MKS_DeepNorthBoots"));
+            Assert.Null(RecipeOf("MKS_DeepNorthBoots"));
 
-        // The world is loaded again: a new ZNetScene with the claw and a new ObjectDB fire the event once more.
-        foreach (var item in host.Objects) UnityEngine.Object.DestroyImmediate(item);
-        host.Objects.Clear();
-        host.StartGame();
-        foreach (string biome in Biomes)
-        {
-            Assert.True(ObjectDB.instance.GetItemPrefab("MKS_" + biome + "Boots"), biome);
-            Assert.NotNull(RecipeOf("MKS_" + biome + "Boots"));
+            // The world is loaded again: a new ZNetScene with the core and a new ObjectDB fire the event once more.
+            foreach (var item in host.Objects) UnityEngine.Object.DestroyImmediate(item);
+            host.Objects.Clear();
+            host.StartGame();
+            foreach (string biome in Biomes)
+            {
+                Assert.True(ObjectDB.instance.GetItemPrefab("MKS_" + biome + "Boots"), biome);
+                Assert.NotNull(RecipeOf("MKS_" + biome + "Boots"));
+            }
+            Assert.All(Pieces, piece => Assert.NotNull(RecipeOf(piece)));
+            Assert.Same(meadows, ObjectDB.instance.GetItemPrefab("MKS_MeadowsBoots"));
+            Assert.Single(log.Lines, line => line == "Loaded kicking weapon icon: Meadows");
         }
-        Assert.All(Pieces, piece => Assert.NotNull(RecipeOf(piece)));
+        finally
+        {
+            BepInEx.Logging.Logger.Listeners.Remove(log);
+        }
     }
 }

@@ -12,7 +12,7 @@ namespace Tests;
 
 public class VisualTests
 {
-    private sealed class LogLines : ILogListener
+    internal sealed class LogLines : ILogListener
     {
         public readonly List<string> Lines = new List<string>();
         public void LogEvent(object sender, LogEventArgs eventArgs) => Lines.Add(eventArgs.Data?.ToString() ?? "");
@@ -57,6 +57,13 @@ public class VisualTests
             Assert.True(KickAssetLoader.IsBiomeReady("Meadows"));
             AssertPairAtFeet(driver, rig, "01_Meadows");
             Assert.Contains(log.Lines, line => line.StartsWith("Boot rig calibrated: Visual avatar=player_maleAvatar"));
+            // The boot's culling bounds reach up to the knee that its upper anchor is stretched to.
+            Vector3 knee = Get<Transform>(driver, "_leftKnee").position;
+            foreach (SkinnedMeshRenderer skin in Get<GameObject>(driver, "_leftInstance").GetComponentsInChildren<SkinnedMeshRenderer>(true))
+            {
+                Vector3 away = knee - skin.bounds.center;
+                Assert.True(Mathf.Abs(away.x) <= skin.bounds.extents.x && Mathf.Abs(away.y) <= skin.bounds.extents.y && Mathf.Abs(away.z) <= skin.bounds.extents.z, $"knee {knee} outside {skin.bounds.center} ± {skin.bounds.extents}");
+            }
 
             // The boot follows its foot when the bone moves.
             Transform leftFoot = rig.GetBoneTransform(HumanBodyBones.LeftFoot);
