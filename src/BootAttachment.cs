@@ -132,7 +132,7 @@ namespace MixKickingFightingStyle
             if (offset < 0.01f * proportion || offset > 0.25f * proportion) offset = 0.1f * proportion;
             // Non-native depth covers sole height plus 55% of the shin, relative to the model's
             // 0.4165 unit height.
-            float depth = (offset + shin * 0.55f) / 0.41649997f;
+            float depth = (offset + shin * 0.55f) / (SoleDepth + ShaftTop);
             if (nativeMount) depth = offset / SoleDepth;
             float width = widthProportion;
             if (nativeMount)

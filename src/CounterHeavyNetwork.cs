@@ -535,7 +535,7 @@ namespace MixKickingFightingStyle
                     {
                         s = new CounterHeavySession { Player = p2, Victim = attacker, Target = target, Practice = target != null && target.IsDummy && generation == 0,
                             AttackerId = aid, VictimId = vid, Token = token,
-                            Began = Time.time - Mathf.Clamp(t, 0f, 2.3f), Anchor = anchor, Forward = fwd,
+                            Began = Time.time - Mathf.Clamp(t, 0f, CounterHeavyTimeline.Duration), Anchor = anchor, Forward = fwd,
                             Weapon = KickBootVisuals.GetRightItem(p2), DamageScale = scale, ChargeGeneration = generation };
                         Sessions[aid] = s;
                     }

@@ -8,7 +8,7 @@ internal sealed class CrescentDamageLedger<T> {
  /// Only the first hit on a target adds the initial damage. Each tick adds half a second's worth of
  /// damage per second.
  /// </summary>
- internal float Scale(T target,bool tick,float initial,float dps)=>(struck.Add(target)?initial:0)+(tick?dps*.5f:0);
+ internal float Scale(T target,bool tick,float initial,float dps)=>(struck.Add(target)?initial:0)+(tick?dps*CrescentTiming.Tick:0);
  internal bool Contains(T target)=>struck.Contains(target);
  internal void Clear()=>struck.Clear();
 }
@@ -18,14 +18,14 @@ internal sealed class CrescentTicks {
  /// <summary>
  /// Ticks start half a second after arrival. Further arrival calls are ignored until Retarget.
  /// </summary>
- internal void Arrive(float elapsed){if(arrived)return;arrived=true;next=elapsed+.5f;}
+ internal void Arrive(float elapsed){if(arrived)return;arrived=true;next=elapsed+CrescentTiming.Tick;}
  internal void Extend(float lifetime){duration=Math.Max(duration,lifetime);}
  internal void Retarget(){arrived=false;}
  /// <summary>
  /// Ticks never pass the lifetime. Extend only lengthens it, so ticks scheduled earlier still
  /// apply.
  /// </summary>
- internal bool Take(float elapsed){if(!arrived||float.IsNaN(elapsed)||float.IsInfinity(elapsed)||next>Math.Min(elapsed,duration))return false;next+=.5f;return true;}
+ internal bool Take(float elapsed){if(!arrived||float.IsNaN(elapsed)||float.IsInfinity(elapsed)||next>Math.Min(elapsed,duration))return false;next+=CrescentTiming.Tick;return true;}
 }
 
 internal sealed class CrescentKillBudget<T> {

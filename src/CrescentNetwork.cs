@@ -158,7 +158,7 @@ namespace MixKickingFightingStyle
                 // check, so every confirmed hit shows, lethal or not.
                 ZPackage feedback = Header(9, actorId, victimId, token);
                 feedback.Write(center);
-                routed.InvokeRoutedRPC(0L, State, feedback);
+                routed.InvokeRoutedRPC(ZRoutedRpc.Everybody, State, feedback);
                 if (!lethal || s.Practice || CrescentTargets.NetworkDummy(victim)) return;
                 // Kills.Credit returns the extension for this victim, bounded by MaxExtension.
                 // Expiry moves with Duration so the server scan does not end a wave that a kill
@@ -174,7 +174,7 @@ namespace MixKickingFightingStyle
                 // Kind 7 tells clients the new duration and whether the owner should pick a new
                 // target.
                 q2.Write(s.NeedsRetarget && s.Target == victimId);
-                routed.InvokeRoutedRPC(0L, State, q2);
+                routed.InvokeRoutedRPC(ZRoutedRpc.Everybody, State, q2);
             }
             catch (Exception e) { KickAnimations.Log?.LogWarning("Crescent receipt rejected: " + e.GetType().Name); }
         }
@@ -191,7 +191,7 @@ namespace MixKickingFightingStyle
                 || (z.GetPosition() - s.LastKilledPosition).sqrMagnitude > Mathf.Pow(CrescentConfig.RetargetRange.Value + 2f, 2f)) return;
             s.NeedsRetarget = false; s.Target = next;
             ZPackage q = Header(8, aid, next, token);
-            routed.InvokeRoutedRPC(0L, State, q);
+            routed.InvokeRoutedRPC(ZRoutedRpc.Everybody, State, q);
         }
 
         /// <summary>
@@ -369,7 +369,7 @@ namespace MixKickingFightingStyle
                 z.Write(s.Generation); z.Write(s.Practice);
             }
             if (kind == 3) z.Write(s.Origin);
-            routed.InvokeRoutedRPC(0L, State, z);
+            routed.InvokeRoutedRPC(ZRoutedRpc.Everybody, State, z);
         }
 
         /// <summary>

@@ -450,7 +450,7 @@ namespace MixKickingFightingStyle
         /// <summary>
         /// A sequence with a target lasts 2.3 s; one with no target lasts 0.75 s.
         /// </summary>
-        internal float Duration { get { return HasTarget ? 2.3f : .75f; } }
+        internal float Duration { get { return HasTarget ? CounterHeavyTimeline.Duration : CounterHeavyTimeline.WhiffDuration; } }
         internal readonly CounterImpactCursor Impacts = new CounterImpactCursor();
     }
 
