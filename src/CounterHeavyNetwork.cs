@@ -67,7 +67,7 @@ namespace MixKickingFightingStyle
         /// <summary>
         /// Unity's bool conversion treats a destroyed ZNet as false, not only a null reference.
         /// </summary>
-        static bool Server => (bool)ZNet.instance && ZNet.instance.IsServer();
+        static bool Server => ZNet.instance && ZNet.instance.IsServer();
         internal static bool Owns(Character c) { var z = c ? c.GetComponent<ZNetView>() : null; return z && z.IsValid() && z.IsOwner(); }
 
         static Character Find(ZDOID id)
@@ -152,7 +152,7 @@ namespace MixKickingFightingStyle
         /// </summary>
         internal static void Parried(Player p, Character v)
         {
-            if (!Running || !CounterHeavyConfig.Enabled.Value || !p || !v || v.IsBoss() || v.IsPlayer() || !KickBootVisuals.TryGetEquippedTier(p, out string tier)) return;
+            if (!Running || !CounterHeavyConfig.Enabled.Value || !p || !v || v.IsBoss() || v.IsPlayer() || !KickBootVisuals.TryGetEquippedTier(p, out _)) return;
             parryPlayer = p; parryVictim = v; parryUntil = Time.time + 2f;
             Trace("Parry detected; waiting for local stagger confirmation.");
         }
@@ -395,7 +395,7 @@ namespace MixKickingFightingStyle
             pkg.Write(targetId != ZDOID.None ? targetId : v ? v.GetZDOID() : token != 0 && Sessions.TryGetValue(p.GetZDOID(), out var s) ? s.VictimId : ZDOID.None);
             // The network timestamp is sent only for starts and parries. The server uses it to
             // work out how old the request is.
-            pkg.Write(token); pkg.Write(stamina); pkg.Write(kind == 0 || kind == 7 ? Cost(p) : 0f); pkg.Write(kind == 0 || kind == 7 ? ZNet.instance.GetTime().Ticks : kind == 4 ? ZNet.instance.GetTime().Ticks : 0L);
+            pkg.Write(token); pkg.Write(stamina); pkg.Write(kind == 0 || kind == 7 ? Cost(p) : 0f); pkg.Write(kind == 0 || kind == 7 || kind == 4 ? ZNet.instance.GetTime().Ticks : 0L);
             pkg.Write(kind == 0 || kind == 7 ? pendingGeneration : 0);
             pkg.Write(impact);
             routed.InvokeRoutedRPC(ServerPeer(routed), RequestRpc, pkg);
@@ -637,7 +637,7 @@ namespace MixKickingFightingStyle
             // A dummy is found by faction or by prefab name, so destructible dummies with no
             // Character also count.
             bool dummy = (c && c.GetFaction() == Character.Faction.TrainingDummy) || CounterDummyIdentity.Matches(p.name, string.Empty);
-            if (practice) return dummy && (c || (object)p.GetComponent<IDestructible>() != null || (object)p.GetComponentInChildren<IDestructible>() != null);
+            if (practice) return dummy && (c || p.GetComponent<IDestructible>() != null || p.GetComponentInChildren<IDestructible>() != null);
             return c && !dummy && !z.GetBool(ZDOVars.s_tamed, false) && c.GetFaction() != Character.Faction.Players;
         }
         static void ReceiveRemote(long sender, int kind, ZDOID aid, ZDOID vid, int token, float stamina, float cost, long ticks, int generation)

@@ -290,7 +290,7 @@ namespace MixKickingFightingStyle
         /// </summary>
         private static bool Auth(long sender, ZDOID aid)
         {
-            if (sender == ZNet.GetUID() && Player.m_localPlayer && ((Character)Player.m_localPlayer).GetZDOID() == aid) return true;
+            if (sender == ZNet.GetUID() && Player.m_localPlayer && Player.m_localPlayer.GetZDOID() == aid) return true;
             var peer = ZNet.instance.GetPeer(sender);
             return peer != null && peer.m_characterID == aid && aid != ZDOID.None;
         }
@@ -309,7 +309,7 @@ namespace MixKickingFightingStyle
                 || !KickBootVisuals.TryGetEquippedTier(p, out _)) return;
             rollRewarded = true;
             // The rising sequence number lets the server drop repeated or stale dodge reports.
-            Send(1, ((Character)p).GetZDOID(), ZDOID.None, ++sequence, 0f);
+            Send(1, p.GetZDOID(), ZDOID.None, ++sequence, 0f);
         }
 
         private static void Send(int kind, ZDOID aid, ZDOID target, int token, float stamina, Vector3 releasePoint = default(Vector3))
@@ -495,7 +495,7 @@ namespace MixKickingFightingStyle
                 if (kind == 1)
                 {
                     long expires = q.ReadLong(); float cooldown = q.ReadSingle();
-                    if (p && ((Character)p).GetZDOID() == aid)
+                    if (p && p.GetZDOID() == aid)
                     {
                         // A running cooldown replaces any charge. Otherwise the charge is rebuilt
                         // from the remaining network time, using the server's generation.
@@ -509,7 +509,7 @@ namespace MixKickingFightingStyle
                     }
                     return;
                 }
-                if (kind == 6) { if (p && aid == ((Character)p).GetZDOID() && Local.Generation == token) { pendingUntil = 0f; Local.Cancel(); } return; }
+                if (kind == 6) { if (p && aid == p.GetZDOID() && Local.Generation == token) { pendingUntil = 0f; Local.Cancel(); } return; }
                 if (kind == 2)
                 {
                     CrescentSession s = new CrescentSession { Actor = aid, Target = vid, Token = token,
@@ -521,7 +521,7 @@ namespace MixKickingFightingStyle
                     // stamina from being spent twice.
                     if (Views.ContainsKey(token)) return;
                     s.Player = FindPlayer(aid);
-                    s.Owner = p && ((Character)p).GetZDOID() == aid;
+                    s.Owner = p && p.GetZDOID() == aid;
                     s.Weapon = s.Owner ? KickBootVisuals.GetRightItem(p) : null;
                     Views[token] = s;
                     CrescentAssets.Request();
@@ -530,7 +530,7 @@ namespace MixKickingFightingStyle
                     if (s.Owner)
                     {
                         pendingUntil = 0f;
-                        ((Character)p).UseStamina(s.Cost);
+                        p.UseStamina(s.Cost);
                     }
                     return;
                 }
@@ -595,8 +595,7 @@ namespace MixKickingFightingStyle
         private static void PollInput(Player p)
         {
             if (!Input.Pending(Time.unscaledTime) && !Input.Expired(Time.unscaledTime)) return;
-            string unused;
-            if (!p || p.IsDead() || !CrescentConfig.Enabled.Value || !KickBootVisuals.TryGetEquippedTier(p, out unused)) { Input.Clear(); return; }
+            if (!p || p.IsDead() || !CrescentConfig.Enabled.Value || !KickBootVisuals.TryGetEquippedTier(p, out _)) { Input.Clear(); return; }
             if (Input.Take(Time.unscaledTime) && TryStart(p)) { Input.Clear(); return; }
             if (Input.Expired(Time.unscaledTime))
             {
@@ -628,7 +627,7 @@ namespace MixKickingFightingStyle
             // If the server never answers within 2 seconds, Update drops the pending request and
             // the reservation.
             pendingUntil = Time.time + 2f;
-            Send(practice ? 9 : 2, ((Character)p).GetZDOID(), target.Id, Local.Generation, p.GetStamina());
+            Send(practice ? 9 : 2, p.GetZDOID(), target.Id, Local.Generation, p.GetStamina());
             return true;
         }
 

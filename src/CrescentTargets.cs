@@ -30,7 +30,7 @@ internal static class CrescentTargets
         CounterTarget best = null;
         float score = float.MaxValue;
         Seen.Clear();
-        Vector3 look = ((Character)p).GetLookDir();
+        Vector3 look = p.GetLookDir();
         // A zero look direction would give NaN once normalized, so the body's forward direction is
         // used instead.
         if (look.sqrMagnitude < .0001f) look = p.transform.forward;

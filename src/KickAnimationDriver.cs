@@ -97,7 +97,7 @@ internal sealed class KickAnimationDriver : MonoBehaviour
             if (_bindings.TryGetValue(animator, out Binding existing))
             {
                 // The animator still runs our override, so the binding stays current.
-                if (animator.runtimeAnimatorController == (RuntimeAnimatorController)existing.Override)
+                if (animator.runtimeAnimatorController == existing.Override)
                 {
                     continue;
                 }
@@ -152,7 +152,7 @@ internal sealed class KickAnimationDriver : MonoBehaviour
             if (!pair.Key
                 || !_player
                 || !pair.Key.transform.IsChildOf(_player.transform)
-                || pair.Key.runtimeAnimatorController != (RuntimeAnimatorController)pair.Value.Override)
+                || pair.Key.runtimeAnimatorController != pair.Value.Override)
             {
                 _staleBindings.Add(pair.Key);
             }
@@ -160,7 +160,7 @@ internal sealed class KickAnimationDriver : MonoBehaviour
         foreach (Animator animator in _staleBindings)
         {
             Binding binding = _bindings[animator];
-            if (animator && animator.runtimeAnimatorController == (RuntimeAnimatorController)binding.Override)
+            if (animator && animator.runtimeAnimatorController == binding.Override)
             {
                 animator.runtimeAnimatorController = binding.Original;
             }
@@ -316,7 +316,7 @@ internal sealed class KickAnimationDriver : MonoBehaviour
         RestorePause();
         foreach (Binding binding in _bindings.Values)
         {
-            if (binding.Animator && binding.Animator.runtimeAnimatorController == (RuntimeAnimatorController)binding.Override)
+            if (binding.Animator && binding.Animator.runtimeAnimatorController == binding.Override)
             {
                 binding.Animator.runtimeAnimatorController = binding.Original;
             }

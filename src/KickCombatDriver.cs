@@ -171,7 +171,7 @@ internal static class KickCommitStart
     private static void Postfix(Humanoid __instance, bool secondaryAttack, bool __result)
     {
         // A heavy kick is a secondary attack; a primary one starts a light window.
-        if (!__result || !KickBootVisuals.TryGetEquippedTier(__instance, out string tier)) return;
+        if (!__result || !KickBootVisuals.TryGetEquippedTier(__instance, out _)) return;
         if (__instance is not Player player || !player) return;
         KickBootVisuals.Ensure(player);
         KickCombatDriver.Local(player)?.Begin(secondaryAttack);

@@ -21,9 +21,9 @@ internal static class KickTriggerPatch
         // way through.
         bool ready = KickAnimations.Ready;
         // A miss streams only this biome while the attack remains vanilla.
-        if (!ready && KickBootVisuals.TryGetEquippedTier(player, out string currentBiome))
+        if (!ready)
         {
-            KickAssetLoader.Request(currentBiome);
+            KickAssetLoader.Request(tier);
         }
         int index = 0;
         // Only "unarmed_kick" and "unarmed_attack0" to "unarmed_attack3" are handled; any other
