@@ -329,17 +329,17 @@ namespace MixKickingFightingStyle
         static bool InReach(Player p, CounterTarget target)
         {
             if (!p || target == null || !target.Alive || p.IsDead()) return false;
-            Character attacker = target.Character;
+            Character victim = target.Character;
             // A character already in a counter, as player or victim, cannot be chosen.
-            if (attacker && For(attacker) != null) return false;
+            if (victim && For(victim) != null) return false;
             if (!target.IsDummy)
             {
-                if (!attacker || attacker.IsTamed() || !BaseAI.IsEnemy(p, attacker)) return false;
+                if (!victim || victim.IsTamed() || !BaseAI.IsEnemy(p, victim)) return false;
             }
             // Characters are measured from their feet, while dummies are measured from their
             // centres.
-            Vector3 toTarget = (attacker ? target.Position : target.Center) - (attacker ? p.transform.position : p.GetCenterPoint());
-            if (toTarget.sqrMagnitude > 6.25f || (attacker && Mathf.Abs(toTarget.y) > 1f) || Vector3.Dot(p.transform.forward, toTarget.normalized) < .4f) return false;
+            Vector3 toTarget = (victim ? target.Position : target.Center) - (victim ? p.transform.position : p.GetCenterPoint());
+            if (toTarget.sqrMagnitude > 6.25f || (victim && Mathf.Abs(toTarget.y) > 1f) || Vector3.Dot(p.transform.forward, toTarget.normalized) < .4f) return false;
             Vector3 start = p.GetCenterPoint(), end = target.Center;
             if (Physics.Linecast(start, end, out RaycastHit hit, LayerMask.GetMask("Default", "static_solid", "piece", "terrain"), QueryTriggerInteraction.Ignore) &&
                 !hit.collider.transform.IsChildOf(target.Root.transform) && hit.collider.gameObject != target.Root) return false;
@@ -445,8 +445,8 @@ namespace MixKickingFightingStyle
                     CounterTarget target = FindTarget(vid);
                     Character v = target != null ? target.Character : null;
                     bool practice = kind == 7;
-                    CounterChargeState clients = Charge(aid);
-                    if (!CounterHeavyConfig.Enabled.Value || p.IsDead() || For(p) != null || CrescentNetwork.ServerBusy(aid) || clients.Recovering(Time.time) || float.IsNaN(stamina) || float.IsInfinity(stamina) ||
+                    CounterChargeState charge = Charge(aid);
+                    if (!CounterHeavyConfig.Enabled.Value || p.IsDead() || For(p) != null || CrescentNetwork.ServerBusy(aid) || charge.Recovering(Time.time) || float.IsNaN(stamina) || float.IsInfinity(stamina) ||
                         !KickBootVisuals.TryGetEquippedTier(p, out _) || (practice && (target == null || !target.IsDummy) || (vid != ZDOID.None && (target == null || target.IsBoss || VictimPinned(vid) || !InReach(p, target)))))
                     { SendSimple(sender, 6, aid, generation); return; }
                     ItemDrop.ItemData clientWeapon = KickBootVisuals.GetRightItem(p);
@@ -460,7 +460,7 @@ namespace MixKickingFightingStyle
                     double age = (ZNet.instance.GetTime().Ticks - ticks) / (double)TimeSpan.TicksPerSecond;
                     // The charge must have been valid when the request was sent, at now minus its
                     // age, and must match the reserved generation.
-                    if (!practice && !clients.ConsumeAt(Time.time - age, Time.time, generation)) { SendSimple(sender, 6, aid, generation); return; }
+                    if (!practice && !charge.ConsumeAt(Time.time - age, Time.time, generation)) { SendSimple(sender, 6, aid, generation); return; }
                     var s = new CounterHeavySession { Player = p, Victim = v, Target = target, Practice = practice, AttackerId = aid, VictimId = vid, Peer = sender, Token = ++nextToken,
                         Began = Time.time, Lease = Time.time, Anchor = target != null ? target.Position : p.transform.position, Forward = dir, Weapon = clientWeapon, DamageScale = CounterHeavyConfig.Damage.Value, ChargeGeneration = practice ? 0 : generation, ServerExpires = Time.time + 2f };
                     // Stamina is taken on the host's copy here. Remote owners pay when the kind 0
@@ -524,29 +524,29 @@ namespace MixKickingFightingStyle
                 if (kind == 6) { if (pendingPlayer && pendingPlayer.GetZDOID() == aid && pendingGeneration == generation) { Charge(aid).CancelReservation(generation); pendingUntil = 0f; pendingCancel = false; } return; }
                 if (kind == 0)
                 {
-                    var p2 = Find(aid) as Player;
+                    var player = Find(aid) as Player;
                     CounterTarget target = FindTarget(vid);
-                    Character attacker = target != null ? target.Character : null;
-                    if (!p2 || (vid != ZDOID.None && (target == null || target.IsBoss))) return;
+                    Character victim = target != null ? target.Character : null;
+                    if (!player || (vid != ZDOID.None && (target == null || target.IsBoss))) return;
                     // A session with a different token belongs to an older move, so it is torn
                     // down first.
                     if (Sessions.TryGetValue(aid, out var stale) && stale.Token != token) { EndLocal(stale); Sessions.Remove(aid); }
                     if (!Sessions.TryGetValue(aid, out var s))
                     {
-                        s = new CounterHeavySession { Player = p2, Victim = attacker, Target = target, Practice = target != null && target.IsDummy && generation == 0,
+                        s = new CounterHeavySession { Player = player, Victim = victim, Target = target, Practice = target != null && target.IsDummy && generation == 0,
                             AttackerId = aid, VictimId = vid, Token = token,
                             Began = Time.time - Mathf.Clamp(t, 0f, CounterHeavyTimeline.Duration), Anchor = anchor, Forward = fwd,
-                            Weapon = KickBootVisuals.GetRightItem(p2), DamageScale = scale, ChargeGeneration = generation };
+                            Weapon = KickBootVisuals.GetRightItem(player), DamageScale = scale, ChargeGeneration = generation };
                         Sessions[aid] = s;
                     }
                     // The owner pays stamina once, for server-created remote sessions.
                     // OwnerStarted guards against replays.
-                    if (p2 == Player.m_localPlayer && cost > 0f && !s.OwnerStarted) { p2.UseStamina(cost); s.OwnerStarted = true; Trace("Remote counter accepted; stamina charged on owner."); }
+                    if (player == Player.m_localPlayer && cost > 0f && !s.OwnerStarted) { player.UseStamina(cost); s.OwnerStarted = true; Trace("Remote counter accepted; stamina charged on owner."); }
                     if (generation != 0) Charge(aid).Confirm(generation);
                     s.Lease = Time.time;
                     // A cancel requested while the start was in flight is honoured now, as a
                     // release with the miss penalty.
-                    if (p2 == pendingPlayer && pendingCancel) { pendingUntil = 0f; pendingCancel = false; Release(p2); return; }
+                    if (player == pendingPlayer && pendingCancel) { pendingUntil = 0f; pendingCancel = false; Release(player); return; }
                     pendingUntil = 0f; CounterHeavyAssets.Request();
                 }
                 else if (Sessions.TryGetValue(aid, out var s) && s.Token == token)

@@ -135,9 +135,9 @@ namespace MixKickingFightingStyle {
         private readonly float victimSpeed, began, duration;
         private readonly Vector3 playerAnchor, playerStart, victimAnchor;
         private readonly Quaternion facing, victimFacing, startFacing;
-        private readonly Rigidbody pb, vb;
-        private RigidbodyConstraints pc, vc;
-        private bool pf, vf, disposed;
+        private readonly Rigidbody playerBody, victimBody;
+        private RigidbodyConstraints playerConstraints, victimConstraints;
+        private bool playerFrozen, victimFrozen, disposed;
         private PlayableGraph graph;
         private AnimationClipPlayable clip;
         private AnimationMixerPlayable mixer;
@@ -153,7 +153,7 @@ namespace MixKickingFightingStyle {
             contactFrames = alignContacts; player = p; victim = v; staticRoot = v ? null : staticTarget; began = started; duration = length;
             playerStart = p.transform.position; playerAnchor = playerStart; victimAnchor = anchor; startFacing = p.transform.rotation; facing = Quaternion.LookRotation(forward);
             victimFacing = v ? v.transform.rotation : staticRoot ? staticRoot.transform.rotation : Quaternion.identity;
-            pb = p.GetComponent<Rigidbody>(); vb = v ? v.GetComponent<Rigidbody>() : staticRoot ? staticRoot.GetComponent<Rigidbody>() : null;
+            playerBody = p.GetComponent<Rigidbody>(); victimBody = v ? v.GetComponent<Rigidbody>() : staticRoot ? staticRoot.GetComponent<Rigidbody>() : null;
             if (v || staticTarget) {
                 var ownCollider = v ? v.GetComponent<Collider>() : staticTarget.GetComponentInChildren<Collider>();
                 if (ownCollider) {
@@ -167,7 +167,7 @@ namespace MixKickingFightingStyle {
                     if (!Physics.Linecast(playerStart + Vector3.up * .8f, standoff + Vector3.up * .8f, LayerMask.GetMask("Default", "static_solid", "piece", "terrain"), QueryTriggerInteraction.Ignore)) playerAnchor = standoff;
                 }
             }
-            Hold(player, pb, ref pc, ref pf); Hold(victim, vb, ref vc, ref vf, staticRoot);
+            Hold(player, playerBody, ref playerConstraints, ref playerFrozen); Hold(victim, victimBody, ref victimConstraints, ref victimFrozen, staticRoot);
             animator = p.GetComponentsInChildren<Animator>(true).FirstOrDefault(a => a.isHuman && a.runtimeAnimatorController);
             if (!animator) throw new InvalidOperationException("No player humanoid Animator");
             // Root motion is turned off so the clip cannot move the player away from the pinned
@@ -206,11 +206,11 @@ namespace MixKickingFightingStyle {
         private static void Pin(Character c, Rigidbody b, Vector3 at, Quaternion rotation, GameObject root = null) { var t = c ? c.transform : root ? root.transform : null; if (!t) return; if (Owns(c, root)) { if (b) { b.linearVelocity = Vector3.zero; b.position = at; } else t.position = at; } t.rotation = rotation; }
         internal void UpdatePose() {
             if (disposed || !player) return;
-            Hold(player, pb, ref pc, ref pf); Hold(victim, vb, ref vc, ref vf, staticRoot); float started = Mathf.Max(0, Time.time - began);
+            Hold(player, playerBody, ref playerConstraints, ref playerFrozen); Hold(victim, victimBody, ref victimConstraints, ref victimFrozen, staticRoot); float started = Mathf.Max(0, Time.time - began);
             // The player slides to the anchor over 0.22 s and turns to face the target over 0.16
             // s, both eased.
-            Pin(player, pb, Vector3.Lerp(playerStart, playerAnchor, Mathf.SmoothStep(0, 1, Mathf.Clamp01(started / 0.22f))), Quaternion.Slerp(startFacing, facing, Mathf.SmoothStep(0, 1, Mathf.Clamp01(started / 0.16f))));
-            Pin(victim, vb, victimAnchor, victimFacing, staticRoot); if (victimAnimator) victimAnimator.speed = 0;
+            Pin(player, playerBody, Vector3.Lerp(playerStart, playerAnchor, Mathf.SmoothStep(0, 1, Mathf.Clamp01(started / 0.22f))), Quaternion.Slerp(startFacing, facing, Mathf.SmoothStep(0, 1, Mathf.Clamp01(started / 0.16f))));
+            Pin(victim, victimBody, victimAnchor, victimFacing, staticRoot); if (victimAnimator) victimAnimator.speed = 0;
             float localTime = contactFrames ? clock.Sample(started, duration) : Mathf.Clamp(Time.time - began, 0, duration); clip.SetTime(localTime * CounterHeavyTimeline.Speed);
             // Blend weight ramps in over 0.18 s and out over the last 0.25 s; at 2.3 s length and
             // time 2.2 it is min(1, 0.4) = 0.4 before easing.
@@ -230,7 +230,7 @@ namespace MixKickingFightingStyle {
             }
             if (animator) animator.applyRootMotion = rootMotion;
             if (victimAnimator) victimAnimator.speed = victimSpeed;
-            if (pb && pf) pb.constraints = pc; if (vb && vf) vb.constraints = vc;
+            if (playerBody && playerFrozen) playerBody.constraints = playerConstraints; if (victimBody && victimFrozen) victimBody.constraints = victimConstraints;
             foreach (var pair in collisions) if (pair.Item1 && pair.Item2) Physics.IgnoreCollision(pair.Item1, pair.Item2, pair.Item3);
             collisions.Clear();
         }

@@ -65,8 +65,8 @@ namespace MixKickingFightingStyle
         {
             if (target == null || !target.Root) return 0f;
             if (target.Character) return target.Character.GetHealth();
-            MethodInfo dr = target.DamageComponent.GetType().GetMethod("GetHealth", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, Type.EmptyTypes, null);
-            if (dr != null && dr.ReturnType == typeof(float)) return (float)dr.Invoke(target.DamageComponent, null);
+            MethodInfo getHealth = target.DamageComponent.GetType().GetMethod("GetHealth", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, Type.EmptyTypes, null);
+            if (getHealth != null && getHealth.ReturnType == typeof(float)) return (float)getHealth.Invoke(target.DamageComponent, null);
             ZNetView view = target.Root.GetComponent<ZNetView>();
             if (view && view.IsValid())
             {

@@ -136,17 +136,17 @@ namespace MixKickingFightingStyle
             _rightInstance = Instantiate(rightPrefab);
             _leftSkin = KickBootSkin.Attach(_leftInstance);
             _rightSkin = KickBootSkin.Attach(_rightInstance);
-            GameObject lw = KickBootVisuals.GetWrapPrefab(tier, true);
-            GameObject rw = KickBootVisuals.GetWrapPrefab(tier, false);
+            GameObject leftWrapPrefab = KickBootVisuals.GetWrapPrefab(tier, true);
+            GameObject rightWrapPrefab = KickBootVisuals.GetWrapPrefab(tier, false);
             // Wraps are optional per side and need the shin bone to follow.
-            if (lw && _leftKnee)
+            if (leftWrapPrefab && _leftKnee)
             {
-                _leftWrap = Instantiate(lw);
+                _leftWrap = Instantiate(leftWrapPrefab);
                 _leftWrapSkin = KickWrapSkin.Attach(_leftWrap);
             }
-            if (rw && _rightKnee)
+            if (rightWrapPrefab && _rightKnee)
             {
-                _rightWrap = Instantiate(rw);
+                _rightWrap = Instantiate(rightWrapPrefab);
                 _rightWrapSkin = KickWrapSkin.Attach(_rightWrap);
             }
 

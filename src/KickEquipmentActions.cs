@@ -23,9 +23,9 @@ internal static class KickEquipmentActions
         // the queue. The running "equipping" animation is only cleared when this item was at the
         // head.
         if (Queue.GetValue(player) is not System.Collections.IList queue) return;
-        bool fadingOut = queue.Count > 0 && Item.GetValue(queue[0]) == item;
+        bool atHead = queue.Count > 0 && Item.GetValue(queue[0]) == item;
         player.RemoveEquipAction(item);
-        if (fadingOut && (string)Animation.GetValue(player) == "equipping")
+        if (atHead && (string)Animation.GetValue(player) == "equipping")
         {
             (Sync.GetValue(player) as ZSyncAnimation)?.SetBool("equipping", false);
             Animation.SetValue(player, null);
