@@ -106,9 +106,7 @@ namespace MixKickingFightingStyle
             if (!c) return null;
             ZDOID id = c.GetZDOID();
             if (Sessions.TryGetValue(id, out var s) && !s.Broken) return s;
-            foreach (KeyValuePair<ZDOID, CounterHeavySession> kv in Sessions)
-                if (!kv.Value.Broken && kv.Value.HasTarget && kv.Value.VictimId == id) return kv.Value;
-            return null;
+            return PinnedBy(id);
         }
         /// <summary>
         /// The lease must be refreshed within 2 s by heartbeats or state. The server enforces
@@ -447,7 +445,7 @@ namespace MixKickingFightingStyle
                     bool practice = kind == 7;
                     CounterChargeState charge = Charge(aid);
                     if (!CounterHeavyConfig.Enabled.Value || p.IsDead() || For(p) != null || CrescentNetwork.ServerBusy(aid) || charge.Recovering(Time.time) || float.IsNaN(stamina) || float.IsInfinity(stamina) ||
-                        !KickBootVisuals.TryGetEquippedTier(p, out _) || (practice && (target == null || !target.IsDummy) || (vid != ZDOID.None && (target == null || target.IsBoss || VictimPinned(vid) || !InReach(p, target)))))
+                        !KickBootVisuals.TryGetEquippedTier(p, out _) || (practice && (target == null || !target.IsDummy) || (vid != ZDOID.None && (target == null || target.IsBoss || PinnedBy(vid) != null || !InReach(p, target)))))
                     { SendSimple(sender, 6, aid, generation); return; }
                     ItemDrop.ItemData clientWeapon = KickBootVisuals.GetRightItem(p);
                     // The cost is recomputed from the server's own copy of the weapon. The
@@ -624,8 +622,8 @@ namespace MixKickingFightingStyle
 
         static ZDO NetObject(ZDOID id) { return id != ZDOID.None && ZDOMan.instance != null ? ZDOMan.instance.GetZDO(id) : null; }
         static bool Exists(ZDOID id) { return NetObject(id) != null; }
-        // A target already pinned by another session cannot be countered a second time.
-        static bool VictimPinned(ZDOID id) { foreach (KeyValuePair<ZDOID, CounterHeavySession> kv in Sessions) if (!kv.Value.Broken && kv.Value.HasTarget && kv.Value.VictimId == id) return true; return false; }
+        // The live session that pins this target; a target already pinned cannot be countered a second time.
+        static CounterHeavySession PinnedBy(ZDOID id) { foreach (KeyValuePair<ZDOID, CounterHeavySession> kv in Sessions) if (!kv.Value.Broken && kv.Value.HasTarget && kv.Value.VictimId == id) return kv.Value; return null; }
         static bool RemoteAlive(ZDOID id) { ZDO z = NetObject(id); return z != null && z.GetFloat(ZDOVars.s_health, 1f) > 0f; }
         static bool NetworkBoots(ZDOID id) { ZDO z = NetObject(id); return z != null && KickBootVisuals.IsBootHash(z.GetInt(ZDOVars.s_rightItem, 0)); }
         static GameObject NetPrefab(ZDO z) { return z != null && ZNetScene.instance ? ZNetScene.instance.GetPrefab(z.GetPrefab()) : null; }
@@ -663,7 +661,7 @@ namespace MixKickingFightingStyle
             ZDO v = null;
             // Remote range is 3.25 m, wider than the 2.5 m client check, to allow for position
             // lag.
-            if ((practice && vid == ZDOID.None) || (vid != ZDOID.None && (VictimPinned(vid) || !RemoteTarget(vid, practice, out v) || (a.GetPosition() - v.GetPosition()).sqrMagnitude > 3.25f * 3.25f)))
+            if ((practice && vid == ZDOID.None) || (vid != ZDOID.None && (PinnedBy(vid) != null || !RemoteTarget(vid, practice, out v) || (a.GetPosition() - v.GetPosition()).sqrMagnitude > 3.25f * 3.25f)))
             { Trace("Remote counter rejected: invalid target or range."); SendSimple(sender, 6, aid, generation); return; }
             Vector3 dir = v != null ? v.GetPosition() - a.GetPosition() : a.GetRotation() * Vector3.forward; dir.y = 0f;
             if (dir.sqrMagnitude < .01f) { SendSimple(sender, 6, aid, generation); return; }
